@@ -1,0 +1,177 @@
+/*
+ * Parses an ignore-rule file into rules, one per meaningful line, each with a directory part and a
+ * file part. Create reads through LinesReader, drops blank and '#' lines, records a leading '!' as
+ * negation and splits at the last '/'. MakeFileMatch and MakeDirMatch then reduce each part to the
+ * simplest match kind that expresses it, parsing a glob only when wildcards remain. Directory
+ * patterns anchored to the file's folder are prefixed with that folder's full path, which is also
+ * kept in m_basePath.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using Lidgren.Core;
+
+namespace DiffCore
+{
+	public class GitIgnoreFile
+	{
+		/// <summary>
+		/// Any is what an empty, "*" or "**" part becomes; Glob is the fallback for wildcards the
+		/// simpler kinds cannot express.
+		/// </summary>
+		enum GitMatchType
+		{
+			Any,
+			ExactMatch,
+			MatchStart,
+			MatchEnd,
+			MatchAnywhere,
+			Glob
+		}
+
+		/// <summary>
+		/// The pattern strings hold the text to compare for non-glob kinds; the Glob fields are set
+		/// only when the matching type is Glob.
+		/// </summary>
+		struct GitRule
+		{
+			public bool IsNegate;  // starts with !
+			public GitMatchType DirType;
+			public string DirPattern;  // pattern to compare to
+			public DotNet.Globbing.Glob DirGlob;  // glob pattern
+			public GitMatchType FileType;
+			public string FilePattern;
+			public DotNet.Globbing.Glob FileGlob;
+		}
+
+		FastList<GitRule> m_rules = null!;
+		string m_basePath = null!; // full folder of the file, with forward slashes
+		 
+		public static GitIgnoreFile Create( string filename )
+		{
+			var rules = new FastList<GitRule>(32);
+
+			// Normalized to forward slashes to match the '/' separators used in rule patterns.
+			var basePath = Path.GetFullPath( Path.GetDirectoryName( filename )! ).Replace( '\\', '/' );
+			ReadOnlySpan<char> line = default;
+			using( var reader = new LinesReader( filename ) )
+			{
+				while( reader.ReadLine( ref line ) )
+				{
+					line = line.Trim();
+					if( line.Length <= 0 ||  line[0] == '#' )
+						continue;
+
+					bool isNegate = false;
+					if( line[0] == '!' )
+					{
+						isNegate = true;
+						line = line.Slice( 1 );
+					}
+					if( line.Length < 1 )
+						continue;
+
+					ReadOnlySpan<char> dirPart = default;
+					ReadOnlySpan<char> filePart = default;
+					int lastSlash = line.LastIndexOf( '/' );
+					if( lastSlash == -1 )
+						filePart = line;
+					else
+					{
+						filePart = line.Slice( lastSlash + 1 );
+						dirPart = line.Slice( 0, lastSlash );
+					}
+
+					var rule = new GitRule();
+					rule.IsNegate = isNegate;
+					MakeFileMatch( filePart, out rule.FileType, out rule.FilePattern, out rule.FileGlob );
+					MakeDirMatch( basePath, dirPart, out rule.DirType, out rule.DirPattern, out rule.DirGlob );
+
+					rules.Add( ref rule );
+				}
+			}
+
+			return new GitIgnoreFile()
+			{
+				m_basePath = basePath,
+				m_rules = rules,
+			};
+		}
+
+		/// <summary>
+		/// "*.log" becomes MatchEnd ".log", "temp*" becomes MatchStart "temp" and "a.txt" becomes
+		/// ExactMatch, while "*.[ch]" keeps a wildcard after the star and becomes a Glob.
+		/// </summary>
+		static void MakeFileMatch(ReadOnlySpan<char> filePart, out GitMatchType matchType, out string matchPattern, out DotNet.Globbing.Glob? matchGlob)
+		{
+			matchType = GitMatchType.Any;
+			matchPattern = "";
+			matchGlob = null;
+
+			if( filePart.Length < 1 || filePart.SequenceEqual( "*".AsSpan() ) || filePart.SequenceEqual( "**".AsSpan() ) )
+				return;
+
+			if( filePart.IndexOfAny( "*[?".AsSpan() ) == -1 )
+			{
+				matchType = GitMatchType.ExactMatch;
+				matchPattern = filePart.ToString();
+				return;
+			}
+
+			if( filePart.Length > 1 )
+			{
+				if( filePart[0] == '*' && filePart.Slice( 1 ).IndexOfAny( "*[?".AsSpan() ) == -1 )
+				{
+					matchType = GitMatchType.MatchEnd;
+					matchPattern = filePart.Slice( 1 ).ToString();
+					return;
+				}
+				if( filePart[filePart.Length - 1] == '*' && filePart.Slice( 0, filePart.Length - 1 ).IndexOfAny( "*[?".AsSpan() ) == -1 )
+				{
+					matchType = GitMatchType.MatchStart;
+					matchPattern = filePart.Slice( 0, filePart.Length - 1 ).ToString();
+					return;
+				}
+			}
+
+			matchType = GitMatchType.Glob;
+			matchPattern = filePart.ToString();
+			matchGlob = DotNet.Globbing.Glob.Parse( matchPattern );
+		}
+
+		static void MakeDirMatch( string basePath, ReadOnlySpan<char> dirPart, out GitMatchType matchType, out string matchPattern, out DotNet.Globbing.Glob? matchGlob )
+		{
+			matchType = GitMatchType.Any;
+			matchPattern = "";
+			matchGlob = null;
+
+			if( dirPart.Length < 1 || dirPart.SequenceEqual( "*".AsSpan() ) || dirPart.SequenceEqual( "**".AsSpan() ) )
+				return;
+
+			if( dirPart.EndsWith( "/**".AsSpan() ) )
+				dirPart = dirPart.Slice( 0, dirPart.Length - 3 );
+
+			if( dirPart.IndexOfAny( "*[?".AsSpan() ) == -1 )
+			{
+				int firstSlash = dirPart.IndexOf( '/' );
+				if( firstSlash != (dirPart.Length - 1) && firstSlash != -1 )
+				{
+					// contains a slash, but not at the end: This is a match against the start, but from the base path
+					matchPattern = basePath + dirPart.ToString();
+					matchType = GitMatchType.MatchStart;
+					return;
+				}
+
+				// no slash? We ignore, and build a directory to ignore always
+				// has a slash? We build a directory to ignore always
+				matchPattern = "/" + dirPart.ToString() + "/";
+				matchType = GitMatchType.MatchAnywhere;
+				return;
+			}
+
+			matchType = GitMatchType.Glob;
+			matchPattern = dirPart.ToString();
+			matchGlob = DotNet.Globbing.Glob.Parse( matchPattern );
+		}
+	}
+}

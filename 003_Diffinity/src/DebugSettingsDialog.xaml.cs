@@ -1,0 +1,86 @@
+/*
+ * Dialog for debug settings that snapshots the settings given at construction. When it closes it
+ * either keeps the live settings and clears out the old save location, or restores the snapshot
+ * through the main window. OK marks the close as accepted; Cancel, Escape or the close button
+ * restore the copy.
+ */
+using System;
+using System.Windows;
+
+namespace Diffinity
+{
+    /// <summary>
+    /// Interaction logic for DebugSettingsDialog.xaml
+    /// </summary>
+    public partial class DebugSettingsDialog : Window
+    {
+        /// <summary>
+        /// Copy taken before any edits, used to detect a change of save location and to restore the
+        /// settings on cancel.
+        /// </summary>
+        private readonly SettingsData m_originalSettings;
+        private bool m_okClicked;
+
+        public DebugSettingsDialog(SettingsData settings)
+        {
+            InitializeComponent();
+
+            m_originalSettings = new SettingsData();
+            m_originalSettings.CopyFrom(settings);
+        }
+
+        /// <summary>
+        /// If accepted and the location changed from registry to install folder, it falls back to
+        /// registry when the install settings file can't be written, and otherwise removes the
+        /// settings stored for the registry location. A change from install to registry removes the
+        /// install file. An unchanged location needs no clean-up.
+        /// </summary>
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            App app = Application.Current as App;
+            if (m_okClicked)
+            {
+                if (m_originalSettings.Location == SaveLocation.Registry)
+                {
+                    if (app.Settings.Location == SaveLocation.Install)
+                    {
+                        if (!SettingsData.CanWriteToFile(SettingsData.GetSettingsFilePath(SaveLocation.Install)))
+                        {
+                            app.Settings.Location = SaveLocation.Registry;
+                        }
+                        else
+                        {
+                            SettingsData.RemoveSettingsFile(SaveLocation.Registry);
+                        }
+                    }
+                }
+                else if (m_originalSettings.Location == SaveLocation.Install)
+                {
+                    if (app.Settings.Location == SaveLocation.Registry)
+                    {
+                        SettingsData.RemoveSettingsFile(SaveLocation.Install);
+                    }
+                }
+            }
+            else
+            {
+                app.Win.ApplySettingsData(m_originalSettings);
+            }
+        }
+
+        private void OK_Click(object sender, RoutedEventArgs e)
+        {
+            m_okClicked = true;
+            Close();
+        }
+
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void Reset_Click(object sender, RoutedEventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * Test constructs a new SettingsData and keeps no reference to it.
+ */
+using DiffSettings;
+using System.Windows;
+
+namespace Diffinity
+{
+	public class TestUsage
+	{
+		public void Test()
+		{
+			new SettingsData();
+		}
+	}
+}
