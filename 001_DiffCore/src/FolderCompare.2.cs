@@ -103,6 +103,10 @@ public interface IFolderCompareItem<T> where T : class, IFolderCompareItem<T>, n
     long RightSize { get; set; }
     public DateTime LeftModificationDate { get; }
     public DateTime RightModificationDate { get; }
+    /// <summary>
+    /// Set when the difference was decided without reading the files (binary files of unequal sizes).
+    /// </summary>
+    bool AutomaticLastDiff { get; set; }
 
     void Init(FolderCompare<T> context, int indent, string name, string relativePath, bool isExcluded, bool isDirectory, bool isBinary, FolderItemDifference initialDifference,
         T parent, DateTime leftDate, DateTime rightDate, long leftSize, long rightSize);

@@ -39,6 +39,97 @@ namespace DiffCore
 
 		private static ExtendedFileInfo s_exfDummy;
 
+		/// <summary>
+		/// Lists both folders and builds the item tree, pairing files by relative path without
+		/// regard to case. A file matched by an exclusion wildcard or an ignore file is Excluded, a
+		/// file on one side only is OnlyInLeft or OnlyInRight, and every other pair is enqueued for
+		/// Run. Base paths end with a separator, so relative paths start without one.
+		/// </summary>
+		public FolderCompare(DiffRules rules, string leftBasePath, string rightBasePath, List<CachedExclusionWildcard> excluded,
+			List<GitIgnoreFile> leftIgnores, List<GitIgnoreFile> rightIgnores, Dictionary<ulong, FCachedDiff>? cache)
+		{
+			m_rules = rules;
+			m_leftIgnores = leftIgnores;
+			m_rightIgnores = rightIgnores;
+			m_cache = cache;
+			m_concCount = Math.Max(1, Environment.ProcessorCount - 1);
+			LeftBasePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(leftBasePath)) + Path.DirectorySeparatorChar;
+			RightBasePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rightBasePath)) + Path.DirectorySeparatorChar;
+			CompareTimings = new FastList<CompareTiming>(64);
+			m_roots = new Dictionary<string, TItem>(StringComparer.OrdinalIgnoreCase);
+			m_filesToProcess = new Queue<TItem>();
+
+			var files = GatherAllFiles();
+			var pairs = new Dictionary<string, (int Left, int Right)>(StringComparer.OrdinalIgnoreCase);
+			for (int i = 0; i < files.Count; i++)
+			{
+				if (!pairs.TryGetValue(files[i].RelativePath, out var pair))
+					pair = (-1, -1);
+				if (files[i].IsLeft)
+					pair.Left = i;
+				else
+					pair.Right = i;
+				pairs[files[i].RelativePath] = pair;
+			}
+
+			var dirsByHash = new Dictionary<ulong, TItem>();
+			foreach (var (relativePath, pair) in pairs)
+			{
+				bool hasLeft = pair.Left != -1;
+				bool hasRight = pair.Right != -1;
+				ref var left = ref (hasLeft ? ref files[pair.Left] : ref s_exfDummy);
+				ref var right = ref (hasRight ? ref files[pair.Right] : ref s_exfDummy);
+
+				TItem? parent = null;
+				int lastSlash = relativePath.LastIndexOf('\\');
+				if (lastSlash > 0)
+				{
+					var dirPath = relativePath.AsSpan(0, lastSlash);
+					CreateDirItems(dirsByHash, dirPath);
+					parent = dirsByHash[HashUtil.FNV1aLower(dirPath)];
+				}
+
+				bool isExcluded = left.IsIgnored || right.IsIgnored || IsExcluded(excluded, relativePath);
+				var difference = isExcluded ? FolderItemDifference.Excluded :
+					!hasRight ? FolderItemDifference.OnlyInLeft :
+					!hasLeft ? FolderItemDifference.OnlyInRight :
+					FolderItemDifference.Enqueued;
+
+				string name = relativePath.Substring(lastSlash + 1);
+				TItem item = new TItem();
+				item.Init(this, relativePath.Count(c => c == '\\'), name, relativePath, isExcluded, false,
+					KnownExtensions.Classify(name, out _) == ExtensionClassification.Binary, difference, parent,
+					left.LastWriteTimeUtc, right.LastWriteTimeUtc, hasLeft ? left.FileSize : -1L, hasRight ? right.FileSize : -1L);
+				(parent != null ? parent.Children : m_roots)[name] = item;
+
+				if (hasLeft)
+					IncreaseLeftFolderSize(parent, left.FileSize);
+				if (hasRight)
+					IncreaseRightFolderSize(parent, right.FileSize);
+
+				if (difference == FolderItemDifference.Enqueued)
+					m_filesToProcess.Enqueue(item);
+				else
+					m_preProcessedCount++;
+			}
+		}
+
+		/// <summary>
+		/// Relative wildcards are matched against the relative path, absolute ones against the
+		/// file's full path on either side.
+		/// </summary>
+		private bool IsExcluded(List<CachedExclusionWildcard> excluded, string relativePath)
+		{
+			foreach (var wildcard in excluded)
+			{
+				if (wildcard.IsAbsolute
+					? wildcard.Matcher.IsMatch(LeftBasePath + relativePath) || wildcard.Matcher.IsMatch(RightBasePath + relativePath)
+					: wildcard.Matcher.IsMatch(relativePath))
+					return true;
+			}
+			return false;
+		}
+
 		private void CreateDirItems(Dictionary<ulong, TItem> dirsByHash, ReadOnlySpan<char> dirPath)
 		{
 			// create entry for every dir supporting this folder
@@ -67,17 +158,16 @@ namespace DiffCore
 				{
 					var relPart = slice.ToString();
 					TItem item = new TItem();
-					// New folder items start as right-side only in the Enqueued state, with
-					// minimum dates and sizes of -1, because no file data is known for a folder
-					// here.
+					// New folder items start in the Enqueued state, with minimum dates and sizes
+					// of -1, because no file data is known for a folder here.
 					item.Init(
 						this,
 						relDepth,
 						relPart,
 						totalSlice.ToString(),
-						leftEntryExists: false,
-						rightEntryExists: true,
+						isExcluded: false,
 						isDirectory: true,
+						isBinary: false,
 						FolderItemDifference.Enqueued,
 						parent,
 						DateTime.MinValue,
@@ -203,7 +293,7 @@ namespace DiffCore
 			foreach (var elem in values)
 			{
 				// Refreshes the folder's rolled-up state before it is listed. This has an effect
-				// only while the folder is still Unproc or Processing.
+				// only while the folder is still Enqueued or Processing.
 				if (elem.IsDirectory)
 					PropagateDiffChange(elem, false);
 
@@ -311,7 +401,7 @@ namespace DiffCore
 
 					item = m_filesToProcess.Dequeue();
 				}
-				if (item.Difference != FolderItemDifference.Unproc)
+				if (item.Difference != FolderItemDifference.Enqueued)
 					continue; // Skip this one, maybe it was already solved due to caching
 
 				// Counts the items this worker handles; progress is reported on every third one to
@@ -601,7 +691,7 @@ namespace DiffCore
 				return;
 			// A folder that has already settled is left alone unless forceRefresh is set, which
 			// also stops repeated propagation up the tree.
-			if (!forceRefresh && folder.Difference != FolderItemDifference.Processing && folder.Difference != FolderItemDifference.Unproc)
+			if (!forceRefresh && folder.Difference != FolderItemDifference.Processing && folder.Difference != FolderItemDifference.Enqueued)
 				return;
 			// A folder with no children counts as Identical, and its parent is re-evaluated only
 			// when the state actually changed.
@@ -623,7 +713,7 @@ namespace DiffCore
 				diff = child.Difference;
 				// If any child is still pending, the folder stays pending; the last child to
 				// finish triggers the final rollup.
-				if (diff == FolderItemDifference.Unproc || diff == FolderItemDifference.Processing)
+				if (diff == FolderItemDifference.Enqueued || diff == FolderItemDifference.Processing)
 					return; // We're not set in stone yet
 				// Sets one bit per distinct child state, so each state value must be below 32 to
 				// fit in the uint mask.
@@ -683,11 +773,11 @@ namespace DiffCore
 			{
 				// The check is repeated after 25 ms, because a busy thread may enqueue new
 				// subfolders and wake the idle threads.
-				if (m_threadsSleeping >= currThreadCount)
+				if (m_threadsSleeping > currThreadCount)
 				{
 					// wait to make sure it really has no work.
 					Thread.Sleep(25);
-					if (m_threadsSleeping >= currThreadCount)
+					if (m_threadsSleeping > currThreadCount)
 						break;
 				}
 				Thread.Sleep(5);

@@ -139,6 +139,57 @@ namespace DiffCore
 			matchGlob = DotNet.Globbing.Glob.Parse( matchPattern );
 		}
 
+		/// <summary>
+		/// True when the file at fullPath, below this file's folder, is ignored: the last rule
+		/// matching both its folder and its name decides, and a negated rule takes it back.
+		/// </summary>
+		public bool IsMatch( string fullPath )
+		{
+			var path = fullPath.Replace( '\\', '/' );
+			if( !path.StartsWith( m_basePath + "/", StringComparison.OrdinalIgnoreCase ) )
+				return false;
+
+			int lastSlash = path.LastIndexOf( '/' );
+			string dir = path.Substring( 0, lastSlash + 1 ); // ends with a slash
+			string file = path.Substring( lastSlash + 1 );
+			string relativeDir = dir.Substring( m_basePath.Length ).Trim( '/' );
+
+			bool isIgnored = false;
+			foreach( ref var rule in m_rules.Span )
+			{
+				if( IsPartMatch( rule.FileType, rule.FilePattern, rule.FileGlob, file ) &&
+					IsDirMatch( rule.DirType, rule.DirPattern, rule.DirGlob, dir, relativeDir ) )
+					isIgnored = !rule.IsNegate;
+			}
+			return isIgnored;
+		}
+
+		static bool IsPartMatch( GitMatchType type, string pattern, DotNet.Globbing.Glob glob, string text )
+		{
+			switch( type )
+			{
+				case GitMatchType.Any: return true;
+				case GitMatchType.ExactMatch: return text.Equals( pattern, StringComparison.OrdinalIgnoreCase );
+				case GitMatchType.MatchStart: return text.StartsWith( pattern, StringComparison.OrdinalIgnoreCase );
+				case GitMatchType.MatchEnd: return text.EndsWith( pattern, StringComparison.OrdinalIgnoreCase );
+				case GitMatchType.MatchAnywhere: return text.Contains( pattern, StringComparison.OrdinalIgnoreCase );
+				default: return glob.IsMatch( text );
+			}
+		}
+
+		/// <summary>
+		/// dir is the full folder with a closing slash, as MatchStart and MatchAnywhere patterns are
+		/// built; a Glob is matched against the folder relative to this file's folder.
+		/// </summary>
+		static bool IsDirMatch( GitMatchType type, string pattern, DotNet.Globbing.Glob glob, string dir, string relativeDir )
+		{
+			if( type == GitMatchType.MatchStart )
+				return dir.StartsWith( pattern, StringComparison.OrdinalIgnoreCase ) && dir.Length > pattern.Length && dir[pattern.Length] == '/';
+			if( type == GitMatchType.Glob )
+				return glob.IsMatch( relativeDir );
+			return IsPartMatch( type, pattern, glob, dir );
+		}
+
 		static void MakeDirMatch( string basePath, ReadOnlySpan<char> dirPart, out GitMatchType matchType, out string matchPattern, out DotNet.Globbing.Glob? matchGlob )
 		{
 			matchType = GitMatchType.Any;
@@ -157,7 +208,7 @@ namespace DiffCore
 				if( firstSlash != (dirPart.Length - 1) && firstSlash != -1 )
 				{
 					// contains a slash, but not at the end: This is a match against the start, but from the base path
-					matchPattern = basePath + dirPart.ToString();
+					matchPattern = basePath + "/" + dirPart.TrimStart( '/' ).ToString();
 					matchType = GitMatchType.MatchStart;
 					return;
 				}

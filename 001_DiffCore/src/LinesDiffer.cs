@@ -763,7 +763,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		}
 		// The timing passed in is not used; SimilarDiffer always gets DummyTiming.
 		SimilarDiffer similarDiffer = new SimilarDiffer(DummyTiming.Instance, similarDifferRules, m_similarityCache, leftArray, rightArray, m_exactLeftHashes, leftOffset, m_exactRightHashes, rightOffset, threshold);
-		FastList<SequenceEdit> differEdits = similarDiffer.Perform(DummyTiming.Instance, progress);
+		FastList<SequenceEdit> differEdits = similarDiffer.Perform(DummyTiming.Instance, progress, PerformDiffFlags.None);
 		if (progress?.IsCancelled == true)
 		{
 			return null;

@@ -43,10 +43,10 @@ namespace DiffCore
 
 
 		/// <summary>
-		/// Scratch lists lent to Process and to the worker tasks. Every Get and Return happens
+		/// Scratch lists lent to Process and to the worker tasks. Every Acquire and Release happens
 		/// under a lock on the pool itself, because tasks borrow from it concurrently.
 		/// </summary>
-		private Pool<FastList<ST>> m_listPool = new Pool<FastList<ST>>(() => new FastList<ST>(16), 32);
+		private Pool<FastList<ST>> m_listPool = Pool<FastList<ST>>.Instance;
 
 		protected T[] m_left;
 		protected T[] m_right;
@@ -787,13 +787,13 @@ namespace DiffCore
 			// editIndex where Perform removed the original, and the list goes back to the pool.
 			// The result is the number of items the pieces settled, which Perform subtracts from
 			// its pending count.
-			lock (m_listPool) toAddTo = m_listPool.Get();
+			lock (m_listPool) toAddTo = m_listPool.Acquire();
 			toAddTo.Clear();
 			InternalProcess(progress, edit, out int unprocessedLinesRemoved, toAddTo);
 			// On cancel nothing is inserted and zero is reported.
 			if (progress != null && progress.IsCancelled) return 0;
 			result.InsertRange(editIndex, toAddTo.ReadOnlySpan);
-			lock (m_listPool) m_listPool.Return(toAddTo);
+			lock (m_listPool) m_listPool.Release(toAddTo);
 			return unprocessedLinesRemoved;
 		}
 
@@ -807,7 +807,7 @@ namespace DiffCore
 				try
 				{
 					lock (m_listPool)
-						writeToPool = m_listPool.Get();
+						writeToPool = m_listPool.Acquire();
 					writeToPool.Clear();
 
 					// Perform the LCS find.
@@ -841,7 +841,7 @@ namespace DiffCore
 					if (writeToPool != null)
 					{
 						lock (m_listPool)
-							m_listPool.Return(writeToPool);
+							m_listPool.Release(writeToPool);
 					}
 					m_threadingManager.Release(jobId);
 				}
