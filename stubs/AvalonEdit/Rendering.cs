@@ -116,7 +116,21 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
 		public bool VisualLinesValid => m_document != null && ActualHeight > 0;
 
-		public ReadOnlyCollection<VisualLine> VisualLines => m_visualLines ?? (m_visualLines = BuildVisualLines());
+		/// <summary>Raised when the visible lines were built anew.</summary>
+		public event EventHandler VisualLinesChanged;
+
+		public ReadOnlyCollection<VisualLine> VisualLines
+		{
+			get
+			{
+				if (m_visualLines == null)
+				{
+					m_visualLines = BuildVisualLines();
+					VisualLinesChanged?.Invoke(this, EventArgs.Empty);
+				}
+				return m_visualLines;
+			}
+		}
 
 		private FontFamily FontFamily => TextElement.GetFontFamily(this);
 		private double FontSize => TextElement.GetFontSize(this);
@@ -229,7 +243,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 					if (start >= end)
 						continue;
 					foreach (Rect r in BackgroundGeometryBuilder.GetRectsFromVisualSegment(this, line, start, end))
-						drawingContext.DrawRectangle(SystemColors.HighlightBrush, null, r);
+						drawingContext.DrawRectangle(TextArea.SelectionBrush, null, r);
 				}
 			}
 			DrawLayer(KnownLayer.Selection, drawingContext);

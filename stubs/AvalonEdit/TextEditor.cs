@@ -358,6 +358,9 @@ namespace ICSharpCode.AvalonEdit.Editing
 		public TextView TextView { get; }
 		public Caret Caret { get; }
 		public TextEditorOptions Options { get; set; } = new TextEditorOptions();
+		public Brush SelectionBrush { get; set; } = SystemColors.HighlightBrush;
+		/// <summary>Stored only: the stand-in draws selected text in the normal foreground.</summary>
+		public Brush SelectionForeground { get; set; }
 		internal bool IsReadOnly { get; set; }
 
 		public TextDocument Document
