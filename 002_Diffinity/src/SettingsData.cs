@@ -305,7 +305,7 @@ namespace Diffinity
         private bool m_ignoreAddedBlankLines;
 
         /// <summary>
-        /// UpdateDiffRules maps this value to the DifferFeatures.NodeSliding flag instead of a
+        /// UpdateDiffRules maps this value to the DifferFeatures.UseNodeSliding flag instead of a
         /// separate property on DiffRules.
         /// </summary>
         [SettingAttribute]
@@ -342,7 +342,7 @@ namespace Diffinity
 
         /// <summary>
         /// This value and the POST variant below are two separate feature bits,
-        /// DifferFeatures.CreateChangedEdits and DifferFeatures.PostCreateChangedEdits. Each is set
+        /// DifferFeatures.CreateChanged and DifferFeatures.PostCreateChangedEdits. Each is set
         /// or cleared on its own.
         /// </summary>
         [SettingAttribute]
@@ -578,7 +578,7 @@ namespace Diffinity
         [SettingAttribute]
         [Category(" Diff engine")]
         [Description("How to delimit entries when doing in-line diff markers")]
-        private InLineDiffMode m_stringDiffMode = InLineDiffMode.ByWords;
+        private InLineDiffMode m_stringDiffMode = InLineDiffMode.Word;
 
         /// <summary>
         /// Cast to byte for the rediff hash and copied to DiffRules.LineDiffMode.
@@ -586,7 +586,7 @@ namespace Diffinity
         [SettingAttribute]
         [Category(" Diff engine")]
         [Description("How to make match edits per line")]
-        private LineDiffMode m_lineDiffMode = LineDiffMode.StringComparerIgnoreCase;
+        private LineDiffMode m_lineDiffMode = LineDiffMode.UseSetting;
 
         /// <summary>
         /// Mapped to DifferFeatures.UsePercentageDistancePenalty by UpdateDiffRules.
@@ -2842,9 +2842,9 @@ namespace Diffinity
             else
                 rules.Features &= ~DifferFeatures.UsePercentageDistancePenalty;
             if (UseNodeSliding)
-                rules.Features |= DifferFeatures.NodeSliding;
+                rules.Features |= DifferFeatures.UseNodeSliding;
             else
-                rules.Features &= ~DifferFeatures.NodeSliding;
+                rules.Features &= ~DifferFeatures.UseNodeSliding;
             // String character sliding is a plain property, not one of the Features bits.
             rules.StringCharacterSliding = StringCharacterSliding;
             if (FixLineSplitters)
@@ -2852,9 +2852,9 @@ namespace Diffinity
             else
                 rules.Features &= ~DifferFeatures.FixLineSplitters;
             if (CreateChangedEdits)
-                rules.Features |= DifferFeatures.CreateChangedEdits;
+                rules.Features |= DifferFeatures.CreateChanged;
             else
-                rules.Features &= ~DifferFeatures.CreateChangedEdits;
+                rules.Features &= ~DifferFeatures.CreateChanged;
         }
 
         /// <summary>
@@ -5037,5 +5037,49 @@ namespace Diffinity
         /// order, so the static members above it already hold their values when it is constructed.
         /// </summary>
         private static readonly SettingsData s_defaults = new SettingsData();
+    }
+
+    /// <summary>
+    /// Marks a field as a persisted setting.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SettingAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// The two places GetSettingsFilePath knows: the roaming application-data folder and the
+    /// executable's folder. Stored by member name.
+    /// </summary>
+    public enum SaveLocation
+    {
+        AppData,
+        Exe
+    }
+
+    /// <summary>
+    /// TagChanges.Perform options; stored by member name like the other enums.
+    /// </summary>
+    [Flags]
+    public enum TagChangesOptions
+    {
+        ShrinkEmptyLines = 1 << 0,
+        RemoveAdditionTags = 1 << 1,
+        MatchIndentation = 1 << 2,
+        ApplyToLeft = 1 << 3
+    }
+
+    /// <summary>
+    /// LinesOperations.SortAndFilterLines options.
+    /// </summary>
+    [Flags]
+    public enum SortLinesOptions
+    {
+        SortAlphabetically = 1 << 0,
+        IgnoreCasing = 1 << 1,
+        IgnoreStartingWhitespace = 1 << 2,
+        Reverse = 1 << 3,
+        RemoveEmptyLines = 1 << 4,
+        RemoveDuplicates = 1 << 5
     }
 }

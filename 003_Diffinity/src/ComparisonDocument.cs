@@ -55,8 +55,8 @@ body {
 		Edits = new Lidgren.Core.FastList<LineEdit>(0);
 		CurrentDiffRules = new DiffRules();
 		// Default feature set; Reload passes these rules to the settings' UpdateDiffRules before
-		// every diff, and PerformDiff reads ColumnMagic from it.
-		CurrentDiffRules.Features = DifferFeatures.ColumnMagic | DifferFeatures.Sliding | DifferFeatures.Wrapping | DifferFeatures.Joining | DifferFeatures.CleanJunkLines | DifferFeatures.CleanJunkChars | DifferFeatures.CleanTagsEdits;
+		// every diff, and PerformDiff reads UsePercentageDistancePenalty from it.
+		CurrentDiffRules.Features = DifferFeatures.UsePercentageDistancePenalty | DifferFeatures.UseNodeSliding | DifferFeatures.FixLineSplitters | DifferFeatures.CreateChanged | DifferFeatures.RemoveStupidBlankLines | DifferFeatures.RemoveEmptyEdits | DifferFeatures.PostCreateChangedEdits;
 		LockedBlocks = new();
 	}
 
@@ -609,8 +609,8 @@ body {
 			{
 				suppressLoadingCheck = true;
 			}
-			bool leftIsBinary = BinaryDetection.IsBinary(Left.FilePath(desanitized: false));
-			bool rightIsBinary = BinaryDetection.IsBinary(Right.FilePath(desanitized: false));
+			bool leftIsBinary = BinaryDetection.IsBinary(Left.FilePath(removeAnyPrefix: false));
+			bool rightIsBinary = BinaryDetection.IsBinary(Right.FilePath(removeAnyPrefix: false));
 			// The binary prompt appears only when a binary side is actually being reloaded.
 			if ((leftIsBinary && reloadLeftFile) || (rightIsBinary && reloadRightFile))
 			{
@@ -632,11 +632,11 @@ body {
 				{
 					if (reloadLeftFile)
 					{
-						Left.UpdateFromFile(force: true);
+						Left.UpdateFromFile(forceSkipLoad: true);
 					}
 					if (reloadRightFile)
 					{
-						Right.UpdateFromFile(force: true);
+						Right.UpdateFromFile(forceSkipLoad: true);
 					}
 					return true;
 				}
@@ -670,11 +670,11 @@ body {
 					{
 						if (reloadLeftFile)
 						{
-							Left.UpdateFromFile(force: true);
+							Left.UpdateFromFile(forceSkipLoad: true);
 						}
 						if (reloadRightFile)
 						{
-							Right.UpdateFromFile(force: true);
+							Right.UpdateFromFile(forceSkipLoad: true);
 						}
 						return true;
 					}
@@ -780,7 +780,7 @@ body {
 							RightIndex = 0,
 							RightLength = rightLines.Length
 						});
-						Right.Setup(Edits, null, rightLines, connecting: false);
+						Right.Setup(Edits, null, rightLines, maintainStringEdits: false);
 					}
 					else if (!rightValid)
 					{
@@ -795,7 +795,7 @@ body {
 							RightIndex = 0,
 							RightLength = 0
 						});
-						Left.Setup(Edits, leftLines, null, connecting: false);
+						Left.Setup(Edits, leftLines, null, maintainStringEdits: false);
 					}
 					else
 					{
@@ -992,7 +992,7 @@ body {
 		CurrentDiffRules.SetSpacesPerTab(m_owner.LeftTextEditor.Options.IndentationSize);
 		// MagicNumbers.kMaxPercentageDistancePenalty is static, so this setting made per diff
 		// applies to every differ in the process.
-		if ((CurrentDiffRules.Features & DifferFeatures.ColumnMagic) == DifferFeatures.ColumnMagic)
+		if ((CurrentDiffRules.Features & DifferFeatures.UsePercentageDistancePenalty) == DifferFeatures.UsePercentageDistancePenalty)
 		{
 			MagicNumbers.kMaxPercentageDistancePenalty = 0.06f;
 		}
@@ -1002,14 +1002,14 @@ body {
 		}
 
 		FastList<LineEdit> initialEdits;
-		// Without locked blocks, one Unknown edit spanning both full texts is handed to the differ
+		// Without locked blocks, one Processing edit spanning both full texts is handed to the differ
 		// to split.
 		if (locked == null || locked.Length == 0)
 		{
 			initialEdits = new FastList<LineEdit>(16);
 			initialEdits.Add(new LineEdit()
 			{
-				DiffType = SequenceEditType.Unknown,
+				DiffType = SequenceEditType.Processing,
 				LeftLength = leftLines.Length,
 				RightLength = rightLines.Length
 			});
@@ -1018,8 +1018,8 @@ body {
 		{
 			// Blocks must be in ascending order and must not overlap, because each gap is a
 			// block's start minus the running index. With 10 left and 12 right lines and one block
-			// at left 3 and right 4 with 2 lines each, the result is Unknown 0/0 (3,4 lines),
-			// Locked 3/4 (2,2), then Unknown 5/6 (5,6).
+			// at left 3 and right 4 with 2 lines each, the result is Processing 0/0 (3,4 lines),
+			// Locked 3/4 (2,2), then Processing 5/6 (5,6).
 			initialEdits = new FastList<LineEdit>(16);
 			int appendLeftIndex = 0;
 			int appendRightIndex = 0;
@@ -1032,7 +1032,7 @@ body {
 				{
 					initialEdits.Add(new LineEdit()
 					{
-						DiffType = SequenceEditType.Unknown,
+						DiffType = SequenceEditType.Processing,
 						LeftIndex = appendLeftIndex,
 						RightIndex = appendRightIndex,
 						LeftLength = block.LeftLineNumber - appendLeftIndex,
@@ -1058,7 +1058,7 @@ body {
 			{
 				initialEdits.Add(new LineEdit()
 				{
-					DiffType = SequenceEditType.Unknown,
+					DiffType = SequenceEditType.Processing,
 					LeftIndex = appendLeftIndex,
 					RightIndex = appendRightIndex,
 					LeftLength = leftLines.Length - appendLeftIndex,
@@ -1090,7 +1090,7 @@ body {
 			}
 			if (progress != null)
 			{
-				flags |= PerformDiffFlags.UseProgressBar;
+				flags |= PerformDiffFlags.TrackProgress;
 			}
 			FastList<LineEdit> newEdits = differ.Perform(timing, progress, flags, initialEdits);
 			if (progress != null && progress.IsCancelled)
@@ -1104,15 +1104,15 @@ body {
 
 			// Compute in-line differences for changed lines
 			DiffRules sdiffRules = new();
-			// The in-line rules copy every current setting but use Split and Following as their
+			// The in-line rules copy every current setting but use FixLineSplitters and UseNodeSliding as their
 			// features, leaving CurrentDiffRules unchanged.
 			CurrentDiffRules.CopyTo(sdiffRules);
-			sdiffRules.Features = DifferFeatures.Split | DifferFeatures.Following;
+			sdiffRules.Features = DifferFeatures.FixLineSplitters | DifferFeatures.UseNodeSliding;
 			foreach (LineEdit e in Edits)
 			{
-				// Only edits displayed as DiffUnnoticeable get character edits;
+				// Only edits displayed as Changed get character edits;
 				// UpdateMatchStringEdits pairs their left and right lines one by one.
-				if (e.DisplayType == SequenceEditType.DiffUnnoticeable)
+				if (e.DisplayType == SequenceEditType.Changed)
 				{
 					UpdateMatchStringEdits(e, leftLines, rightLines, sdiffRules);
 				}
@@ -1126,16 +1126,18 @@ body {
 			{
 				// Diff was cancelled; show everything as a single differing block
 				Reset();
-				// After a cancel both texts become one DiffMajor edit spanning everything, so the
+				// After a cancel both texts become one Processing edit spanning everything, so the
 				// views still have a consistent, if coarse, layout.
 				Edits = new FastList<LineEdit>(16);
 				ref LineEdit cancelledEdit = ref Edits.Add();
-				cancelledEdit.DiffType = SequenceEditType.DiffMajor;
+				// LineEdit is a class, so the new slot holds null until filled.
+				cancelledEdit = new LineEdit();
+				cancelledEdit.DiffType = SequenceEditType.Processing;
 				cancelledEdit.LeftIndex = 0;
 				cancelledEdit.LeftLength = leftLines.Length;
 				cancelledEdit.RightIndex = 0;
 				cancelledEdit.RightLength = rightLines.Length;
-				cancelledEdit.DisplayType = SequenceEditType.DiffMajor;
+				cancelledEdit.DisplayType = SequenceEditType.Processing;
 				Left.Setup(Edits, leftLines, rightLines);
 				Right.Setup(Edits, leftLines, rightLines);
 			}
@@ -1209,7 +1211,7 @@ body {
 
 	/// <summary>
 	/// Linear scan for the first edit whose left range holds the line; with skipLeftRightOnly,
-	/// RightOnly edits are passed over. Returns null when no edit matches.
+	/// OnlyInRight edits are passed over. Returns null when no edit matches.
 	/// </summary>
 	public SequenceEdit GetEditFromLeftLineNumber(int lineNumber, bool skipLeftRightOnly = false)
 	{
@@ -1219,7 +1221,7 @@ body {
 			LineEdit e = i.Current;
 			if (lineNumber >= e.LeftIndex && lineNumber < e.LeftIndex + e.LeftLength)
 			{
-				if (!skipLeftRightOnly || e.DiffType != SequenceEditType.RightOnly)
+				if (!skipLeftRightOnly || e.DiffType != SequenceEditType.OnlyInRight)
 				{
 					return e;
 				}
@@ -1229,7 +1231,7 @@ body {
 	}
 
 	/// <summary>
-	/// Mirror scan over right ranges; with skipLeftRightOnly, LeftOnly edits are passed over.
+	/// Mirror scan over right ranges; with skipLeftRightOnly, OnlyInLeft edits are passed over.
 	/// </summary>
 	public SequenceEdit GetEditFromRightLineNumber(int lineNumber, bool skipLeftRightOnly = false)
 	{
@@ -1239,7 +1241,7 @@ body {
 			LineEdit e = i.Current;
 			if (lineNumber >= e.RightIndex && lineNumber < e.RightIndex + e.RightLength)
 			{
-				if (!skipLeftRightOnly || e.DiffType != SequenceEditType.LeftOnly)
+				if (!skipLeftRightOnly || e.DiffType != SequenceEditType.OnlyInLeft)
 				{
 					return e;
 				}
@@ -1399,7 +1401,7 @@ body {
 		Edits.RemoveRange(fromEditIndex, toEditIndex - fromEditIndex + 1);
 		Edits.InsertRange(fromEditIndex, newEdits);
 		// Both sides are set up again from the full documents, with the fourth argument,
-		// connecting, set to true.
+		// maintainStringEdits, set to true.
 		string[] leftLines = ExtractLines(m_owner.LeftTextEditor.Document);
 		string[] rightLines = ExtractLines(m_owner.RightTextEditor.Document);
 		Left.Setup(Edits, leftLines, rightLines, true);
@@ -1449,7 +1451,7 @@ body {
 				{
 					ExpandToWord(rules.Delimiters, l, r, sdiffs);
 				}
-				else if (rules.StringDiffMode == InLineDiffMode.Smart)
+				else if (rules.StringDiffMode == InLineDiffMode.CharacterSmart)
 				{
 					ExpandToSmart(rules.Delimiters, l, r, sdiffs);
 				}
@@ -1669,8 +1671,8 @@ body {
 
 	/// <summary>
 	/// Two passes. The first marks short matching runs between differences, with no whitespace or
-	/// delimiter in them, as DiffUnnoticeable in their display type. The second lets long edits of
-	/// DiffType DiffUnnoticeable take one character from a neighbouring match whose edge meets a
+	/// delimiter in them, as Changed in their display type. The second lets long edits of
+	/// DiffType Changed take one character from a neighbouring match whose edge meets a
 	/// delimiter.
 	/// </summary>
 	static void ExpandToSmart(string delimiters, string l, string r, FastList<StringEdit> sdiffs)
@@ -1726,7 +1728,7 @@ body {
 					{
 						if (i == sdiffs.Count - 1 || !FirstOrLastCharIsDelimiter(delimiters, sdiffs[i + 1], l, r, true))
 						{
-							sdiff.DisplayType = SequenceEditType.DiffUnnoticeable;
+							sdiff.DisplayType = SequenceEditType.Changed;
 						}
 					}
 				}
@@ -1737,7 +1739,7 @@ body {
 			StringEdit sdiff = sdiffs[i];
 			// Needs more than two characters on each side and no trailing whitespace on either
 			// side.
-			if (sdiff.DiffType == SequenceEditType.DiffUnnoticeable && sdiff.LeftLength > 2 && sdiff.RightLength > 2 && !char.IsWhiteSpace(l[sdiff.LeftIndex + sdiff.LeftLength - 1]) && !char.IsWhiteSpace(r[sdiff.RightIndex + sdiff.RightLength - 1]))
+			if (sdiff.DiffType == SequenceEditType.Changed && sdiff.LeftLength > 2 && sdiff.RightLength > 2 && !char.IsWhiteSpace(l[sdiff.LeftIndex + sdiff.LeftLength - 1]) && !char.IsWhiteSpace(r[sdiff.RightIndex + sdiff.RightLength - 1]))
 			{
 				if (i > 0)
 				{
@@ -1794,8 +1796,8 @@ body {
 	static bool IsDelimiter(char c, string delimiters) => char.IsWhiteSpace(c) || delimiters.IndexOf(c, StringComparison.Ordinal) != -1;
 
 	/// <summary>
-	/// Builds a unified-style listing of a run of edits as plain text and as HTML. LeftOnly gives
-	/// "- " left lines, RightOnly gives "+ " right lines, and DiffUnnoticeable gives both, left
+	/// Builds a unified-style listing of a run of edits as plain text and as HTML. OnlyInLeft gives
+	/// "- " left lines, OnlyInRight gives "+ " right lines, and Changed gives both, left
 	/// first; Match and all other types give the left lines with no prefix. A one-line change from
 	/// "a=1" to "a=2" comes out as "- a=1" then "+ a=2".
 	/// </summary>
@@ -1816,11 +1818,11 @@ body {
 			string prefixRight = null;
 			switch (edit.DisplayType)
 			{
-				case SequenceEditType.LeftOnly: prefixLeft = "- "; break;
-				case SequenceEditType.RightOnly: prefixRight = "+ "; break;
-				case SequenceEditType.DiffUnnoticeable: prefixLeft = "- "; prefixRight = "+ "; break;
+				case SequenceEditType.OnlyInLeft: prefixLeft = "- "; break;
+				case SequenceEditType.OnlyInRight: prefixRight = "+ "; break;
+				case SequenceEditType.Changed: prefixLeft = "- "; prefixRight = "+ "; break;
 				case SequenceEditType.Match:
-				// Any other type, including DiffMajor, leaves prefixRight null, so only its left
+				// Any other type, including Processing, leaves prefixRight null, so only its left
 				// lines appear, without a prefix.
 				default: prefixLeft = ""; break;
 			}

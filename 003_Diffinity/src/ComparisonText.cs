@@ -340,7 +340,7 @@ namespace Diffinity
 						foreach (SequenceEdit edit in ModifiedEdits)
 						{
 							// Only edits that are still modifications get their string edits updated.
-							if (edit.DiffType == SequenceEditType.Modify)
+							if (edit.DiffType == SequenceEditType.Changed)
 							{
 								m_owner.Doc.UpdateMatchStringEditsForEdit(edit,
 									m_owner.Doc.CurrentDiffRules, false);
@@ -873,7 +873,7 @@ namespace Diffinity
 			if (alwaysHasBom)
 			{
 				encodingLabel.Text += " without BOM";
-				if (encodingHasBom == EncodingsUtils.HasBom.Yes)
+				if (encodingHasBom == EncodingsUtils.HasBom.BomPresent)
 				{
 					encodingLabel.Text += " (file has BOM)";
 				}
@@ -882,7 +882,7 @@ namespace Diffinity
 			{
 				// For other encodings, the label is flagged when CheckBom reports that the file
 				// lacks the expected mark.
-				if (encodingHasBom == EncodingsUtils.HasBom.No)
+				if (encodingHasBom == EncodingsUtils.HasBom.BomMissing)
 				{
 					// Signature was lost for some reason
 					encodingLabel.Text += " (BOM is missing)";
@@ -1177,7 +1177,7 @@ namespace Diffinity
 			{
 				return ThumbColorType.Transparent;
 			}
-			return edits[editIndex].DisplayType;
+			return (ThumbColorType)edits[editIndex].DisplayType;
 		}
 
 		/// <summary>
@@ -1217,11 +1217,11 @@ namespace Diffinity
 
 			if (m_isLeft)
 			{
-				return type == SequenceEditType.Add;
+				return type == SequenceEditType.OnlyInRight;
 			}
 			else
 			{
-				return type == SequenceEditType.Delete;
+				return type == SequenceEditType.OnlyInLeft;
 			}
 		}
 
@@ -1362,29 +1362,29 @@ namespace Diffinity
 			// IgnoreWhitespaceLengthChanges is on. Every other case keeps its DiffType.
 			switch (edit.DiffType)
 			{
-			case SequenceEditType.Delete:
+			case SequenceEditType.OnlyInLeft:
 				if (rules.IgnoreAddedBlankLines)
 				{
 					if (IsBlankEdit(leftLines, edit.LeftIndex, edit.LeftLength))
 					{
-						return SequenceEditType.Equal;
+						return SequenceEditType.Match;
 					}
 				}
-				return SequenceEditType.Delete;
+				return SequenceEditType.OnlyInLeft;
 
-			case SequenceEditType.Add:
+			case SequenceEditType.OnlyInRight:
 				{
 					if (rules.IgnoreAddedBlankLines)
 					{
 						if (IsBlankEdit(rightLines, edit.RightIndex, edit.RightLength))
 						{
-							return SequenceEditType.Equal;
+							return SequenceEditType.Match;
 						}
 					}
-					return SequenceEditType.Add;
+					return SequenceEditType.OnlyInRight;
 				}
 
-			case SequenceEditType.Modify:
+			case SequenceEditType.Changed:
 				{
 					if (rules.IgnoreWhitespaceLengthChanges)
 					{
@@ -1392,7 +1392,7 @@ namespace Diffinity
 							IsBlankEdit(rightLines, edit.RightIndex, edit.RightLength))
 						{
 							// Blank lines on both sides and ignoring whitespace, it's an "equal" line.
-							return SequenceEditType.Equal;
+							return SequenceEditType.Match;
 						}
 					}
 
@@ -1553,12 +1553,12 @@ namespace Diffinity
 			int editIndex = m_linesInfo.ReadOnlySpan[zeroBasedLineNumber].EditIndex;
 			LineEdit edit = edits[editIndex];
 
-			// A modified block whose line count changes gets EqualizedModify as both its diff and
+			// A modified block whose line count changes gets Edited as both its diff and
 			// display type.
-			if (edit.DiffType == SequenceEditType.Modify)
+			if (edit.DiffType == SequenceEditType.Changed)
 			{
-				edit.DiffType = SequenceEditType.EqualizedModify;
-				edit.DisplayType = SequenceEditType.EqualizedModify;
+				edit.DiffType = SequenceEditType.Edited;
+				edit.DisplayType = SequenceEditType.Edited;
 			}
 
 			if (m_isLeft)
@@ -1606,8 +1606,8 @@ namespace Diffinity
 				// a new empty edit of that kind is appended, starting where the last edit ends on
 				// both sides.
 				LineEdit lastEdit = edits[edits.Count - 1];
-				if ((m_isLeft && lastEdit.DiffType == SequenceEditType.Delete) ||
-					(!m_isLeft && lastEdit.DiffType == SequenceEditType.Add))
+				if ((m_isLeft && lastEdit.DiffType == SequenceEditType.OnlyInLeft) ||
+					(!m_isLeft && lastEdit.DiffType == SequenceEditType.OnlyInRight))
 				{
 					// Add directly to end previous edit
 					editIndex = edits.Count - 1;
@@ -1619,8 +1619,8 @@ namespace Diffinity
 					editIndex = edits.Count;
 					edits.Add(new LineEdit
 					{
-						DiffType = m_isLeft ? SequenceEditType.Delete : SequenceEditType.Add,
-						DisplayType = m_isLeft ? SequenceEditType.Delete : SequenceEditType.Add,
+						DiffType = m_isLeft ? SequenceEditType.OnlyInLeft : SequenceEditType.OnlyInRight,
+						DisplayType = m_isLeft ? SequenceEditType.OnlyInLeft : SequenceEditType.OnlyInRight,
 						LeftIndex = (edits.Count == 0 ? 0 : (lastEdit.LeftIndex + lastEdit.LeftLength)),
 						RightIndex = (edits.Count == 0 ? 0 : (lastEdit.RightIndex + lastEdit.RightLength)),
 						LeftLength = 0,
@@ -1639,11 +1639,11 @@ namespace Diffinity
 
 			// Both branches grow the owning edit by one line on this side, insert a table entry
 			// owned by it and shift every later edit's start on this side by one; a Modify is also
-			// turned into EqualizedModify.
-			if (newEdit.DiffType == SequenceEditType.Modify)
+			// turned into Edited.
+			if (newEdit.DiffType == SequenceEditType.Changed)
 			{
-				newEdit.DiffType = SequenceEditType.EqualizedModify;
-				newEdit.DisplayType = SequenceEditType.EqualizedModify;
+				newEdit.DiffType = SequenceEditType.Edited;
+				newEdit.DisplayType = SequenceEditType.Edited;
 
 				LineInfo info = new LineInfo { EditIndex = editIndex };
 				if (zeroBasedLineNumber > m_linesInfo.Count)

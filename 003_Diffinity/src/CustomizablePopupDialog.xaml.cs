@@ -44,7 +44,7 @@ namespace Diffinity
         /// is shown at its image's own size, or collapsed when there is none, and the window then
         /// sizes to its content.
         /// </summary>
-        public CustomizablePopupDialog(string text, CustomDialogIcon image, bool isCancellable = true, CustomPopupDialogStacking stacking = CustomPopupDialogStacking.BottomRight, Window owner = null)
+        public CustomizablePopupDialog(string text, CustomDialogIcon image, bool isCancellable = true, CustomPopupDialogStacking stacking = CustomPopupDialogStacking.BottomRight, Window owner = null, bool wordWrap = true)
         {
             InitializeComponent();
             CustomResult = CustomDialogResult.Cancel;
@@ -62,6 +62,8 @@ namespace Diffinity
             m_stacking = stacking;
             m_isCancellable = isCancellable;
             MainTextBlock.Text = text;
+            if (!wordWrap)
+                MainTextBlock.TextWrapping = TextWrapping.NoWrap;
 
             var imageSource = ImageFromMessageBoxImage(image);
             if (imageSource != null)
@@ -83,7 +85,7 @@ namespace Diffinity
         /// Setting IsChecked to true here raises the Checked handler, which disables any No button
         /// already added. Buttons added afterwards are not affected until the box is toggled.
         /// </summary>
-        public void SetCheckbox(string text, bool initiallyChecked)
+        public void SetCheckbox(string text, bool initiallyChecked = false)
         {
             DialogCheckbox.Visibility = Visibility.Visible;
             DialogCheckbox.Content = text;

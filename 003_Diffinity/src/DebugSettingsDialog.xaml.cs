@@ -30,35 +30,36 @@ namespace Diffinity
         }
 
         /// <summary>
-        /// If accepted and the location changed from registry to install folder, it falls back to
-        /// registry when the install settings file can't be written, and otherwise removes the
-        /// settings stored for the registry location. A change from install to registry removes the
-        /// install file. An unchanged location needs no clean-up.
+        /// If accepted and the location changed from application data to the program folder, it
+        /// falls back to application data when the program-folder settings file can't be written,
+        /// and otherwise removes the application-data settings. A change from the program folder to
+        /// application data removes the program-folder file. An unchanged location needs no
+        /// clean-up.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
             App app = Application.Current as App;
             if (m_okClicked)
             {
-                if (m_originalSettings.Location == SaveLocation.Registry)
+                if (m_originalSettings.Location == SaveLocation.AppData)
                 {
-                    if (app.Settings.Location == SaveLocation.Install)
+                    if (app.Settings.Location == SaveLocation.Exe)
                     {
-                        if (!SettingsData.CanWriteToFile(SettingsData.GetSettingsFilePath(SaveLocation.Install)))
+                        if (!SettingsData.CanWriteToFile(SettingsData.GetSettingsFilePath(SaveLocation.Exe)))
                         {
-                            app.Settings.Location = SaveLocation.Registry;
+                            app.Settings.Location = SaveLocation.AppData;
                         }
                         else
                         {
-                            SettingsData.RemoveSettingsFile(SaveLocation.Registry);
+                            SettingsData.RemoveSettingsFile(SaveLocation.AppData);
                         }
                     }
                 }
-                else if (m_originalSettings.Location == SaveLocation.Install)
+                else if (m_originalSettings.Location == SaveLocation.Exe)
                 {
-                    if (app.Settings.Location == SaveLocation.Registry)
+                    if (app.Settings.Location == SaveLocation.AppData)
                     {
-                        SettingsData.RemoveSettingsFile(SaveLocation.Install);
+                        SettingsData.RemoveSettingsFile(SaveLocation.Exe);
                     }
                 }
             }

@@ -86,14 +86,14 @@ namespace Diffinity
                     // A deletion has no lines on the right side, so the right pane marks only the
                     // gap, as one border at RightIndex times the line height. An insertion is
                     // shown the same way on the left.
-                    if (myType == SequenceEditType.Delete && !m_isLeft)
+                    if (myType == SequenceEditType.OnlyInLeft && !m_isLeft)
                     {
                         double pos = ((SequenceEdit)edit).RightIndex * fullLineHeight - topY;
                         m_bordersToDraw.Add(new Tuple<double, Pen>(pos, ColorManager.OnlyInLeftPen));
                         lastBottomPos = pos;
                         continue;
                     }
-                    else if (myType == SequenceEditType.Insert && m_isLeft)
+                    else if (myType == SequenceEditType.OnlyInRight && m_isLeft)
                     {
                         double pos = ((SequenceEdit)edit).LeftIndex * fullLineHeight - topY;
                         m_bordersToDraw.Add(new Tuple<double, Pen>(pos, ColorManager.OnlyInRightPen));
@@ -138,7 +138,7 @@ namespace Diffinity
 						// When a Change block's top is not below the previous bottom border, its
 						// top border is skipped so the shared edge is drawn once. Other types
 						// always get a top border.
-						if (edit.DisplayType != SequenceEditType.Change ||
+						if (edit.DisplayType != SequenceEditType.Changed ||
 							start > lastBottomPos + 1e-8)
 						{
 							m_bordersToDraw.Add(new Tuple<double, Pen>(start, thePen));
@@ -163,7 +163,7 @@ namespace Diffinity
 					int editIndex = isLeft ? doc.Left.GetEditIndex(startLineNum) : doc.Right.GetEditIndex(startLineNum);
 					// Only lines that belong to a Change edit carry character-level differences.
 					LineEdit editOrNull = doc.Edits[editIndex];
-                    if (editOrNull.DisplayType == SequenceEditType.Change)
+                    if (editOrNull.DisplayType == SequenceEditType.Changed)
 					{
                         // Get our string edits
                         StringEdit[] subEdits = textObj.GetStringEdits(startLineNum);

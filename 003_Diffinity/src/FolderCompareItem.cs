@@ -47,6 +47,10 @@ namespace Diffinity
       public long LeftSize { get;set;}
       public long RightSize {get;set;}
       /// <summary>
+      /// Set by FolderCompare when the difference was decided without reading the files.
+      /// </summary>
+      public bool AutomaticLastDiff { get;set;}
+      /// <summary>
       /// Each base path is joined directly to the relative path with no separator inserted; the
       /// left path is on the first line and the right path on the second.
       /// </summary>
@@ -229,13 +233,13 @@ namespace Diffinity
                   return ColorManager.DiffTypeBrushes[2];
                case FolderItemDifference.OnlyInRight:
                   return ColorManager.DiffTypeBrushes[3];
-               case FolderItemDifference.DifferentContents:
-               case FolderItemDifference.DifferentContentsBinary:
+               case FolderItemDifference.Different:
+               case FolderItemDifference.BinaryDifferent:
                   return ColorManager.DiffTypeBrushes[5];
                case FolderItemDifference.Enqueued:
                case FolderItemDifference.Processing:
                   return ColorManager.DiffTypeBrushes[0];
-               case FolderItemDifference.DifferentContentsWhitespaceOnly:
+               case FolderItemDifference.WhitespaceDifferent:
                   return WhitespaceDifferentBrush;
                case FolderItemDifference.Mixed:
                   return MixedBrush;
@@ -314,10 +318,10 @@ namespace Diffinity
                   return IconManager.DocumentOnlyInLeft16x16Icon;
                case FolderItemDifference.OnlyInRight: 
                   return IconManager.DocumentOnlyInRight16x16Icon;
-               case FolderItemDifference.DifferentContentsWhitespaceOnly:
+               case FolderItemDifference.WhitespaceDifferent:
                   return IconManager.DocumentWSDifferent16x16Icon;
-               case FolderItemDifference.DifferentContents:
-               case FolderItemDifference.DifferentContentsBinary:
+               case FolderItemDifference.Different:
+               case FolderItemDifference.BinaryDifferent:
                   return IconManager.DocumentDifferent16x16Icon;
                default:
                   if(m_isBinary){return IconManager.Document16x16Icon;}

@@ -42,7 +42,7 @@ namespace Diffinity
 			bool canRescan = !string.IsNullOrWhiteSpace(m_owner.FolderLeftTextBox.Path) && !string.IsNullOrWhiteSpace(m_owner.FolderRightTextBox.Path);
 
 			// One pass over the selection sets each flag if any entry qualifies. For example, one
-			// entry that is DifferenceNewInLeft leaves hasReadableFilePaths false and sets
+			// entry that is OnlyInLeft leaves hasReadableFilePaths false and sets
 			// hasWritableFilePaths, so Diff files and Copy right to left stay disabled while Copy
 			// left to right is enabled.
 			foreach (FolderCompareItem item in m_owner.PathsListView.SelectedItems)
@@ -53,13 +53,13 @@ namespace Diffinity
 				}
 
 				//Unchanged/New in Right
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInLeft)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInLeft)
 				{
 					hasReadableFilePaths = true;
 				}
 
 				//Unchanged/New in Left
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInRight)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInRight)
 				{
 					hasWritableFilePaths = true;
 				}
@@ -228,12 +228,12 @@ namespace Diffinity
 
 		private void CopyLeftToRight_Click(object sender, RoutedEventArgs e)
 		{
-			m_owner.CopySelectedEdits(isCopyingFromLeft: true, changeDocument: false);
+			m_owner.CopySelectedEdits(leftToRight: true, stepAfterCopy: false);
 		}
 
 		private void CopyRightToLeft_Click(object sender, RoutedEventArgs e)
 		{
-			m_owner.CopySelectedEdits(isCopyingFromLeft: false, changeDocument: false);
+			m_owner.CopySelectedEdits(leftToRight: false, stepAfterCopy: false);
 		}
 
 		/// <summary>
@@ -271,12 +271,12 @@ namespace Diffinity
 			{
 				excludePath = @"(DIFFROOT)\" + item.RelativePath + @"\*";
 
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInRight)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInRight)
 				{
 					excludeAbsolutePathLeft = System.IO.Path.GetFullPath(m_owner.CurrentComparison.LeftBasePath + item.RelativePath) + @"\*";
 				}
 
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInLeft)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInLeft)
 				{
 					excludeAbsolutePathRight = System.IO.Path.GetFullPath(m_owner.CurrentComparison.RightBasePath + item.RelativePath) + @"\*";
 				}
@@ -286,12 +286,12 @@ namespace Diffinity
 			{
 				excludePath = @"(DIFFROOT)\" + item.RelativePath;
 
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInRight)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInRight)
 				{
 					excludeAbsolutePathLeft = System.IO.Path.GetFullPath(m_owner.CurrentComparison.LeftBasePath + item.RelativePath);
 				}
 
-				if (item.Difference != DiffCore.FolderItemDifference.DifferenceNewInLeft)
+				if (item.Difference != DiffCore.FolderItemDifference.OnlyInLeft)
 				{
 					excludeAbsolutePathRight = System.IO.Path.GetFullPath(m_owner.CurrentComparison.RightBasePath + item.RelativePath);
 				}

@@ -369,10 +369,10 @@ namespace Diffinity
 
 			// as we are showing different and "mixed" we can add these numbers together
 			UpdateButton(0, m_shownPerDiffType[(int)FolderItemDifference.Mixed] + m_shownPerDiffType[(int)FolderItemDifference.Different], m_totalPerDiffType[(int)FolderItemDifference.Mixed] + m_totalPerDiffType[(int)FolderItemDifference.Different]);
-			UpdateButton(1, m_shownPerDiffType[(int)FolderItemDifference.DifferentTextFileWhitespace], m_totalPerDiffType[(int)FolderItemDifference.DifferentTextFileWhitespace]);
+			UpdateButton(1, m_shownPerDiffType[(int)FolderItemDifference.WhitespaceDifferent], m_totalPerDiffType[(int)FolderItemDifference.WhitespaceDifferent]);
 			UpdateButton(2, m_shownPerDiffType[(int)FolderItemDifference.Identical], m_totalPerDiffType[(int)FolderItemDifference.Identical]);
-			UpdateButton(3, m_shownPerDiffType[(int)FolderItemDifference.MissingIn_Left], m_totalPerDiffType[(int)FolderItemDifference.MissingIn_Left]);
-			UpdateButton(4, m_shownPerDiffType[(int)FolderItemDifference.MissingIn_Right], m_totalPerDiffType[(int)FolderItemDifference.MissingIn_Right]);
+			UpdateButton(3, m_shownPerDiffType[(int)FolderItemDifference.OnlyInLeft], m_totalPerDiffType[(int)FolderItemDifference.OnlyInLeft]);
+			UpdateButton(4, m_shownPerDiffType[(int)FolderItemDifference.OnlyInRight], m_totalPerDiffType[(int)FolderItemDifference.OnlyInRight]);
 			// Slot 10 carries the excluded counts; it is not a Difference value the buttons above
 			// use.
 			UpdateButton(5, m_shownPerDiffType[10], m_totalPerDiffType[10]);
@@ -417,7 +417,7 @@ namespace Diffinity
 			// make sure that the item is not excluded in comparison but also not muted
 			// because "muted" or ignored in gitIgnore file, in which case the user 
 			// would expect that it would not be shown in the list.
-			if (item.IsExcluded && (EnabledDifferences & FolderItemDifferenceFlags.MaskExcluded) != FolderItemDifferenceFlags.MaskExcluded)
+			if (item.IsExcluded && (EnabledDifferences & FolderItemDifferenceFlags.Excluded) != FolderItemDifferenceFlags.Excluded)
 				return true;
 
 			if (m_filterByFileName)
@@ -572,9 +572,9 @@ namespace Diffinity
 				if (cfc.Shutdown)
 					break;
 
-				// The left file is read unless Difference is MissingIn_Right, and the right file
-				// below unless it is MissingIn_Left.
-				if (item.Difference != FolderItemDifference.MissingIn_Right)
+				// The left file is read unless Difference is OnlyInRight, and the right file
+				// below unless it is OnlyInLeft.
+				if (item.Difference != FolderItemDifference.OnlyInRight)
 				{
 					string path = cfc.LeftBasePath + "\\" + item.RelativePath;
 					bool found = false;
@@ -603,7 +603,7 @@ namespace Diffinity
 					}
 				}
 
-				if (item.Difference != FolderItemDifference.MissingIn_Left)
+				if (item.Difference != FolderItemDifference.OnlyInLeft)
 				{
 					string path = cfc.RightBasePath + "\\" + item.RelativePath;
 					bool found = false;
@@ -899,10 +899,10 @@ namespace Diffinity
 			double stp = 0.1f;
 			for (int i = 0; i < stop.Length; i += 4)
 			{
-				stop[i] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.MissingIn_Left].Color, percent + 0.00001f);
-				stop[i + 1] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.MissingIn_Left].Color, percent + stp);
-				stop[i + 2] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.MissingIn_Right].Color, percent + stp);
-				stop[i + 3] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.MissingIn_Right].Color, percent + stp * 2);
+				stop[i] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.OnlyInLeft].Color, percent + 0.00001f);
+				stop[i + 1] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.OnlyInLeft].Color, percent + stp);
+				stop[i + 2] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.OnlyInRight].Color, percent + stp);
+				stop[i + 3] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.OnlyInRight].Color, percent + stp * 2);
 
 				percent += stp * 2;
 			}
@@ -919,8 +919,8 @@ namespace Diffinity
 				// background shows through.
 				stop[i] = new GradientStop(Colors.Transparent, percent + 0.00001f);
 				stop[i + 1] = new GradientStop(Colors.Transparent, percent + stp);
-				stop[i + 2] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.DifferentTextFileWhitespace].Color, percent + stp);
-				stop[i + 3] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.DifferentTextFileWhitespace].Color, percent + stp * 2);
+				stop[i + 2] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.WhitespaceDifferent].Color, percent + stp);
+				stop[i + 3] = new GradientStop(ColorManager.DiffTypeBrushes[(int)FolderItemDifference.WhitespaceDifferent].Color, percent + stp * 2);
 
 				percent += stp * 2;
 			}
@@ -958,8 +958,8 @@ namespace Diffinity
 			// existing folder is.
 			bool updateEmptyAsError = string.IsNullOrEmpty(leftPath) || PathIsValid(leftPath);
 			bool updateEmptyAsError2 = string.IsNullOrEmpty(rightPath) || PathIsValid(rightPath);
-			FolderLeftTextBox.UpdateColorsAndBorders(isEdited: false, isError: !updateEmptyAsError);
-			FolderRightTextBox.UpdateColorsAndBorders(isEdited: false, isError: !updateEmptyAsError2);
+			FolderLeftTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError);
+			FolderRightTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError2);
 		}
 
 		/// <summary>
@@ -1069,7 +1069,7 @@ namespace Diffinity
 			string rightFolder = FolderRightTextBox.Path;
 			GetDifferingLeftRightFolders(ref leftFolder, ref rightFolder);
 			if (updateWindowHeader)
-				app.Win.Title = MiscUtils.CreateWindowTitle(leftFolder, rightFolder, false);
+				app.Win.Title = MiscUtils.CreateWindowTitle(leftFolder, rightFolder, false, -1, false);
 
 			TabItem tab = MiscUtils.GetUIElementOwnerOfType<TabItem>(this);
 			if (tab != null)
@@ -1475,25 +1475,25 @@ namespace Diffinity
 		/// </summary>
 		private void ShowDifferentEnabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences |= FolderItemDifferenceFlags.MaskDifferentTypes;
+			EnabledDifferences |= (FolderItemDifferenceFlags.Different | FolderItemDifferenceFlags.BinaryDifferent | FolderItemDifferenceFlags.Mixed);
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowDifferentDisabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences &= ~FolderItemDifferenceFlags.MaskDifferentTypes;
+			EnabledDifferences &= ~(FolderItemDifferenceFlags.Different | FolderItemDifferenceFlags.BinaryDifferent | FolderItemDifferenceFlags.Mixed);
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowWSDifferentEnabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences |= FolderItemDifferenceFlags.WS_diff;
+			EnabledDifferences |= FolderItemDifferenceFlags.WhitespaceDifferent;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowWSDifferentDisabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences &= ~FolderItemDifferenceFlags.WS_diff;
+			EnabledDifferences &= ~FolderItemDifferenceFlags.WhitespaceDifferent;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
@@ -1523,37 +1523,37 @@ namespace Diffinity
 
 		private void ShowOnlyInRightEnabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences |= FolderItemDifferenceFlags.Missing_right;
+			EnabledDifferences |= FolderItemDifferenceFlags.OnlyInRight;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowOnlyInRightDisabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences &= ~FolderItemDifferenceFlags.Missing_right;
+			EnabledDifferences &= ~FolderItemDifferenceFlags.OnlyInRight;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowOnlyInLeftEnabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences |= FolderItemDifferenceFlags.Missing_left;
+			EnabledDifferences |= FolderItemDifferenceFlags.OnlyInLeft;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowOnlyInLeftDisabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences &= ~FolderItemDifferenceFlags.Missing_left;
+			EnabledDifferences &= ~FolderItemDifferenceFlags.OnlyInLeft;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowExcludedEnabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences |= FolderItemDifferenceFlags.MaskExcluded;
+			EnabledDifferences |= FolderItemDifferenceFlags.Excluded;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
 		private void ShowExcludedDisabled(object sender, RoutedEventArgs e)
 		{
-			EnabledDifferences &= ~FolderItemDifferenceFlags.MaskExcluded;
+			EnabledDifferences &= ~FolderItemDifferenceFlags.Excluded;
 			RefreshDefaultView(GetFilterButtonChangeDelay());
 		}
 
@@ -1617,7 +1617,7 @@ namespace Diffinity
 
 			if (!PathIsValid(leftTabPath) || !PathIsValid(rightTabPath))
 			{
-				MiscUtils.ShowMessageBox("Can not undock tab, compared directories not available on disk.", icon: MessageBoxImage.Warning);
+				MiscUtils.ShowMessageBox("Can not undock tab, compared directories not available on disk.", MessageBoxButton.OK, MessageBoxImage.Warning);
 				return false;
 			}
 
@@ -1756,7 +1756,7 @@ namespace Diffinity
 
 		/// <summary>
 		/// Uses the same test CopySelectedEdits applies when copying right to left: at least one
-		/// selected item that is not MissingIn_Left and not filtered away.
+		/// selected item that is not OnlyInLeft and not filtered away.
 		/// </summary>
 		public bool CanCopyLeft()
 		{
@@ -1765,7 +1765,7 @@ namespace Diffinity
 			foreach (var obj in PathsListView.SelectedItems)
 			{
 				if (obj is FolderCompareItem fci) {
-					if (fci.Difference != FolderItemDifference.MissingIn_Left && !IsFilteredAway(fci))
+					if (fci.Difference != FolderItemDifference.OnlyInLeft && !IsFilteredAway(fci))
 						return true;
 				}
 			}
@@ -1773,7 +1773,7 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Mirrors CanCopyLeft for copying left to right, where MissingIn_Right items are skipped.
+		/// Mirrors CanCopyLeft for copying left to right, where OnlyInRight items are skipped.
 		/// </summary>
 		public bool CanCopyRight()
 		{
@@ -1782,7 +1782,7 @@ namespace Diffinity
 			foreach (var obj in PathsListView.SelectedItems)
 			{
 				if (obj is FolderCompareItem fci) {
-					if (fci.Difference != FolderItemDifference.MissingIn_Right && !IsFilteredAway(fci))
+					if (fci.Difference != FolderItemDifference.OnlyInRight && !IsFilteredAway(fci))
 						return true;
 				}
 			}
@@ -1809,7 +1809,7 @@ namespace Diffinity
 				if (obj is FolderCompareItem fci)
 				{
 					// Skip items that have no file on the side being copied from
-					if ((leftToRight && fci.Difference == FolderItemDifference.MissingIn_Right) || (!leftToRight && fci.Difference == FolderItemDifference.MissingIn_Left))
+					if ((leftToRight && fci.Difference == FolderItemDifference.OnlyInRight) || (!leftToRight && fci.Difference == FolderItemDifference.OnlyInLeft))
 						continue;
 
 					// skip filtered away files
@@ -1860,8 +1860,8 @@ namespace Diffinity
 		{
 			if (!fci.IsDirectory) {
 				if (!IsFilteredAway(fci)) {
-					if (!mustExistInLeft || fci.Difference != FolderItemDifference.MissingIn_Right) {
-						if (!mustExistInRight || fci.Difference != FolderItemDifference.MissingIn_Left) {
+					if (!mustExistInLeft || fci.Difference != FolderItemDifference.OnlyInRight) {
+						if (!mustExistInRight || fci.Difference != FolderItemDifference.OnlyInLeft) {
 							addTo.Add(fci);
 						}
 					}
@@ -1962,7 +1962,7 @@ namespace Diffinity
 				popUp.ShowDialog();
 
 				// close was pressed
-				if (popUp.CustomResult == CustomDialogResult.NoButtonExists)
+				if (popUp.CustomResult == CustomDialogResult.Cancel)
 					return false;
 
 				// The "do not show again" choice is saved whether Yes or No was picked, but not
@@ -1987,8 +1987,93 @@ namespace Diffinity
 			if (item.Difference != newType)
 			{
 				item.Difference = newType;
-				FolderCompare<FolderCompareItem>.PropagateDiffChange(item.Parent, allowModify: true);
+				FolderCompare<FolderCompareItem>.PropagateDiffChange(item.Parent, forceRefresh: true);
 			}
+		}
+
+		/// <summary>
+		/// Deletes the selected files on the chosen sides, selected folders expanded into their
+		/// passing files, after ShowDeleteConfirmationPopup when asked. A pair gone from both sides
+		/// leaves the list; one still present on the other side becomes one-sided.
+		/// </summary>
+		public void DeleteSelectedFiles(bool leftCompare = true, bool rightCompare = true, bool useConfirmationPopup = true, bool moveToRecycleBin = true)
+		{
+			if (m_comparison == null)
+				return;
+
+			var uniqueItems = new HashSet<FolderCompareItem>();
+			foreach (var obj in PathsListView.SelectedItems)
+			{
+				if (obj is FolderCompareItem fci && !IsFilteredAway(fci))
+				{
+					if (fci.IsDirectory)
+						AddToListRecursively(uniqueItems, fci, false, false);
+					else
+						uniqueItems.Add(fci);
+				}
+			}
+
+			var paths = new List<string>();
+			foreach (var item in uniqueItems)
+			{
+				if (leftCompare && item.Difference != FolderItemDifference.OnlyInRight)
+					paths.Add(Path.GetFullPath(m_comparison.LeftBasePath + item.RelativePath));
+				if (rightCompare && item.Difference != FolderItemDifference.OnlyInLeft)
+					paths.Add(Path.GetFullPath(m_comparison.RightBasePath + item.RelativePath));
+			}
+			if (paths.Count == 0)
+				return;
+
+			if (useConfirmationPopup && !ShowDeleteConfirmationPopup(paths.ToArray()))
+				return;
+
+			string errors = null;
+			foreach (var item in uniqueItems)
+			{
+				bool leftGone = item.Difference == FolderItemDifference.OnlyInRight;
+				bool rightGone = item.Difference == FolderItemDifference.OnlyInLeft;
+				try
+				{
+					if (leftCompare && !leftGone)
+					{
+						DeleteFile(Path.GetFullPath(m_comparison.LeftBasePath + item.RelativePath), moveToRecycleBin);
+						leftGone = true;
+					}
+					if (rightCompare && !rightGone)
+					{
+						DeleteFile(Path.GetFullPath(m_comparison.RightBasePath + item.RelativePath), moveToRecycleBin);
+						rightGone = true;
+					}
+				}
+				catch (Exception e)
+				{
+					errors += e.Message + '\n';
+				}
+
+				if (leftGone && rightGone)
+					RemoveItem(item);
+				else if (leftGone)
+					ChangeItemDifferenceType(item, FolderItemDifference.OnlyInRight);
+				else if (rightGone)
+					ChangeItemDifferenceType(item, FolderItemDifference.OnlyInLeft);
+			}
+
+			RefreshList();
+
+			if (errors != null)
+			{
+				var popUp = new CustomizablePopupDialog("Errors deleting file(s):\r\n" + errors, CustomDialogIcon.Error, true);
+				popUp.AddOption("_Ok", CustomDialogResult.Yes, isDefault: true);
+				popUp.ShowDialog();
+			}
+		}
+
+		private static void DeleteFile(string path, bool moveToRecycleBin)
+		{
+			if (moveToRecycleBin)
+				Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+			else
+				File.Delete(path);
 		}
 
 		/// <summary>
@@ -2008,7 +2093,7 @@ namespace Diffinity
 				if (parent.Children.Count == 0)
 					RemoveItem(parent);
 
-				FolderCompare<FolderCompareItem>.PropagateDiffChange(item.Parent, allowModify: true);
+				FolderCompare<FolderCompareItem>.PropagateDiffChange(item.Parent, forceRefresh: true);
 			}
 
 			m_flatList.Remove(item);
@@ -2055,7 +2140,7 @@ namespace Diffinity
 				popUp.ShowDialog();
 
 				// close was pressed
-				if (popUp.CustomResult == CustomDialogResult.NoButtonExists)
+				if (popUp.CustomResult == CustomDialogResult.Cancel)
 					return false;
 
 				bool dontShowNextTime = popUp.DialogCheckbox.IsChecked ?? false;
@@ -2111,7 +2196,7 @@ namespace Diffinity
 
 		public IList<string> GetSelectedFilesPaths(FileSelection fileSelection, IncludeMissingFilePath includeMissing)
 		{
-			// For Both with YesAsEmptyString, a MissingIn_Right item adds "" and then its right
+			// For Both with YesAsEmptyString, a OnlyInRight item adds "" and then its right
 			// path.
 			bool left = fileSelection == FileSelection.Left || fileSelection == FileSelection.Both;
 			bool right = fileSelection == FileSelection.Right || fileSelection == FileSelection.Both;
@@ -2124,7 +2209,7 @@ namespace Diffinity
 
 				if (left)
 				{
-					if (includeMissing == IncludeMissingFilePath.Yes || fci.Difference != FolderItemDifference.MissingIn_Right)
+					if (includeMissing == IncludeMissingFilePath.Yes || fci.Difference != FolderItemDifference.OnlyInRight)
 					{
 						try
 						{
@@ -2142,7 +2227,7 @@ namespace Diffinity
 
 				if (right)
 				{
-					if (includeMissing == IncludeMissingFilePath.Yes || fci.Difference != FolderItemDifference.MissingIn_Left)
+					if (includeMissing == IncludeMissingFilePath.Yes || fci.Difference != FolderItemDifference.OnlyInLeft)
 					{
 						try
 						{
@@ -2178,7 +2263,7 @@ namespace Diffinity
 				}
 				catch (Exception exception)
 				{
-					MiscUtils.ShowMessageBox("Copying text to clipboard failed with message:\n\n" + exception.Message, icon: MessageBoxImage.Error);
+					MiscUtils.ShowMessageBox("Copying text to clipboard failed with message:\n\n" + exception.Message, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
 		}

@@ -150,7 +150,7 @@ namespace Diffinity
 			// New_Line puts the two names on separate lines, so each name is capped on its own,
 			// for example MaxTabHeaderWidth 10 turns "averylongname.txt" into "averylongn...". The
 			// other styles cap the joined result further down instead.
-			if (app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.New_Line)
+			if (app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.LeftNewlineRight)
 			{
 				if (leftText.Length > app.Settings.MaxTabHeaderWidth)
 					leftText = leftText.Substring(0, app.Settings.MaxTabHeaderWidth) + "...";
@@ -166,16 +166,16 @@ namespace Diffinity
 
 			if (!leftHasText && !rightHasText)
 				retval = defaultTitle;
-			else if (!leftHasText || (rightHasText && app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.Show_Right_Only))
+			else if (!leftHasText || (rightHasText && app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.PreferRightOnly))
 				retval = rightText;
-			else if (!rightHasText || (leftHasText && app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.Show_Left_Only))
+			else if (!rightHasText || (leftHasText && app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.PreferLeftOnly))
 				retval = leftText;
-			else if (app.Settings.TabHeaderStyle != SettingsData.HeaderStyle.New_Line && leftText.Equals(rightText, StringComparison.InvariantCultureIgnoreCase))
+			else if (app.Settings.TabHeaderStyle != SettingsData.HeaderStyle.LeftNewlineRight && leftText.Equals(rightText, StringComparison.InvariantCultureIgnoreCase))
 				retval = leftText;
 			else
-				retval = leftText + (app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.New_Line ? "\n" : " - ") + rightText;
+				retval = leftText + (app.Settings.TabHeaderStyle == SettingsData.HeaderStyle.LeftNewlineRight ? "\n" : " - ") + rightText;
 
-			if (app.Settings.TabHeaderStyle != SettingsData.HeaderStyle.New_Line && retval.Length > app.Settings.MaxTabHeaderWidth)
+			if (app.Settings.TabHeaderStyle != SettingsData.HeaderStyle.LeftNewlineRight && retval.Length > app.Settings.MaxTabHeaderWidth)
 				retval = retval.Substring(0, app.Settings.MaxTabHeaderWidth) + "...";
 			
 			if (app.Settings.ShowDiffCountOnTabHeader)

@@ -258,7 +258,7 @@ namespace Diffinity
 		{
 			// Unchanged areas get the splitter colour in the middle and the text background in the
 			// 6 px margins on each side, for example x 0–5 and 54–59 when the width is 60.
-			if (ve.Edit == null || ve.Edit.DisplayType == SequenceEditType.Equal)
+			if (ve.Edit == null || ve.Edit.DisplayType == SequenceEditType.Match)
 			{
 				const float indicatorWidth = 6;
 				float rightIndicatorStart = SplitterWidth - indicatorWidth;
@@ -274,6 +274,36 @@ namespace Diffinity
 				return ColorManager.DiffTypeColorsDarker[(int)ve.Edit.DisplayType];
 			else
 				return ColorManager.DiffTypeColors[(int)ve.Edit.DisplayType];
+		}
+
+		/// <summary>
+		/// Colour of the boundary line between visible edit index and the one after it, and in
+		/// borderEdits how many of the two are non-matching blocks that draw a border (2 makes the
+		/// caller draw the line a pixel thicker). The top of the first or bottom of the last
+		/// selected edit takes the selection colour; a boundary between two matches gets the
+		/// plain colour.
+		/// </summary>
+		static int GetBorderColor(ComparisonDocument doc, ReadOnlySpan<VisibleEdit> edits, int index, int x, out int borderEdits)
+		{
+			ref readonly VisibleEdit above = ref edits[index];
+			bool hasBelow = index + 1 < edits.Length;
+			LineEdit belowEdit = hasBelow ? edits[index + 1].Edit : null;
+			bool aboveBorder = above.Edit != null && above.Edit.DisplayType != SequenceEditType.Match;
+			bool belowBorder = belowEdit != null && belowEdit.DisplayType != SequenceEditType.Match;
+			borderEdits = (aboveBorder ? 1 : 0) + (belowBorder ? 1 : 0);
+
+			if (doc.SelectedEditsCount > 0)
+			{
+				int lastSelected = doc.SelectedEditsIndex + doc.SelectedEditsCount - 1;
+				if ((above.Edit != null && above.EditIndex == lastSelected) || (belowEdit != null && edits[index + 1].EditIndex == doc.SelectedEditsIndex))
+					return ColorManager.SelectedEditBorderColor;
+			}
+
+			if (borderEdits == 0)
+				return GetColor(above, x);
+
+			var type = belowBorder ? belowEdit.DisplayType : above.Edit.DisplayType;
+			return ColorManager.BlendIntColors(ColorManager.DiffTypeColorsDarker[(int)type], unchecked((int)0xFF000000), 0.8);
 		}
 
 		/// <summary>

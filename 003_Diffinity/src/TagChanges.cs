@@ -46,14 +46,14 @@ namespace Diffinity
 			var tags = new FastList<Tag>(16);
 			foreach(var edit in doc.Edits)
 			{
-				if (edit.DiffType == SequenceEditType.Equal)
+				if (edit.DiffType == SequenceEditType.Match)
 				{
 					continue;
 				}
 
 				if (!tagRemovals)
 				{
-					if ((isRight && edit.DiffType == SequenceEditType.Delete) || (!isRight && edit.DiffType == SequenceEditType.Insert))
+					if ((isRight && edit.DiffType == SequenceEditType.OnlyInLeft) || (!isRight && edit.DiffType == SequenceEditType.OnlyInRight))
 					{
 						continue;
 					}

@@ -1,7 +1,7 @@
 /*
  * Test constructs a new SettingsData and keeps no reference to it.
  */
-using DiffSettings;
+using Diffinity;
 using System.Windows;
 
 namespace Diffinity

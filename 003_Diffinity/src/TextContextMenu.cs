@@ -211,7 +211,7 @@ namespace Diffinity
 		{
 			var file = GetFileFromSender(sender);
 			if(file != null)
-				file.Save(forceDialogOnSave: true, wasLoadedFromTemp: true);
+				file.Save(forceSaveAs: true, rediff: true);
 		}
 
 		void ReloadFromFile_Click(object sender, RoutedEventArgs e)

@@ -43,7 +43,7 @@ namespace Diffinity
 				{
 					// Equal lengths let line i of the left block pair with line i of the right
 					// block.
-					if (edit.DiffType == SequenceEditType.Replace && edit.LeftLength == edit.RightLength) // One-to-one line replacements only.
+					if (edit.DiffType == SequenceEditType.Changed && edit.LeftLength == edit.RightLength) // One-to-one line replacements only.
 					{
 						for (int i = 0; i < edit.LeftLength; i++)
 						{
@@ -100,16 +100,16 @@ namespace Diffinity
 			foreach (var edit in doc.Edits)
 			{
 				// isMatch stays true only when every edit is Equal.
-				if (edit.DiffType != SequenceEditType.Equal)
+				if (edit.DiffType != SequenceEditType.Match)
 					isMatch = false;
 
-				if (edit.DiffType != SequenceEditType.Equal && edit.DiffType != SequenceEditType.Replace)
+				if (edit.DiffType != SequenceEditType.Match && edit.DiffType != SequenceEditType.Changed)
 					return EditsContentResult.ChangesOrNotDiffed;
 
 				if (edit.LeftLength != edit.RightLength) // One-to-one line replacements only.
 					return EditsContentResult.ChangesOrNotDiffed;
 
-				if (edit.DiffType == SequenceEditType.Replace)
+				if (edit.DiffType == SequenceEditType.Changed)
 				{
 					for (int i = 0; i < edit.LeftLength; i++)
 					{

@@ -213,31 +213,31 @@ namespace Diffinity.Preferences
         // Only a change of location is handled here. Checked with an original location other than
         // EXE moves the file to the program folder, and unchecked with an original of EXE moves it
         // to AppData. Any other combination saves nothing in this handler.
-        if (onlyExportWithExe && (m_originalSettings.Location != SaveLocation.EXE))
+        if (onlyExportWithExe && (m_originalSettings.Location != SaveLocation.Exe))
         {
           // The AppData file is removed only after the program folder has proved writable, so it
           // stays in place when the move cannot happen.
-          if (SettingsData.CanWriteToFile(SettingsData.GetSettingsFilePath(SaveLocation.EXE)))
+          if (SettingsData.CanWriteToFile(SettingsData.GetSettingsFilePath(SaveLocation.Exe)))
           {
-            SettingsData.RemoveSettingsFile(SaveLocation.APPDATA);
-            appSettings.Location = SaveLocation.EXE;
+            SettingsData.RemoveSettingsFile(SaveLocation.AppData);
+            appSettings.Location = SaveLocation.Exe;
             appSettings.Save();
           }
           else
           {
             // Location is set to AppData even if the user answers No; in that case no save is made
             // here.
-            appSettings.Location = SaveLocation.APPDATA;
+            appSettings.Location = SaveLocation.AppData;
             if (MiscUtils.ShowMessageBox("Failed to save settings file to same folder as the application, save to AppData instead?", MessageBoxButton.YesNo, MessageBoxImage.Error, null) == MessageBoxResult.Yes)
             {
               appSettings.Save();
             }
           }
         }
-        else if (!onlyExportWithExe && (m_originalSettings.Location == SaveLocation.EXE))
+        else if (!onlyExportWithExe && (m_originalSettings.Location == SaveLocation.Exe))
         {
-          SettingsData.RemoveSettingsFile(SaveLocation.EXE);
-          appSettings.Location = SaveLocation.APPDATA;
+          SettingsData.RemoveSettingsFile(SaveLocation.Exe);
+          appSettings.Location = SaveLocation.AppData;
           appSettings.Save();
         }
 

@@ -26,7 +26,7 @@ namespace Diffinity.Preferences {
       m_settings = settings;
       this.DataContext = m_settings;
       // SettingsWithExe is set once here from Location and has no handler in this class.
-      this.SettingsWithExe.IsChecked = m_settings.Location == SaveLocation.WithExe;
+      this.SettingsWithExe.IsChecked = m_settings.Location == SaveLocation.Exe;
       UpdateShellCheckboxesFromRegistry();
     }
 
