@@ -78,6 +78,16 @@ public class InLineDiffTests
     }
 
     [Fact]
+    public void CharacterSlidingMovesRunToTokenBoundary()
+    {
+        // As ComparisonDocument.UpdateMatchStringEdits with StringCharacterSliding on.
+        string l = "foo(a, b)", r = "foo(a, x, b)";
+        var edits = FastStringDiffer.Perform(l.AsSpan(), r.AsSpan(), false);
+        CharacterSlider.Run(l, r, edits);
+        Assert.Equal("Match:foo(a,|foo(a, OnlyInRight:| x, Match: b)| b)", Describe(edits, l, r));
+    }
+
+    [Fact]
     public void E2_StringDifferByWord()
     {
         string l = "the quick brown fox", r = "the slow brown fox";
