@@ -172,6 +172,8 @@ namespace Diffinity
 			{
 				m_hasBeenLoadedOnce = true;
 				Doc.Reload(true);
+				// Only the first load is quiet; later loads report a missing file again.
+				SuppressInitialOpenFileFailed = false;
 				m_lastDiffSettings = app.Settings.Clone();
 				if (app.Settings.GoToFirstDiffOnLoad)
 					FirstEditBlock();
@@ -1187,6 +1189,8 @@ namespace Diffinity
 			RightTextEditor.ShowLineNumbers = set.ShowRightLineNumbers;
 			DiffLineBackgroundRenderer.UpdateWhitespaceCharacterStrings(fontFamily, fontSize);
 
+			// The view pane editors hold one line each.
+			ViewPaneTop.Height = ViewPaneBottom.Height = Math.Ceiling(fontSize * fontFamily.LineSpacing) + 4;
 			ViewPaneGrid.Visibility = set.ShowViewPane ? Visibility.Visible : Visibility.Collapsed;
 			StatusBarGrid.Visibility = set.ShowStatusbar ? Visibility.Visible : Visibility.Collapsed;
 			Grid.SetColumn(ThumbGrid, set.ThumbScrollLeft ? 0 : 4);
