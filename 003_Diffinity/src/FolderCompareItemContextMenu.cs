@@ -71,7 +71,6 @@ namespace Diffinity
 			{
 				Header = "_Diff files",
 				IsEnabled = hasWritableFilePaths && hasReadableFilePaths && anyFile,
-				Command = DiffinityCommands.DiffSelectedFiles,
 				InputGestureText = "Enter, Ctrl + D"
 			};
 			diffFilesMenuItem.Click += DiffItemClicked;

@@ -1,9 +1,10 @@
 /*
- * The main window: menu, toolbar, status bar and the document tabs. With Settings.UseTabs (read
- * once, here) the documents are TabItems of TabControl; otherwise TabControl stays null and
- * DocumentHost holds the one document. Each DiffinityCommands command is bound here and handed to
- * the active tab (an ITabControl: DiffTabControl or FolderTabControl), its ComparisonDocument or a
- * dialog. View toggles write Settings and call App.ApplySettings, which syncs the menu checks.
+ * The main window: menu, toolbar, notification bar and the document tabs (each tab has its own
+ * status bar). With Settings.UseTabs (read once, here) the documents are TabItems of TabControl;
+ * otherwise TabControl stays null and DocumentHost holds the one document. Each DiffinityCommands
+ * command is bound here and handed to the active tab (an ITabControl: DiffTabControl or
+ * FolderTabControl), its ComparisonDocument or a dialog. View toggles write Settings and call
+ * App.ApplySettings, which syncs the menu checks.
  */
 using DiffCore;
 using Diffinity.Preferences;

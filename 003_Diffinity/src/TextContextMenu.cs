@@ -179,7 +179,7 @@ namespace Diffinity
 				var sortLinesMenu = new MenuItem
 				{
 					Header = "Sort/filter selected _lines",
-					InputGestureText = "Ctrl+T",
+					InputGestureText = "Alt+T",
 					Command = DiffinityCommands.SortLines
 				};
 				this.Items.Add(sortLinesMenu);
