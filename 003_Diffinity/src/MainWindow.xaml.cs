@@ -109,6 +109,8 @@ namespace Diffinity
             Bind(DiffinityCommands.AddManualAlignmentMarker, () => GetActiveDiffTabControl().AddManualAlignmentMarker(), IsDiffTab);
             Bind(DiffinityCommands.ClearManualAlignmentMarkers, () => GetActiveDiffTabControl().ClearManualAlignmentMarkers(), IsDiffTab);
             Bind(DiffinityCommands.DiffSelectedFiles, () => (GetActiveTabControl() as FolderTabControl).DiffSelectedFiles(), () => GetActiveTabControl() is FolderTabControl);
+            // A file changed on disk while the window was in the background is asked about now.
+            Activated += (s, e) => GetActiveDiffTabControl()?.UpdatePopupAndNotificationsDelayed();
 
             timing.Exit();
         }
