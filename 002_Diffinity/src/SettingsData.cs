@@ -2507,6 +2507,9 @@ namespace Diffinity
                 case 1741238994:
                     m_folderDiffShowDeletePrompt = ParseBool(value);
                     break;
+                case 1860181215:
+                    Enum.TryParse<FolderDiffMethod>(value.ToString(), out m_folderDiffMethod);
+                    break;
                 case 4269927356:
                     // List keys append rather than replace: three "ExcludedFolderDiffPaths" lines
                     // give three entries in file order. Loading into an instance whose lists

@@ -145,6 +145,8 @@ namespace Diffinity
             }
 
             Win.Show();
+            if (StartupArgs.bringWindowToFront)
+                MiscUtils.BringWindowToFront(Win, Settings.AlwaysOnTop);
         }
 
         protected override void OnExit(ExitEventArgs e)

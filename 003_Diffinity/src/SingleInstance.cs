@@ -31,7 +31,7 @@ namespace Diffinity
         /// Upper bound on queued requests; a count outside this range is treated as unreadable data
         /// and not processed.
         /// </summary>
-        const    int                      c_maxRequests = 10000;
+        const    int                      c_maxRequests = DiffinityIPCData.MaxRequests;
         private static IPC<DiffinityIPCData> s_ipc;
         private static int                s_myProcessId;
         private static Thread             s_requestHandlerThread;

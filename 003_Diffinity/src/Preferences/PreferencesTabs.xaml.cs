@@ -1,8 +1,8 @@
 /*
  * Tab settings page bound to SettingsData. The header style combo box lists four descriptions, and
  * its index is cast straight to SettingsData.HeaderStyle in both directions. The maximum tab
- * header width is typed as digits and stored only when positive. The tabs checkbox only reveals a
- * restart notice.
+ * header width is typed as digits and stored only when positive. The tabs checkbox is bound to
+ * UseTabs and also shows a restart notice.
  */
 using DiffCore;
 using System.Windows;
