@@ -53,8 +53,8 @@ namespace DiffCore
 			m_rightIgnores = rightIgnores;
 			m_cache = cache;
 			m_concCount = Math.Max(1, Environment.ProcessorCount - 1);
-			LeftBasePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(leftBasePath)) + Path.DirectorySeparatorChar;
-			RightBasePath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rightBasePath)) + Path.DirectorySeparatorChar;
+			LeftBasePath = Path.GetFullPath(leftBasePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			RightBasePath = Path.GetFullPath(rightBasePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			CompareTimings = new FastList<CompareTiming>(64);
 			m_roots = new Dictionary<string, TItem>(StringComparer.OrdinalIgnoreCase);
 			m_filesToProcess = new Queue<TItem>();
@@ -72,8 +72,9 @@ namespace DiffCore
 				pairs[files[i].RelativePath] = pair;
 			}
 
+			// In path order, so the item dictionaries list their entries sorted.
 			var dirsByHash = new Dictionary<ulong, TItem>();
-			foreach (var (relativePath, pair) in pairs)
+			foreach (var (relativePath, pair) in pairs.OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase))
 			{
 				bool hasLeft = pair.Left != -1;
 				bool hasRight = pair.Right != -1;

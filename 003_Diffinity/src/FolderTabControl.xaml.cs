@@ -213,8 +213,8 @@ namespace Diffinity
 
 			FolderLeftTextBox.InitializePath(leftFolder);
 			FolderRightTextBox.InitializePath(rightFolder);
-			FolderLeftTextBox.ContextMenu = new ContextMenu();
-			FolderRightTextBox.ContextMenu = new ContextMenu();
+			FolderLeftTextBox.ContextMenu = new FolderComparePathContextMenu(FolderLeftTextBox, true);
+			FolderRightTextBox.ContextMenu = new FolderComparePathContextMenu(FolderRightTextBox, false);
 
 			var set = (Application.Current as App).Settings;
 			FolderLeftTextBox.SetHistory(set.RecentLeftFolderPaths);
@@ -307,6 +307,8 @@ namespace Diffinity
 			}
 			else
 			{
+				m_filterByFileName = false;
+				m_filterByContent = false;
 				// Indexes follow the ComboBox items: 0 is file name, 1 is content contains, 2 is
 				// content does not contain.
 				switch (FilterType.SelectedIndex)
@@ -341,16 +343,13 @@ namespace Diffinity
 			for (int i = 0; i < m_shownPerDiffType.Length; ++i)
 				m_totalPerDiffType[i] = 0;
 
-			// Totals count files only; an excluded file counts under its own difference and again
-			// in slot 10.
+			// Totals count files only; an excluded file's Difference is Excluded, slot 10.
 			foreach (var item in m_flatList)
 			{
 				if (item.IsDirectory)
 					continue;
 
 				++m_totalPerDiffType[(int) item.Difference];
-				if (item.IsExcluded)
-					++m_totalPerDiffType[10];
 			}
 
 			if (m_comparison != null)
@@ -788,13 +787,8 @@ namespace Diffinity
 					}
 					else
 					{
-						if (item.IsExcluded)
-						{
-							// Shown counts include files inside collapsed folders, because they
-							// are counted before expansion is applied.
-							++m_shownPerDiffType[10];
-						}
-
+						// Shown counts include files inside collapsed folders, because they
+						// are counted before expansion is applied.
 						++m_shownPerDiffType[(int)item.Difference];
 					}
 
@@ -2077,7 +2071,7 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Removes the item from its parent's dictionary by looking up the key that holds it. A
+		/// Removes the item from its parent's dictionary (or the roots) by the key that holds it. A
 		/// parent left empty is removed the same way, recursively, and the changed folders are
 		/// updated before the item leaves the flat list.
 		/// </summary>
@@ -2095,6 +2089,8 @@ namespace Diffinity
 
 				FolderCompare<FolderCompareItem>.PropagateDiffChange(item.Parent, forceRefresh: true);
 			}
+			else
+				m_comparison.m_roots.Remove(item.RelativePath);
 
 			m_flatList.Remove(item);
 		}
