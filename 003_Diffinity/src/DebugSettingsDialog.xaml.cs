@@ -27,7 +27,16 @@ namespace Diffinity
 
             m_originalSettings = new SettingsData();
             m_originalSettings.CopyFrom(settings);
+
+            // Every setting, grouped by its Category attribute, edited in place and applied at once.
+            m_settings = settings;
+            m_grid = new System.Windows.Forms.PropertyGrid { SelectedObject = settings, Width = 500, Height = 600 };
+            m_grid.PropertyValueChanged += (s, e) => (Application.Current as App).Win.ApplySettingsData(m_settings);
+            MainGrid.Children.Add(new System.Windows.Forms.Integration.WindowsFormsHost { Child = m_grid });
         }
+
+        private readonly SettingsData m_settings;
+        private readonly System.Windows.Forms.PropertyGrid m_grid;
 
         /// <summary>
         /// If accepted and the location changed from application data to the program folder, it
@@ -82,6 +91,9 @@ namespace Diffinity
 
         private void Reset_Click(object sender, RoutedEventArgs e)
         {
+            m_settings.CopyFrom(new SettingsData());
+            m_grid.Refresh();
+            (Application.Current as App).Win.ApplySettingsData(m_settings);
         }
     }
 }
