@@ -79,6 +79,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 		private TextDocument m_document;
 		private Vector m_scrollOffset;
 		private ReadOnlyCollection<VisualLine> m_visualLines;
+		private int m_selectionAnchor;
 
 		public TextView()
 		{
@@ -282,8 +283,27 @@ namespace ICSharpCode.AvalonEdit.Rendering
 				return;
 			TextArea.Focus();
 			TextArea.Selection = null;
-			TextArea.Caret.Offset = GetOffsetFromPoint(e.GetPosition(this));
+			m_selectionAnchor = GetOffsetFromPoint(e.GetPosition(this));
+			TextArea.Caret.Offset = m_selectionAnchor;
+			CaptureMouse();
 			e.Handled = true;
+		}
+
+		/// <summary>Dragging selects from the pressed offset to the pointer.</summary>
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove(e);
+			if (!IsMouseCaptured || m_document == null || TextArea == null)
+				return;
+			int offset = GetOffsetFromPoint(e.GetPosition(this));
+			TextArea.Selection = new Selection(m_document, Math.Min(offset, m_selectionAnchor), Math.Abs(offset - m_selectionAnchor));
+			TextArea.Caret.Offset = offset;
+		}
+
+		protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+		{
+			base.OnMouseLeftButtonUp(e);
+			ReleaseMouseCapture();
 		}
 	}
 }

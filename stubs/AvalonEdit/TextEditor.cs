@@ -189,11 +189,12 @@ namespace ICSharpCode.AvalonEdit
 			ScrollToVerticalOffset(view.GetVisualTopByDocumentLine(line) - (view.ActualHeight - view.DefaultLineHeight) / 2);
 		}
 
-		/// <summary>Writes the text with Encoding; the stream stays open.</summary>
+		/// <summary>Writes the text with Encoding (the stream stays open) and marks it as the original file.</summary>
 		public void Save(Stream stream)
 		{
 			using (var writer = new StreamWriter(stream, Encoding ?? new UTF8Encoding(false), 65536, true))
 				writer.Write(Document.Text);
+			Document.UndoStack.MarkAsOriginalFile();
 		}
 
 		public void Save(string fileName)
@@ -228,6 +229,14 @@ namespace ICSharpCode.AvalonEdit
 			bar.Value = value;
 			bool show = visibility == ScrollBarVisibility.Visible || (visibility == ScrollBarVisibility.Auto && extent > viewport);
 			bar.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+		}
+
+		/// <summary>Focus given to the editor itself goes on to its text area, which takes the typing.</summary>
+		protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+		{
+			base.OnGotKeyboardFocus(e);
+			if (e.NewFocus == this)
+				TextArea.Focus();
 		}
 
 		protected override void OnMouseWheel(MouseWheelEventArgs e)
@@ -353,6 +362,11 @@ namespace ICSharpCode.AvalonEdit.Editing
 			Caret = new Caret(this);
 			AddVisualChild(TextView);
 			AddLogicalChild(TextView);
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.SelectAll, (s, e) =>
+			{
+				Selection = new Selection(m_document, 0, m_document.TextLength);
+				Caret.Offset = m_document.TextLength;
+			}));
 		}
 
 		public TextView TextView { get; }
