@@ -942,15 +942,16 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Locks the two lines together and rediffs. Markers that would cross or share a line with the
-		/// new one are dropped, so the blocks stay ascending on both sides.
+		/// Aligns the two lines and rediffs: an empty block at them splits the diff there (the engine
+		/// drops Locked edits afterwards, so they must cover no lines). Markers that would cross or
+		/// share a line with the new one are dropped, so the blocks stay ascending on both sides.
 		/// </summary>
 		private void AddLockedBlock(int leftLine, int rightLine)
 		{
 			List<LockedBlock> blocks = Doc.LockedBlocks;
 			blocks.RemoveAll(b => b.LeftLineNumber == leftLine || b.RightLineNumber == rightLine || ((b.LeftLineNumber < leftLine) != (b.RightLineNumber < rightLine)));
 			int insertAt = blocks.FindIndex(b => b.LeftLineNumber > leftLine);
-			blocks.Insert(insertAt < 0 ? blocks.Count : insertAt, new LockedBlock { LeftLineNumber = leftLine, LeftCount = 1, RightLineNumber = rightLine, RightCount = 1 });
+			blocks.Insert(insertAt < 0 ? blocks.Count : insertAt, new LockedBlock { LeftLineNumber = leftLine, LeftCount = 0, RightLineNumber = rightLine, RightCount = 0 });
 			Doc.Reload(true, false, false);
 			(Application.Current as App).Win.UpdateNotificationArea();
 		}

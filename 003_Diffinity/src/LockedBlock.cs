@@ -1,6 +1,6 @@
 /*
- * A manual alignment marker: a run of lines on each side that PerformDiff keeps together as one
- * Locked edit, so only the gaps between blocks are diffed. Line numbers are zero-based.
+ * A manual alignment marker: PerformDiff makes it a Locked edit that splits the diff, so only the
+ * gaps between blocks are diffed. Line numbers are zero-based.
  */
 namespace Diffinity {
   public struct LockedBlock {
