@@ -141,7 +141,8 @@ namespace DiffCore
 
 		/// <summary>
 		/// True when the file at fullPath, below this file's folder, is ignored: the last rule
-		/// matching both its folder and its name decides, and a negated rule takes it back.
+		/// matching both the folder and the name of the file, or of a folder it lies in, decides,
+		/// and a negated rule takes it back.
 		/// </summary>
 		public bool IsMatch( string fullPath )
 		{
@@ -149,17 +150,23 @@ namespace DiffCore
 			if( !path.StartsWith( m_basePath + "/", StringComparison.OrdinalIgnoreCase ) )
 				return false;
 
-			int lastSlash = path.LastIndexOf( '/' );
-			string dir = path.Substring( 0, lastSlash + 1 ); // ends with a slash
-			string file = path.Substring( lastSlash + 1 );
-			string relativeDir = dir.Substring( m_basePath.Length ).Trim( '/' );
-
 			bool isIgnored = false;
 			foreach( ref var rule in m_rules.Span )
 			{
-				if( IsPartMatch( rule.FileType, rule.FilePattern, rule.FileGlob, file ) &&
-					IsDirMatch( rule.DirType, rule.DirPattern, rule.DirGlob, dir, relativeDir ) )
-					isIgnored = !rule.IsNegate;
+				// the file itself, then each folder above it up to this file's folder
+				for( int end = path.Length; end > m_basePath.Length; end = path.LastIndexOf( '/', end - 1 ) )
+				{
+					int lastSlash = path.LastIndexOf( '/', end - 1 );
+					string dir = path.Substring( 0, lastSlash + 1 ); // ends with a slash
+					string name = path.Substring( lastSlash + 1, end - lastSlash - 1 );
+					string relativeDir = dir.Substring( m_basePath.Length ).Trim( '/' );
+					if( IsPartMatch( rule.FileType, rule.FilePattern, rule.FileGlob, name ) &&
+						IsDirMatch( rule.DirType, rule.DirPattern, rule.DirGlob, dir, relativeDir ) )
+					{
+						isIgnored = !rule.IsNegate;
+						break;
+					}
+				}
 			}
 			return isIgnored;
 		}
@@ -178,16 +185,18 @@ namespace DiffCore
 		}
 
 		/// <summary>
-		/// dir is the full folder with a closing slash, as MatchStart and MatchAnywhere patterns are
-		/// built; a Glob is matched against the folder relative to this file's folder.
+		/// dir is the full folder with a closing slash, as MatchStart patterns are built;
+		/// MatchAnywhere and Glob look only below this file's folder (relativeDir), a Glob without a
+		/// slash at the folder's own name, as a plain name matches at any depth.
 		/// </summary>
 		static bool IsDirMatch( GitMatchType type, string pattern, DotNet.Globbing.Glob glob, string dir, string relativeDir )
 		{
 			if( type == GitMatchType.MatchStart )
 				return dir.StartsWith( pattern, StringComparison.OrdinalIgnoreCase ) && dir.Length > pattern.Length && dir[pattern.Length] == '/';
 			if( type == GitMatchType.Glob )
-				return glob.IsMatch( relativeDir );
-			return IsPartMatch( type, pattern, glob, dir );
+				return glob.IsMatch( !pattern.Contains( '/' ) ? relativeDir.Substring( relativeDir.LastIndexOf( '/' ) + 1 ) :
+					pattern[0] == '/' ? "/" + relativeDir : relativeDir );
+			return IsPartMatch( type, pattern, glob, "/" + relativeDir + "/" );
 		}
 
 		static void MakeDirMatch( string basePath, ReadOnlySpan<char> dirPart, out GitMatchType matchType, out string matchPattern, out DotNet.Globbing.Glob? matchGlob )
