@@ -17,9 +17,6 @@ namespace ICSharpCode.AvalonEdit
 {
 	public class TextEditorOptions
 	{
-		public bool ShowSpaces { get; set; }
-		public bool ShowTabs { get; set; }
-		public bool ShowEndOfLine { get; set; }
 		public bool ConvertTabsToSpaces { get; set; }
 		public int IndentationSize { get; set; } = 4;
 	}
@@ -51,11 +48,7 @@ namespace ICSharpCode.AvalonEdit
 			m_verticalScrollBar.ValueChanged += (s, e) => ScrollToVerticalOffset(e.NewValue);
 			m_horizontalScrollBar.ValueChanged += (s, e) => ScrollToHorizontalOffset(e.NewValue);
 			TextArea.TextView.SizeChanged += (s, e) => UpdateScrollBars();
-			TextArea.TextView.ScrollOffsetChanged += (s, e) =>
-			{
-				UpdateScrollBars();
-				ScrollChanged?.Invoke(this, EventArgs.Empty);
-			};
+			TextArea.TextView.ScrollOffsetChanged += (s, e) => UpdateScrollBars();
 			Document = new TextDocument();
 		}
 
@@ -76,8 +69,6 @@ namespace ICSharpCode.AvalonEdit
 
 		/// <summary>Raised after the document's text changed, with this editor as sender.</summary>
 		public event EventHandler TextChanged;
-		/// <summary>Raised when the vertical or horizontal scroll offset changes.</summary>
-		public event EventHandler ScrollChanged;
 
 		/// <summary>Setting replaces the text, clears undo and puts the caret at the start.</summary>
 		public string Text
@@ -113,8 +104,7 @@ namespace ICSharpCode.AvalonEdit
 			set { TextArea.IsReadOnly = value; }
 		}
 
-		/// <summary>Kept for the caller; this stand-in neither wraps lines nor draws a line number margin.</summary>
-		public bool WordWrap { get; set; }
+		/// <summary>Kept for the caller; this stand-in draws no line number margin.</summary>
 		public bool ShowLineNumbers { get; set; }
 
 		/// <summary>Disabled also keeps the mouse wheel from scrolling that way.</summary>
@@ -133,8 +123,6 @@ namespace ICSharpCode.AvalonEdit
 		public int LineCount => Document.LineCount;
 		public double VerticalOffset => TextArea.TextView.ScrollOffset.Y;
 		public double HorizontalOffset => TextArea.TextView.ScrollOffset.X;
-		public double ExtentHeight => TextArea.TextView.DocumentHeight;
-		public double ViewportHeight => TextArea.TextView.ActualHeight;
 
 		public int CaretOffset
 		{
@@ -181,13 +169,6 @@ namespace ICSharpCode.AvalonEdit
 		public void ScrollToVerticalOffset(double offset) => TextArea.TextView.SetScrollOffset(new Vector(HorizontalOffset, offset));
 
 		public void ScrollToHorizontalOffset(double offset) => TextArea.TextView.SetScrollOffset(new Vector(offset, VerticalOffset));
-
-		/// <summary>Centres the line (from 1) in the view.</summary>
-		public void ScrollToLine(int line)
-		{
-			TextView view = TextArea.TextView;
-			ScrollToVerticalOffset(view.GetVisualTopByDocumentLine(line) - (view.ActualHeight - view.DefaultLineHeight) / 2);
-		}
 
 		/// <summary>Writes the text with Encoding (the stream stays open) and marks it as the original file.</summary>
 		public void Save(Stream stream)
