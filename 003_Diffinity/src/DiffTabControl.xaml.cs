@@ -652,8 +652,9 @@ namespace Diffinity
 			MainWindow win = (Application.Current as App).Win;
 			if (win == null || win.GetActiveTabControl() != this)
 				return;
-			win.SetNextButtonEnabledStatus(FindEdit(GetStepStart(true), 1, false) != -1);
-			win.SetPreviousButtonEnabledStatus(FindEdit(GetStepStart(false), -1, false) != -1);
+			UIButtons buttons = GetEnabledButtons();
+			win.SetNextButtonEnabledStatus((buttons & UIButtons.Next) != 0);
+			win.SetPreviousButtonEnabledStatus((buttons & UIButtons.Previous) != 0);
 		}
 
 		/// <summary>
@@ -698,65 +699,40 @@ namespace Diffinity
 			}
 		}
 
+		/// <summary>
+		/// Selects the block at index when there is one (index is not -1).
+		/// </summary>
+		private bool SelectFoundBlock(int index, bool searchDown)
+		{
+			if (index == -1)
+				return false;
+			SelectEditBlock(index, searchDown);
+			return true;
+		}
+
 		public bool NextEditBlock()
 		{
-			int index = FindEdit(GetStepStart(true), 1, false);
-			if (index == -1)
-			{
-				UpdateNextPreviousButtons();
-				return false;
-			}
-			SelectEditBlock(index, true);
-			return true;
+			if (SelectFoundBlock(FindEdit(GetStepStart(true), 1, false), true))
+				return true;
+			UpdateNextPreviousButtons();
+			return false;
 		}
 
 		public bool PreviousEditBlock()
 		{
-			int index = FindEdit(GetStepStart(false), -1, false);
-			if (index == -1)
-			{
-				UpdateNextPreviousButtons();
-				return false;
-			}
-			SelectEditBlock(index, false);
-			return true;
+			if (SelectFoundBlock(FindEdit(GetStepStart(false), -1, false), false))
+				return true;
+			UpdateNextPreviousButtons();
+			return false;
 		}
 
-		public bool FirstEditBlock()
-		{
-			int index = FindEdit(0, 1, false);
-			if (index == -1)
-				return false;
-			SelectEditBlock(index, true);
-			return true;
-		}
+		public bool FirstEditBlock() => SelectFoundBlock(FindEdit(0, 1, false), true);
 
-		public bool LastEditBlock()
-		{
-			int index = FindEdit(Doc.Edits.Count - 1, -1, false);
-			if (index == -1)
-				return false;
-			SelectEditBlock(index, false);
-			return true;
-		}
+		public bool LastEditBlock() => SelectFoundBlock(FindEdit(Doc.Edits.Count - 1, -1, false), false);
 
-		public bool NextMatchBlock()
-		{
-			int index = FindEdit(GetStepStart(true), 1, true);
-			if (index == -1)
-				return false;
-			SelectEditBlock(index, true);
-			return true;
-		}
+		public bool NextMatchBlock() => SelectFoundBlock(FindEdit(GetStepStart(true), 1, true), true);
 
-		public bool PreviousMatchBlock()
-		{
-			int index = FindEdit(GetStepStart(false), -1, true);
-			if (index == -1)
-				return false;
-			SelectEditBlock(index, false);
-			return true;
-		}
+		public bool PreviousMatchBlock() => SelectFoundBlock(FindEdit(GetStepStart(false), -1, true), false);
 
 		/// <summary>
 		/// Selects the next (or previous) changed characters on the caret line of the last selected
