@@ -91,7 +91,7 @@ namespace Diffinity
 			NonPrintableCharacterBrush = MakeBrush(s.WhitespaceCharacterColor);
 			InvalidPathBackgroundBrush = MakeBrush(s.InvalidPathBackgroundColor);
 			ActiveTextEditorBorderBrush = MakeBrush(s.SelectionColor);
-			InactiveTextEditorBorderBrush = MakeBrush(Blend(s.WindowTextColor, s.WindowBackgroundColor, 0.3f));
+			InactiveTextEditorBorderBrush = MakeBrush(FromInt(BlendIntColors(ToInt(s.WindowTextColor), ToInt(s.WindowBackgroundColor), 0.3)));
 
 			SelectedEditBorderColor = ToInt(s.SelectedEditBorderColor);
 			SplitterColor = ToInt(s.SplitterColor);
@@ -101,7 +101,7 @@ namespace Diffinity
 			// from the background.
 			for (int i = 0; i < c_diffTypeCount; i++)
 			{
-				ThumbColors[i] = ToInt(Blend(typeColors[i], background, s.ThumbColorStrength));
+				ThumbColors[i] = BlendIntColors(DiffTypeColors[i], TextBackgroundColor, s.ThumbColorStrength);
 			}
 			ThumbColors[(int)ThumbColorType.Transparent] = 0;
 			ThumbColors[(int)ThumbColorType.Margin] = ToInt(s.WindowBackgroundColor);
@@ -110,7 +110,8 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Mixes two packed colours channel by channel: amount 1 gives a, 0 gives b.
+		/// Mixes two packed colours channel by channel, b + (a - b) * amount clamped: amount 1 gives
+		/// a, 0 gives b, and amounts above 1 push a further from b.
 		/// </summary>
 		public static int BlendIntColors(int a, int b, double amount)
 		{
@@ -119,7 +120,7 @@ namespace Diffinity
 			{
 				int ca = (a >> shift) & 0xFF;
 				int cb = (b >> shift) & 0xFF;
-				int c = (int)Math.Round(ca * amount + cb * (1.0 - amount));
+				int c = (int)Math.Round(cb + (ca - cb) * amount);
 				result |= Math.Clamp(c, 0, 255) << shift;
 			}
 			return result;
@@ -127,14 +128,7 @@ namespace Diffinity
 
 		static int ToInt(Color c) => (c.A << 24) | (c.R << 16) | (c.G << 8) | c.B;
 
-		/// <summary>
-		/// b + (a - b) * amount per channel, clamped, so amounts above 1 push a further from b.
-		/// </summary>
-		static Color Blend(Color a, Color b, float amount)
-		{
-			static byte Mix(byte x, byte y, float t) => (byte)Math.Clamp((int)Math.Round(y + (x - y) * t), 0, 255);
-			return Color.FromArgb(Mix(a.A, b.A, amount), Mix(a.R, b.R, amount), Mix(a.G, b.G, amount), Mix(a.B, b.B, amount));
-		}
+		static Color FromInt(int c) => Color.FromArgb((byte)(c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c);
 
 		static Color Darken(Color c, float factor) => Color.FromArgb(c.A, (byte)(c.R * factor), (byte)(c.G * factor), (byte)(c.B * factor));
 
