@@ -891,6 +891,9 @@ namespace Diffinity
 			TextDocument document = editor.Document;
 			int firstLine = 1;
 			int lastLine = document.LineCount;
+			// With nothing selected, the empty line after a final break is not part of the block.
+			if (lastLine > 1 && document.GetLineByNumber(lastLine).Length == 0)
+				lastLine--;
 			if (editor.SelectionLength > 0)
 			{
 				firstLine = document.GetLineByOffset(editor.SelectionStart).LineNumber;

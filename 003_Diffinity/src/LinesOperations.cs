@@ -56,8 +56,8 @@ namespace Diffinity
             bool removeNotContaining = !String.IsNullOrEmpty(removeLinesNotContainingString);
             int offset = avaDoc.GetOffset(firstLine, 0);
             // lastOffset is the start of the first line after the block, or Int32.MaxValue when
-            // the block reaches the end; e.g. 10 lines with firstLine 3 and linesCount 8 gives 11
-            // > 10, so there is no tail.
+            // the block holds the last line; e.g. 10 lines with firstLine 3 and linesCount 8 gives
+            // 11 > 10, so there is no tail.
             int lastOffset = firstLine + linesCount > avaDoc.LineCount ? Int32.MaxValue : avaDoc.GetOffset(firstLine + linesCount, 0);
             StringBuilder newText = new StringBuilder(avaDoc.Text.Length + linesCount);
             string lineDelimiter = GetLineDelimiterForEditor(avaDoc);
@@ -104,10 +104,10 @@ namespace Diffinity
             }
 
             // Every kept line got a trailing delimiter; the last one is left out of the selection
-            // and, when nothing follows the block, out of the text.
-            int delimSubLength = newText.Length > lineDelimiter.Length ? lineDelimiter.Length : 0;
+            // and, when the block's last line had no break, out of the text.
+            int delimSubLength = newText.Length >= lineDelimiter.Length ? lineDelimiter.Length : 0;
             int selectionLen;
-            if (lastOffset < avaDoc.TextLength)
+            if (lastOffset <= avaDoc.TextLength)
             {
                 // With a 20-character prefix and kept lines a, b, c joined by CRLF, newText is 29
                 // long and selectionLen is 29 - 20 - 2 = 7, covering a through c.
