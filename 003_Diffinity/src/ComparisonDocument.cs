@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
 using System.Text;
 using System.Windows;
 using System.Windows.Threading;
@@ -1836,12 +1837,12 @@ body {
 					if (prefixLeft.Length > 0)
 					{
 						textBuilder.AppendLine(prefixLeft + lineText);
-						htmlBuilder.AppendLine("<span style=\"color:red\">" + prefixLeft + lineText + "</span><br/>");
+						htmlBuilder.AppendLine("<span style=\"color:red\">" + prefixLeft + WebUtility.HtmlEncode(lineText) + "</span><br/>");
 					}
 					else
 					{
 						textBuilder.AppendLine(lineText);
-						htmlBuilder.AppendLine(lineText + "<br/>");
+						htmlBuilder.AppendLine(WebUtility.HtmlEncode(lineText) + "<br/>");
 					}
 				}
 			}
@@ -1855,12 +1856,12 @@ body {
 						textBuilder.AppendLine(prefixRight + lineText);
 						// Removed lines are red spans, added lines green spans, and every line
 						// ends with a br tag inside a single div.
-						htmlBuilder.AppendLine("<span style=\"color:#0bbc0b\">" + prefixRight + lineText + "</span><br/>");
+						htmlBuilder.AppendLine("<span style=\"color:#0bbc0b\">" + prefixRight + WebUtility.HtmlEncode(lineText) + "</span><br/>");
 					}
 					else
 					{
 						textBuilder.AppendLine(lineText);
-						htmlBuilder.AppendLine(lineText + "<br/>");
+						htmlBuilder.AppendLine(WebUtility.HtmlEncode(lineText) + "<br/>");
 					}
 				}
 			}
