@@ -219,8 +219,6 @@ namespace Diffinity
             var undockItem = new MenuItem { Header = "_Undock" };
             undockItem.Click += (s, e) => Undock(document as ITabControl);
             item.ContextMenu = new ContextMenu { Items = { closeItem, undockItem } };
-            // Middle click on the header closes the tab.
-            item.MouseUp += (s, e) => { if (e.ChangedButton == MouseButton.Middle) CloseDocument(document as ITabControl); };
             TabControl.Items.Add(item);
             TabControl.SelectedItem = item;
             return true;
