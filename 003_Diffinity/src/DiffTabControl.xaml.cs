@@ -331,6 +331,15 @@ namespace Diffinity
 			Doc.TextNeedsRediff = false;
 			Doc.ClearSelectedEdits();
 			UpdateEditSelectionFromCaretPosition(showIndicator: false);
+			RefreshViews();
+		}
+
+		/// <summary>
+		/// Redraws the thumbnail, splitter, both editors, view pane and header after the diff or the
+		/// settings changed.
+		/// </summary>
+		private void RefreshViews()
+		{
 			Thumbnail.Update(false);
 			UpdateSplitter();
 			LeftTextEditor.TextArea.TextView.Redraw();
@@ -1191,13 +1200,8 @@ namespace Diffinity
 			m_lastDiffSettings = set.Clone();
 
 			UpdateHighlights();
-			Thumbnail.Update(false);
-			UpdateSplitter();
-			LeftTextEditor.TextArea.TextView.Redraw();
-			RightTextEditor.TextArea.TextView.Redraw();
-			UpdateFocusedViewPane();
 			UpdateCaretInfo();
-			UpdateHeaderText();
+			RefreshViews();
 		}
 
 		public void TabHeaderSettingsChanged()
