@@ -43,8 +43,8 @@ namespace DiffCore
 
 
 		/// <summary>
-		/// Scratch lists lent to Process and to the worker tasks. Every Acquire and Release happens
-		/// under a lock on the pool itself, because tasks borrow from it concurrently.
+		/// Scratch lists lent to Process and to the worker tasks. The shared Pool.Instance keeps its
+		/// lists per thread, so tasks borrowing concurrently never share one.
 		/// </summary>
 		private Pool<FastList<ST>> m_listPool = Pool<FastList<ST>>.Instance;
 
@@ -782,7 +782,7 @@ namespace DiffCore
 		{
 			// we need this because we're iterating over a single list in two different spots, storing in our local.
 			FastList<ST> toAddTo;
-			// Borrows a pooled list under the pool lock, since worker tasks share the pool.
+			// Borrows a pooled list from this thread's part of the pool.
 			// InternalProcess fills it with the pieces of the edit, the pieces are inserted at
 			// editIndex where Perform removed the original, and the list goes back to the pool.
 			// The result is the number of items the pieces settled, which Perform subtracts from

@@ -372,8 +372,7 @@ namespace Diffinity
 			UpdateButton(2, m_shownPerDiffType[(int)FolderItemDifference.Identical], m_totalPerDiffType[(int)FolderItemDifference.Identical]);
 			UpdateButton(3, m_shownPerDiffType[(int)FolderItemDifference.OnlyInLeft], m_totalPerDiffType[(int)FolderItemDifference.OnlyInLeft]);
 			UpdateButton(4, m_shownPerDiffType[(int)FolderItemDifference.OnlyInRight], m_totalPerDiffType[(int)FolderItemDifference.OnlyInRight]);
-			// Slot 10 carries the excluded counts; it is not a Difference value the buttons above
-			// use.
+			// Slot 10 is FolderItemDifference.Excluded, the excluded counts.
 			UpdateButton(5, m_shownPerDiffType[10], m_totalPerDiffType[10]);
 
 			// Redo the coloring for some items that display UI differently if everything else is invisible
