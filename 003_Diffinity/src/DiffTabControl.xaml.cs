@@ -331,6 +331,15 @@ namespace Diffinity
 			Doc.TextNeedsRediff = false;
 			Doc.ClearSelectedEdits();
 			UpdateEditSelectionFromCaretPosition(showIndicator: false);
+			RefreshViews();
+		}
+
+		/// <summary>
+		/// Redraws the thumbnail, splitter, both editors, view pane and header after the diff or the
+		/// settings changed.
+		/// </summary>
+		private void RefreshViews()
+		{
 			Thumbnail.Update(false);
 			UpdateSplitter();
 			LeftTextEditor.TextArea.TextView.Redraw();
@@ -891,6 +900,9 @@ namespace Diffinity
 			TextDocument document = editor.Document;
 			int firstLine = 1;
 			int lastLine = document.LineCount;
+			// With nothing selected, the empty line after a final break is not part of the block.
+			if (lastLine > 1 && document.GetLineByNumber(lastLine).Length == 0)
+				lastLine--;
 			if (editor.SelectionLength > 0)
 			{
 				firstLine = document.GetLineByOffset(editor.SelectionStart).LineNumber;
@@ -1188,13 +1200,8 @@ namespace Diffinity
 			m_lastDiffSettings = set.Clone();
 
 			UpdateHighlights();
-			Thumbnail.Update(false);
-			UpdateSplitter();
-			LeftTextEditor.TextArea.TextView.Redraw();
-			RightTextEditor.TextArea.TextView.Redraw();
-			UpdateFocusedViewPane();
 			UpdateCaretInfo();
-			UpdateHeaderText();
+			RefreshViews();
 		}
 
 		public void TabHeaderSettingsChanged()
