@@ -72,6 +72,13 @@ namespace Diffinity
 		private double m_lastTextChangeTime;
 
 		/// <summary>
+		/// Edits holding the first and last line of the changes since the last TextChanged, taken
+		/// before the line tables follow them; OnTextEdited adds them to the range above.
+		/// </summary>
+		private int m_changedFromEdit = int.MaxValue;
+		private int m_changedToEdit = -1;
+
+		/// <summary>
 		/// Offsets set by ScrollToVerticalOffset without syncing; the scroll event that reports them
 		/// is not passed on to the other editor.
 		/// </summary>
@@ -237,6 +244,8 @@ namespace Diffinity
 
 			LeftTextEditor.TextChanged += LeftTextEditor_TextChanged;
 			RightTextEditor.TextChanged += RightTextEditor_TextChanged;
+			LeftTextEditor.Document.Changing += Document_Changing;
+			RightTextEditor.Document.Changing += Document_Changing;
 			m_leftLineTracker = new LineTracker(Doc.Left, true, this);
 			m_rightLineTracker = new LineTracker(Doc.Right, false, this);
 			LeftTextEditor.Document.LineTrackers.Add(m_leftLineTracker);
@@ -251,6 +260,8 @@ namespace Diffinity
 
 			LeftTextEditor.TextChanged -= LeftTextEditor_TextChanged;
 			RightTextEditor.TextChanged -= RightTextEditor_TextChanged;
+			LeftTextEditor.Document.Changing -= Document_Changing;
+			RightTextEditor.Document.Changing -= Document_Changing;
 			LeftTextEditor.Document.LineTrackers.Remove(m_leftLineTracker);
 			RightTextEditor.Document.LineTrackers.Remove(m_rightLineTracker);
 		}
@@ -258,28 +269,36 @@ namespace Diffinity
 		private void LeftTextEditor_TextChanged(object sender, EventArgs e)
 		{
 			Doc.Left.EditorDocumentChanged(sender, e);
-			OnTextEdited(true);
+			OnTextEdited();
 		}
 
 		private void RightTextEditor_TextChanged(object sender, EventArgs e)
 		{
 			Doc.Right.EditorDocumentChanged(sender, e);
-			OnTextEdited(false);
+			OnTextEdited();
+		}
+
+		private void Document_Changing(object sender, DocumentChangeEventArgs e)
+		{
+			var document = (TextDocument)sender;
+			ComparisonText text = document == LeftTextEditor.Document ? Doc.Left : Doc.Right;
+			m_changedFromEdit = Math.Min(m_changedFromEdit, text.GetEditIndex(document.GetLineByOffset(e.Offset).LineNumber - 1));
+			m_changedToEdit = Math.Max(m_changedToEdit, text.GetEditIndex(document.GetLineByOffset(e.Offset + e.RemovalLength).LineNumber - 1));
 		}
 
 		/// <summary>
-		/// Remembers the edit at the caret for the timed rediff and refreshes the dirty marks.
+		/// Remembers the edits the change touched for the timed rediff and refreshes the dirty marks.
 		/// </summary>
-		private void OnTextEdited(bool isLeft)
+		private void OnTextEdited()
 		{
 			m_lastTextChangeTime = TimeService.Wall;
 			if (Doc.TextNeedsRediff && Doc.InProgress == OperationInProgress.None && Doc.Edits.Count > 0)
 			{
-				TextEditor editor = isLeft ? LeftTextEditor : RightTextEditor;
-				int editIndex = (isLeft ? Doc.Left : Doc.Right).GetEditIndex(editor.TextArea.Caret.Line - 1);
-				m_rediffFromEdit = Math.Min(m_rediffFromEdit, editIndex);
-				m_rediffToEdit = Math.Max(m_rediffToEdit, editIndex);
+				m_rediffFromEdit = Math.Min(m_rediffFromEdit, m_changedFromEdit);
+				m_rediffToEdit = Math.Max(m_rediffToEdit, m_changedToEdit);
 			}
+			m_changedFromEdit = int.MaxValue;
+			m_changedToEdit = -1;
 
 			// m_wasDirty is what the header shows; UpdateDirtyVisuals updates the header.
 			if ((LeftTextIsDirty || RightTextIsDirty) != m_wasDirty)
