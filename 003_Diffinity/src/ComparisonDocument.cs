@@ -767,35 +767,23 @@ body {
 				{
 					string[] leftLines;
 					string[] rightLines;
-					if (!leftValid)
+					if (!leftValid || !rightValid)
 					{
-						// Only the right side is usable: one Match edit spans all right lines with
-						// left length 0, so nothing shows as different, and only Right is set up.
-						rightLines = ExtractLines(m_owner.RightTextEditor.Document);
-						Edits.Add(new LineEdit()
-						{
-							DiffType = SequenceEditType.Match,
-							LeftIndex = 0,
-							LeftLength = 0,
-							RightIndex = 0,
-							RightLength = rightLines.Length
-						});
-						Right.Setup(Edits, null, rightLines, maintainStringEdits: false);
-					}
-					else if (!rightValid)
-					{
-						// Mirror case: one Match edit spans the left lines, and only Left is set
-						// up.
+						// Only one side is usable: one Match edit spans its lines and the other
+						// editor's one empty line, so nothing shows as different, and both sides
+						// are set up for the partial rediffs of later typing.
 						leftLines = ExtractLines(m_owner.LeftTextEditor.Document);
+						rightLines = ExtractLines(m_owner.RightTextEditor.Document);
 						Edits.Add(new LineEdit()
 						{
 							DiffType = SequenceEditType.Match,
 							LeftIndex = 0,
 							LeftLength = leftLines.Length,
 							RightIndex = 0,
-							RightLength = 0
+							RightLength = rightLines.Length
 						});
 						Left.Setup(Edits, leftLines, null, maintainStringEdits: false);
+						Right.Setup(Edits, null, rightLines, maintainStringEdits: false);
 					}
 					else
 					{
