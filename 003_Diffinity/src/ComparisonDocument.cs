@@ -1272,7 +1272,16 @@ body {
 		return Right.GetThumbColor(Edits, zeroBasedLineNumber);
 	}
 
-	public IList<StringEdit> GetStringEdits(int lineNumber, bool isLeft) => isLeft ? Left.GetStringEdits(lineNumber) : Right.GetStringEdits(lineNumber);
+	/// <summary>
+	/// Null unless the line's edit is Changed, as DiffLineBackgroundRenderer draws them: a line that
+	/// matches again after a copy or rediff keeps its old character edits.
+	/// </summary>
+	public IList<StringEdit> GetStringEdits(int lineNumber, bool isLeft)
+	{
+		ComparisonText text = isLeft ? Left : Right;
+		StringEdit[] edits = text.GetStringEdits(lineNumber);
+		return edits != null && Edits[text.GetEditIndex(lineNumber)].DisplayType == SequenceEditType.Changed ? edits : null;
+	}
 	/// <summary>
 	/// Obtain information about a consecutive unmodified block of edits.
 	/// </summary>
