@@ -506,9 +506,10 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Scrolls a zero-based line to a third of the view unless it is already in view.
+		/// Scrolls a zero-based line to a third of the view unless it is already in view; with
+		/// syncOtherSide the other editor follows as for a user's scroll.
 		/// </summary>
-		private void ScrollLineIntoView(TextEditor editor, int zeroBasedLine)
+		private void ScrollLineIntoView(TextEditor editor, int zeroBasedLine, bool syncOtherSide = true)
 		{
 			GetVisibleLines(IsLeftEditor(editor), out int begin, out int end);
 			if (zeroBasedLine > begin && zeroBasedLine < end - 1)
@@ -516,7 +517,7 @@ namespace Diffinity
 			TextView view = editor.TextArea.TextView;
 			double lineHeight = view.DefaultLineHeight;
 			double visibleLines = view.ActualHeight / MathUtils.Max(lineHeight, 1);
-			ScrollToVerticalOffset(editor, (zeroBasedLine - visibleLines / 3) * lineHeight, false);
+			ScrollToVerticalOffset(editor, (zeroBasedLine - visibleLines / 3) * lineHeight, syncOtherSide);
 		}
 
 		// Thumbnail and splitter
@@ -693,8 +694,8 @@ namespace Diffinity
 			// UpdateEditSelectionFromCaretPosition also finds the block.
 			MoveCaret(LeftTextEditor, leftLength > 0 ? leftLine : leftLine - 1);
 			MoveCaret(RightTextEditor, rightLength > 0 ? rightLine : rightLine - 1);
-			ScrollLineIntoView(LeftTextEditor, leftLine);
-			ScrollLineIntoView(RightTextEditor, rightLine);
+			ScrollLineIntoView(LeftTextEditor, leftLine, syncOtherSide: false);
+			ScrollLineIntoView(RightTextEditor, rightLine, syncOtherSide: false);
 
 			Thumbnail.Update(true);
 			UpdateSplitter();
