@@ -416,7 +416,9 @@ namespace Diffinity
 
 		private void TextEditor_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			if (m_alignMarkerLine < 0 || IsLeftEditor((TextEditor)sender) == m_alignMarkerIsLeft)
+			// Only a click in the text picks the line; a pressed scrollbar holds the mouse, so the
+			// text area is not under it then.
+			if (m_alignMarkerLine < 0 || IsLeftEditor((TextEditor)sender) == m_alignMarkerIsLeft || !((TextEditor)sender).TextArea.IsMouseOver)
 				return;
 
 			int otherLine = ((TextEditor)sender).TextArea.Caret.Line - 1;
