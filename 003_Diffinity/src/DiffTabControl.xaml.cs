@@ -134,6 +134,9 @@ namespace Diffinity
 			Doc.Right.UpdateFilePathTextbox();
 
 			m_rediffTimer = new DispatcherTimer(TimeSpan.FromSeconds(0.25), DispatcherPriority.Background, RediffTimerCallback, Dispatcher);
+			// Unloading (the tab closed or hidden) stops it and Loaded starts it again; OnClose
+			// leaves it alone, as a later tab may still cancel the window close.
+			Unloaded += (sender, e) => m_rediffTimer.Stop();
 		}
 
 		// Property
@@ -1109,8 +1112,6 @@ namespace Diffinity
 					return false;
 			}
 
-			m_rediffTimer.Stop();
-			UnhookTextChanges();
 			return true;
 		}
 
