@@ -72,6 +72,13 @@ namespace Diffinity
 		private double m_lastTextChangeTime;
 
 		/// <summary>
+		/// Edits holding the first and last line of the changes since the last TextChanged, taken
+		/// before the line tables follow them; OnTextEdited adds them to the range above.
+		/// </summary>
+		private int m_changedFromEdit = int.MaxValue;
+		private int m_changedToEdit = -1;
+
+		/// <summary>
 		/// Offsets set by ScrollToVerticalOffset without syncing; the scroll event that reports them
 		/// is not passed on to the other editor.
 		/// </summary>
@@ -127,6 +134,9 @@ namespace Diffinity
 			Doc.Right.UpdateFilePathTextbox();
 
 			m_rediffTimer = new DispatcherTimer(TimeSpan.FromSeconds(0.25), DispatcherPriority.Background, RediffTimerCallback, Dispatcher);
+			// Unloading (the tab closed or hidden) stops it and Loaded starts it again; OnClose
+			// leaves it alone, as a later tab may still cancel the window close.
+			Unloaded += (sender, e) => m_rediffTimer.Stop();
 		}
 
 		// Property
@@ -237,6 +247,8 @@ namespace Diffinity
 
 			LeftTextEditor.TextChanged += LeftTextEditor_TextChanged;
 			RightTextEditor.TextChanged += RightTextEditor_TextChanged;
+			LeftTextEditor.Document.Changing += Document_Changing;
+			RightTextEditor.Document.Changing += Document_Changing;
 			m_leftLineTracker = new LineTracker(Doc.Left, true, this);
 			m_rightLineTracker = new LineTracker(Doc.Right, false, this);
 			LeftTextEditor.Document.LineTrackers.Add(m_leftLineTracker);
@@ -251,6 +263,8 @@ namespace Diffinity
 
 			LeftTextEditor.TextChanged -= LeftTextEditor_TextChanged;
 			RightTextEditor.TextChanged -= RightTextEditor_TextChanged;
+			LeftTextEditor.Document.Changing -= Document_Changing;
+			RightTextEditor.Document.Changing -= Document_Changing;
 			LeftTextEditor.Document.LineTrackers.Remove(m_leftLineTracker);
 			RightTextEditor.Document.LineTrackers.Remove(m_rightLineTracker);
 		}
@@ -258,28 +272,36 @@ namespace Diffinity
 		private void LeftTextEditor_TextChanged(object sender, EventArgs e)
 		{
 			Doc.Left.EditorDocumentChanged(sender, e);
-			OnTextEdited(true);
+			OnTextEdited();
 		}
 
 		private void RightTextEditor_TextChanged(object sender, EventArgs e)
 		{
 			Doc.Right.EditorDocumentChanged(sender, e);
-			OnTextEdited(false);
+			OnTextEdited();
+		}
+
+		private void Document_Changing(object sender, DocumentChangeEventArgs e)
+		{
+			var document = (TextDocument)sender;
+			ComparisonText text = document == LeftTextEditor.Document ? Doc.Left : Doc.Right;
+			m_changedFromEdit = Math.Min(m_changedFromEdit, text.GetEditIndex(document.GetLineByOffset(e.Offset).LineNumber - 1));
+			m_changedToEdit = Math.Max(m_changedToEdit, text.GetEditIndex(document.GetLineByOffset(e.Offset + e.RemovalLength).LineNumber - 1));
 		}
 
 		/// <summary>
-		/// Remembers the edit at the caret for the timed rediff and refreshes the dirty marks.
+		/// Remembers the edits the change touched for the timed rediff and refreshes the dirty marks.
 		/// </summary>
-		private void OnTextEdited(bool isLeft)
+		private void OnTextEdited()
 		{
 			m_lastTextChangeTime = TimeService.Wall;
 			if (Doc.TextNeedsRediff && Doc.InProgress == OperationInProgress.None && Doc.Edits.Count > 0)
 			{
-				TextEditor editor = isLeft ? LeftTextEditor : RightTextEditor;
-				int editIndex = (isLeft ? Doc.Left : Doc.Right).GetEditIndex(editor.TextArea.Caret.Line - 1);
-				m_rediffFromEdit = Math.Min(m_rediffFromEdit, editIndex);
-				m_rediffToEdit = Math.Max(m_rediffToEdit, editIndex);
+				m_rediffFromEdit = Math.Min(m_rediffFromEdit, m_changedFromEdit);
+				m_rediffToEdit = Math.Max(m_rediffToEdit, m_changedToEdit);
 			}
+			m_changedFromEdit = int.MaxValue;
+			m_changedToEdit = -1;
 
 			// m_wasDirty is what the header shows; UpdateDirtyVisuals updates the header.
 			if ((LeftTextIsDirty || RightTextIsDirty) != m_wasDirty)
@@ -406,7 +428,9 @@ namespace Diffinity
 
 		private void TextEditor_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			if (m_alignMarkerLine < 0 || IsLeftEditor((TextEditor)sender) == m_alignMarkerIsLeft)
+			// Only a click in the text picks the line; a pressed scrollbar holds the mouse, so the
+			// text area is not under it then.
+			if (m_alignMarkerLine < 0 || IsLeftEditor((TextEditor)sender) == m_alignMarkerIsLeft || !((TextEditor)sender).TextArea.IsMouseOver)
 				return;
 
 			int otherLine = ((TextEditor)sender).TextArea.Caret.Line - 1;
@@ -496,9 +520,10 @@ namespace Diffinity
 		}
 
 		/// <summary>
-		/// Scrolls a zero-based line to a third of the view unless it is already in view.
+		/// Scrolls a zero-based line to a third of the view unless it is already in view; with
+		/// syncOtherSide the other editor follows as for a user's scroll.
 		/// </summary>
-		private void ScrollLineIntoView(TextEditor editor, int zeroBasedLine)
+		private void ScrollLineIntoView(TextEditor editor, int zeroBasedLine, bool syncOtherSide = true)
 		{
 			GetVisibleLines(IsLeftEditor(editor), out int begin, out int end);
 			if (zeroBasedLine > begin && zeroBasedLine < end - 1)
@@ -506,7 +531,7 @@ namespace Diffinity
 			TextView view = editor.TextArea.TextView;
 			double lineHeight = view.DefaultLineHeight;
 			double visibleLines = view.ActualHeight / MathUtils.Max(lineHeight, 1);
-			ScrollToVerticalOffset(editor, (zeroBasedLine - visibleLines / 3) * lineHeight, false);
+			ScrollToVerticalOffset(editor, (zeroBasedLine - visibleLines / 3) * lineHeight, syncOtherSide);
 		}
 
 		// Thumbnail and splitter
@@ -683,8 +708,8 @@ namespace Diffinity
 			// UpdateEditSelectionFromCaretPosition also finds the block.
 			MoveCaret(LeftTextEditor, leftLength > 0 ? leftLine : leftLine - 1);
 			MoveCaret(RightTextEditor, rightLength > 0 ? rightLine : rightLine - 1);
-			ScrollLineIntoView(LeftTextEditor, leftLine);
-			ScrollLineIntoView(RightTextEditor, rightLine);
+			ScrollLineIntoView(LeftTextEditor, leftLine, syncOtherSide: false);
+			ScrollLineIntoView(RightTextEditor, rightLine, syncOtherSide: false);
 
 			Thumbnail.Update(true);
 			UpdateSplitter();
@@ -1099,8 +1124,6 @@ namespace Diffinity
 					return false;
 			}
 
-			m_rediffTimer.Stop();
-			UnhookTextChanges();
 			return true;
 		}
 
