@@ -3,8 +3,8 @@
  * byte-order mark. DetectEncoding reads up to 512 bytes and tries these in order: a byte-order
  * mark, an XML declaration's encoding, a UTF-8 byte pattern and two UTF-16 tests. If none succeeds
  * it falls back to the culture's ANSI code page, then code page 1252 for English cultures, then
- * Encoding.Default. Lookups by name and by number use two tables that GetAllEncodings fills once
- * from the code-pages provider, under one reader-writer lock; until then the tables are empty.
+ * Encoding.Default. Lookups by name and by number use two tables that the first lookup or
+ * GetAllEncodings fills once from the code-pages provider, under one reader-writer lock.
  */
 using System;
 using System.Collections.Generic;
@@ -138,8 +138,8 @@ namespace DiffCore
 
 			if (encoding == null)
 			{
-				// GetEncoding(int) only consults the table filled by GetAllEncodings, so before
-				// that call this yields null and the later fallbacks apply.
+				// GetEncoding(int) yields null for a code page the provider does not know, and
+				// the later fallbacks apply.
 				int ansiCodePage = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage;
 				if (ansiCodePage != 0)
 				{
@@ -461,7 +461,8 @@ namespace DiffCore
 
 		/// <summary>
 		/// The null check sits inside the write lock, so callers racing in from GetAllEncodings
-		/// fill the tables once. When two entries share a name, the later one wins.
+		/// or the GetEncoding lookups fill the tables once. When two entries share a name, the
+		/// later one wins.
 		/// </summary>
 		private static void RegisterAllEncodings()
 		{
@@ -498,6 +499,7 @@ namespace DiffCore
 
 		private static Encoding GetEncoding(int codePage)
 		{
+			if (s_allEncodings == null) { RegisterAllEncodings(); }
 			s_encodingsDictionariesLock.EnterReadLock();
 			try
 			{
@@ -515,6 +517,7 @@ namespace DiffCore
 		/// </summary>
 		private static Encoding GetEncoding(string str)
 		{
+			if (s_allEncodings == null) { RegisterAllEncodings(); }
 			s_encodingsDictionariesLock.EnterReadLock();
 			try
 			{

@@ -119,6 +119,8 @@ public class FileContentTests
     [InlineData("FFFE6100", 1200, 2, EncodingsUtils.HasBom.BomPresent)]
     [InlineData("61000D000A00", 1200, 0, EncodingsUtils.HasBom.BomMissing)]
     [InlineData("3C3F786D6C2076657273696F6E3D22312E302220656E636F64696E673D2249534F2D383835392D31223F3E0A3C612F3E", 28591, 0, EncodingsUtils.HasBom.NotApplicable)]
+    [InlineData("636166E9", 1252, 0, EncodingsUtils.HasBom.NotApplicable)]
+    [InlineData("3C3F786D6C2076657273696F6E3D22312E302220656E636F64696E673D2277696E646F77732D31323532223F3E0A3C613E636166E93C2F613E", 1252, 0, EncodingsUtils.HasBom.NotApplicable)]
     public void E4_DetectEncoding(string hex, int codePage, int preambleLength, EncodingsUtils.HasBom hasBom)
     {
         var path = TempFile(Convert.FromHexString(hex));
