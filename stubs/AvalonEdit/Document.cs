@@ -39,8 +39,8 @@ namespace ICSharpCode.AvalonEdit.Document
 	/// <summary>
 	/// Told about every change to a document's lines. For a change, the line holding its start is
 	/// kept (SetLineLength), the following lines it spans are removed one by one (each while it is
-	/// the line right after the kept one), and new lines are inserted after it in order. Setting
-	/// the whole Text calls RebuildDocument instead. ChangeComplete follows every change.
+	/// the line right after the kept one), and new lines are inserted after it in order. A change
+	/// covering the whole text calls RebuildDocument instead. ChangeComplete follows every change.
 	/// </summary>
 	public interface ILineTracker
 	{
@@ -128,7 +128,7 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		public void Remove(int offset, int length) => Replace(offset, length, "");
 
-		public void Replace(int offset, int length, string text) => Change(offset, length, text ?? "", false);
+		public void Replace(int offset, int length, string text) => Change(offset, length, text ?? "", offset == 0 && length == m_text.Length);
 
 		/// <summary>Groups changes into one undo step and one TextChanged; calls nest.</summary>
 		public void BeginUpdate()
