@@ -348,6 +348,7 @@ namespace ICSharpCode.AvalonEdit.Editing
 				Selection = new Selection(m_document, 0, m_document.TextLength);
 				Caret.Offset = m_document.TextLength;
 			}));
+			CommandBindings.Add(new CommandBinding(ApplicationCommands.Delete, (s, e) => Delete(Key.Delete), (s, e) => e.CanExecute = !IsReadOnly));
 		}
 
 		public TextView TextView { get; }
@@ -450,27 +451,34 @@ namespace ICSharpCode.AvalonEdit.Editing
 					break;
 				case Key.Back when !IsReadOnly:
 				case Key.Delete when !IsReadOnly:
-					if (m_selection == null)
-					{
-						// A line ending is removed whole.
-						DocumentLine line = m_document.GetLineByOffset(offset);
-						if (e.Key == Key.Back && offset > 0)
-						{
-							DocumentLine before = offset == line.Offset ? m_document.GetLineByNumber(line.LineNumber - 1) : line;
-							int length = offset == line.Offset ? before.DelimiterLength : 1;
-							Selection = new Selection(m_document, offset - length, length);
-						}
-						else if (e.Key == Key.Delete && offset < m_document.TextLength)
-							Selection = new Selection(m_document, offset, offset == line.EndOffset ? line.DelimiterLength : 1);
-					}
-					if (m_selection != null)
-						ReplaceSelection("");
+					Delete(e.Key);
 					break;
 				default:
 					return;
 			}
 			TextView.MakeVisible(Caret.Line);
 			e.Handled = true;
+		}
+
+		/// <summary>Removes the selection, or else the character before (Back) or after (Delete) the caret.</summary>
+		private void Delete(Key key)
+		{
+			int offset = Caret.Offset;
+			if (m_selection == null)
+			{
+				// A line ending is removed whole.
+				DocumentLine line = m_document.GetLineByOffset(offset);
+				if (key == Key.Back && offset > 0)
+				{
+					DocumentLine before = offset == line.Offset ? m_document.GetLineByNumber(line.LineNumber - 1) : line;
+					int length = offset == line.Offset ? before.DelimiterLength : 1;
+					Selection = new Selection(m_document, offset - length, length);
+				}
+				else if (key == Key.Delete && offset < m_document.TextLength)
+					Selection = new Selection(m_document, offset, offset == line.EndOffset ? line.DelimiterLength : 1);
+			}
+			if (m_selection != null)
+				ReplaceSelection("");
 		}
 
 		protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
