@@ -111,6 +111,7 @@ namespace Diffinity
 				editor.TextArea.TextView.VisualLinesChanged += TextView_VisualLinesChanged;
 				editor.TextArea.Caret.PositionChanged += Caret_PositionChanged;
 				editor.TextArea.SelectionChanged += TextArea_SelectionChanged;
+				editor.TextArea.MouseDoubleClick += TextArea_SelectionChanged;
 				editor.GotKeyboardFocus += TextEditor_GotKeyboardFocus;
 				editor.PreviewMouseLeftButtonUp += TextEditor_PreviewMouseLeftButtonUp;
 				editor.SizeChanged += TextEditor_SizeChanged;
@@ -372,12 +373,14 @@ namespace Diffinity
 
 		/// <summary>
 		/// With selection highlighting on, a one-line selection becomes the highlighted string, on
-		/// its own side only when SelectionHighlightingSeparation is set.
+		/// its own side only when SelectionHighlightingSeparation is set. Text-selection mode takes
+		/// every selection change, Double-click mode only a double click (e is then its
+		/// MouseButtonEventArgs), which has selected the word.
 		/// </summary>
 		private void TextArea_SelectionChanged(object sender, EventArgs e)
 		{
 			SettingsData s = (Application.Current as App).Settings;
-			if (!s.SelectionHighlightingOnSelectionChanged)
+			if (s.SelectionHighlightingOnSelectionChanged == (e is MouseButtonEventArgs))
 				return;
 
 			bool isLeft = sender == LeftTextEditor.TextArea;

@@ -285,9 +285,38 @@ namespace ICSharpCode.AvalonEdit.Rendering
 			TextArea.Selection = null;
 			m_selectionAnchor = GetOffsetFromPoint(e.GetPosition(this));
 			TextArea.Caret.Offset = m_selectionAnchor;
-			CaptureMouse();
+			if (e.ClickCount == 2)
+				SelectWord(m_selectionAnchor);
+			else
+				CaptureMouse();
 			e.Handled = true;
 		}
+
+		/// <summary>
+		/// Selects the run of one character class holding the character at offset; at the end of a
+		/// word or of the line, the run before it.
+		/// </summary>
+		private void SelectWord(int offset)
+		{
+			DocumentLine line = m_document.GetLineByOffset(offset);
+			string text = m_document.GetText(line.Offset, line.Length);
+			int start = offset - line.Offset;
+			if (start == text.Length || (start > 0 && TextUtilities.GetCharacterClass(text[start]) != CharacterClass.IdentifierPart &&
+				TextUtilities.GetCharacterClass(text[start - 1]) == CharacterClass.IdentifierPart))
+				--start;
+			if (start < 0)
+				return;
+			int end = start + 1;
+			while (start > 0 && !IsWordBorder(text, start))
+				--start;
+			while (end < text.Length && !IsWordBorder(text, end))
+				++end;
+			TextArea.Selection = new Selection(m_document, line.Offset + start, end - start);
+			TextArea.Caret.Offset = line.Offset + end;
+		}
+
+		private static bool IsWordBorder(string text, int index) =>
+			TextUtilities.StopBetweenCharacters(CaretPositioningMode.WordBorder, TextUtilities.GetCharacterClass(text[index - 1]), TextUtilities.GetCharacterClass(text[index]), text[index - 1], text[index]);
 
 		/// <summary>Dragging selects from the pressed offset to the pointer.</summary>
 		protected override void OnMouseMove(MouseEventArgs e)
