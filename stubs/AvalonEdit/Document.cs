@@ -71,7 +71,6 @@ namespace ICSharpCode.AvalonEdit.Document
 			m_lines.AddRange(ParseLines(m_text, 0, m_text.Length, 0, true));
 		}
 
-		public event EventHandler<DocumentChangeEventArgs> Changing;
 		public event EventHandler<DocumentChangeEventArgs> Changed;
 		/// <summary>Raised after a change, or once at the end of an update that changed the text.</summary>
 		public event EventHandler TextChanged;
@@ -125,8 +124,6 @@ namespace ICSharpCode.AvalonEdit.Document
 		}
 
 		public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-		public void Remove(int offset, int length) => Replace(offset, length, "");
 
 		public void Replace(int offset, int length, string text) => Change(offset, length, text ?? "", offset == 0 && length == m_text.Length);
 
@@ -211,7 +208,6 @@ namespace ICSharpCode.AvalonEdit.Document
 			if (length == 0 && text.Length == 0)
 				return;
 			var e = new DocumentChangeEventArgs(offset, m_text.Substring(offset, length), text);
-			Changing?.Invoke(this, e);
 
 			// Old lines first..last are replaced by the lines parsed from the changed region.
 			int first = LineIndexAt(offset);

@@ -140,8 +140,6 @@ namespace ICSharpCode.AvalonEdit
 			TextArea.Caret.Offset = start + length;
 		}
 
-		public void SelectAll() => Select(0, Document.TextLength);
-
 		public bool CanUndo => Document.UndoStack.CanUndo;
 		public bool CanRedo => Document.UndoStack.CanRedo;
 		public bool Undo() => Document.UndoStack.Undo();
@@ -519,14 +517,8 @@ namespace ICSharpCode.AvalonEdit.Editing
 
 namespace ICSharpCode.AvalonEdit.Folding
 {
-	/// <summary>Holds a document's foldings; this stand-in folds nothing.</summary>
+	/// <summary>Nothing folds in this stand-in; the type keeps the namespace that WhitespaceUtils uses.</summary>
 	public sealed class FoldingManager
 	{
-		public FoldingManager(TextDocument document)
-		{
-			Document = document;
-		}
-
-		public TextDocument Document { get; }
 	}
 }

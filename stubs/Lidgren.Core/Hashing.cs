@@ -38,8 +38,6 @@ namespace Lidgren.Core
 		}
 
 		public void Add(int value) => Add((ulong)(uint)value);
-		public void Add(ushort value) => Add((ulong)value);
-		public void Add(byte value) => Add((ulong)value);
 		public void Add(bool value) => Add(value ? 1ul : 0ul);
 
 		/// <summary>
