@@ -15,8 +15,6 @@ public static class CharacterSlider
 
     public static void Run(string left, string right, FastList<StringEdit> edits)
     {
-        if (edits == null)
-            return;
         for (int i = 1; i < edits.Count - 1; i++)
         {
             StringEdit edit = edits[i];

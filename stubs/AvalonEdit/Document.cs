@@ -90,14 +90,11 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		public DocumentLine GetLineByNumber(int number)
 		{
-			if (number < 1 || number > m_lines.Count)
-				throw new ArgumentOutOfRangeException(nameof(number), number, "Value must be between 1 and " + m_lines.Count);
 			return m_lines[number - 1];
 		}
 
 		public DocumentLine GetLineByOffset(int offset)
 		{
-			CheckOffset(offset);
 			return m_lines[LineIndexAt(offset)];
 		}
 
@@ -112,14 +109,11 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		public string GetText(int offset, int length)
 		{
-			CheckRange(offset, length);
 			return m_text.Substring(offset, length);
 		}
 
 		public char GetCharAt(int offset)
 		{
-			if (offset < 0 || offset >= m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(offset));
 			return m_text[offset];
 		}
 
@@ -148,19 +142,6 @@ namespace ICSharpCode.AvalonEdit.Document
 		}
 
 		internal bool IsInUpdate => m_updateDepth > 0;
-
-		private void CheckOffset(int offset)
-		{
-			if (offset < 0 || offset > m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(offset), offset, "Value must be between 0 and " + m_text.Length);
-		}
-
-		private void CheckRange(int offset, int length)
-		{
-			CheckOffset(offset);
-			if (length < 0 || offset + length > m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(length), length, "Range must end within the text");
-		}
 
 		/// <summary>Index of the line whose text or delimiter holds offset (the last line for the end).</summary>
 		private int LineIndexAt(int offset)
@@ -204,7 +185,6 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		private void Change(int offset, int length, string text, bool wholeText)
 		{
-			CheckRange(offset, length);
 			if (length == 0 && text.Length == 0)
 				return;
 			var e = new DocumentChangeEventArgs(offset, m_text.Substring(offset, length), text);

@@ -76,8 +76,6 @@ namespace Lidgren.Core
 
 		public void Insert(int index, ref T item)
 		{
-			if ((uint)index > (uint)m_count)
-				throw new ArgumentOutOfRangeException(nameof(index));
 			EnsureCapacity(m_count + 1);
 			Array.Copy(m_items, index, m_items, index + 1, m_count - index);
 			m_items[index] = item;
@@ -86,8 +84,6 @@ namespace Lidgren.Core
 
 		public void InsertRange(int index, ReadOnlySpan<T> items)
 		{
-			if ((uint)index > (uint)m_count)
-				throw new ArgumentOutOfRangeException(nameof(index));
 			EnsureCapacity(m_count + items.Length);
 			Array.Copy(m_items, index, m_items, index + items.Length, m_count - index);
 			items.CopyTo(new Span<T>(m_items, index, items.Length));
@@ -101,8 +97,6 @@ namespace Lidgren.Core
 
 		public void RemoveRange(int index, int count)
 		{
-			if (index < 0 || count < 0 || index + count > m_count)
-				throw new ArgumentOutOfRangeException(nameof(index));
 			Array.Copy(m_items, index + count, m_items, index, m_count - index - count);
 			m_count -= count;
 			if (RuntimeHelpers.IsReferenceOrContainsReferences<T>())
@@ -114,8 +108,6 @@ namespace Lidgren.Core
 		/// </summary>
 		public T Pop()
 		{
-			if (m_count == 0)
-				throw new InvalidOperationException("List is empty");
 			T retval = m_items[--m_count];
 			if (RuntimeHelpers.IsReferenceOrContainsReferences<T>())
 				m_items[m_count] = default!;
