@@ -39,8 +39,8 @@ namespace ICSharpCode.AvalonEdit.Document
 	/// <summary>
 	/// Told about every change to a document's lines. For a change, the line holding its start is
 	/// kept (SetLineLength), the following lines it spans are removed one by one (each while it is
-	/// the line right after the kept one), and new lines are inserted after it in order. Setting
-	/// the whole Text calls RebuildDocument instead. ChangeComplete follows every change.
+	/// the line right after the kept one), and new lines are inserted after it in order. A change
+	/// covering the whole text calls RebuildDocument instead. ChangeComplete follows every change.
 	/// </summary>
 	public interface ILineTracker
 	{
@@ -71,7 +71,6 @@ namespace ICSharpCode.AvalonEdit.Document
 			m_lines.AddRange(ParseLines(m_text, 0, m_text.Length, 0, true));
 		}
 
-		public event EventHandler<DocumentChangeEventArgs> Changing;
 		public event EventHandler<DocumentChangeEventArgs> Changed;
 		/// <summary>Raised after a change, or once at the end of an update that changed the text.</summary>
 		public event EventHandler TextChanged;
@@ -91,14 +90,11 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		public DocumentLine GetLineByNumber(int number)
 		{
-			if (number < 1 || number > m_lines.Count)
-				throw new ArgumentOutOfRangeException(nameof(number), number, "Value must be between 1 and " + m_lines.Count);
 			return m_lines[number - 1];
 		}
 
 		public DocumentLine GetLineByOffset(int offset)
 		{
-			CheckOffset(offset);
 			return m_lines[LineIndexAt(offset)];
 		}
 
@@ -113,22 +109,17 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		public string GetText(int offset, int length)
 		{
-			CheckRange(offset, length);
 			return m_text.Substring(offset, length);
 		}
 
 		public char GetCharAt(int offset)
 		{
-			if (offset < 0 || offset >= m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(offset));
 			return m_text[offset];
 		}
 
 		public void Insert(int offset, string text) => Replace(offset, 0, text);
 
-		public void Remove(int offset, int length) => Replace(offset, length, "");
-
-		public void Replace(int offset, int length, string text) => Change(offset, length, text ?? "", false);
+		public void Replace(int offset, int length, string text) => Change(offset, length, text ?? "", offset == 0 && length == m_text.Length);
 
 		/// <summary>Groups changes into one undo step and one TextChanged; calls nest.</summary>
 		public void BeginUpdate()
@@ -151,19 +142,6 @@ namespace ICSharpCode.AvalonEdit.Document
 		}
 
 		internal bool IsInUpdate => m_updateDepth > 0;
-
-		private void CheckOffset(int offset)
-		{
-			if (offset < 0 || offset > m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(offset), offset, "Value must be between 0 and " + m_text.Length);
-		}
-
-		private void CheckRange(int offset, int length)
-		{
-			CheckOffset(offset);
-			if (length < 0 || offset + length > m_text.Length)
-				throw new ArgumentOutOfRangeException(nameof(length), length, "Range must end within the text");
-		}
 
 		/// <summary>Index of the line whose text or delimiter holds offset (the last line for the end).</summary>
 		private int LineIndexAt(int offset)
@@ -207,11 +185,9 @@ namespace ICSharpCode.AvalonEdit.Document
 
 		private void Change(int offset, int length, string text, bool wholeText)
 		{
-			CheckRange(offset, length);
 			if (length == 0 && text.Length == 0)
 				return;
 			var e = new DocumentChangeEventArgs(offset, m_text.Substring(offset, length), text);
-			Changing?.Invoke(this, e);
 
 			// Old lines first..last are replaced by the lines parsed from the changed region.
 			int first = LineIndexAt(offset);
