@@ -71,6 +71,7 @@ namespace ICSharpCode.AvalonEdit.Document
 			m_lines.AddRange(ParseLines(m_text, 0, m_text.Length, 0, true));
 		}
 
+		public event EventHandler<DocumentChangeEventArgs> Changing;
 		public event EventHandler<DocumentChangeEventArgs> Changed;
 		/// <summary>Raised after a change, or once at the end of an update that changed the text.</summary>
 		public event EventHandler TextChanged;
@@ -188,6 +189,7 @@ namespace ICSharpCode.AvalonEdit.Document
 			if (length == 0 && text.Length == 0)
 				return;
 			var e = new DocumentChangeEventArgs(offset, m_text.Substring(offset, length), text);
+			Changing?.Invoke(this, e);
 
 			// Old lines first..last are replaced by the lines parsed from the changed region.
 			int first = LineIndexAt(offset);
