@@ -49,7 +49,9 @@ namespace Diffinity
         /// </summary>
         public bool ContainsLeftReference()
         {
-            return Command.Contains("{%l}") || Arguments.Contains("{%lf}");
+            return Command.Contains("{%l}") || Arguments.Contains("{%l}") ||
+            Command.Contains("{%lp}") || Arguments.Contains("{%lp}") ||
+            Command.Contains("{%lf}") || Arguments.Contains("{%lf}");
         }
 
         /// <summary>
@@ -58,7 +60,9 @@ namespace Diffinity
         /// </summary>
         public bool ContainsRightReference()
         {
-            return Command.Contains("{%r}") || Arguments.Contains("{%rf}");
+            return Command.Contains("{%r}") || Arguments.Contains("{%r}") ||
+            Command.Contains("{%rp}") || Arguments.Contains("{%rp}") ||
+            Command.Contains("{%rf}") || Arguments.Contains("{%rf}");
         }
 
         /// <summary>
