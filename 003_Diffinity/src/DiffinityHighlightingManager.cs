@@ -111,8 +111,11 @@ namespace Diffinity
                                 // Otherwise it would compare the new list with itself and never
                                 // report a change.
                                 CheckForChanges(localFilename, extensions);
-                                m_fileToMappings[localFilename] = extensions.ToList();
-                                m_fileToName[localFilename] = name;
+                                lock (m_fileToMappings)
+                                {
+                                    m_fileToMappings[localFilename] = extensions.ToList();
+                                    m_fileToName[localFilename] = name;
+                                }
                             }
                         }
                     }
@@ -131,7 +134,10 @@ namespace Diffinity
         {
             bool changed = false;
             List<string> lazyHighlightMappings;
-            if (m_fileToMappings.TryGetValue(filename, out lazyHighlightMappings))
+            bool found;
+            lock (m_fileToMappings)
+                found = m_fileToMappings.TryGetValue(filename, out lazyHighlightMappings);
+            if (found)
             {
                 if (lazyHighlightMappings.Count != extensions.Count)
                     changed = true;
@@ -191,6 +197,7 @@ namespace Diffinity
         {
             var values = new List<string>(m_fileToMappings.Count);
             var sb = new StringBuilder(128);
+            lock (m_fileToMappings)
             foreach (var kvp in m_fileToMappings)
             {
                 var filename = kvp.Key;
@@ -274,8 +281,11 @@ namespace Diffinity
         /// </summary>
         internal void RegisterHighlighting(string name, string[] extensions, string filename)
         {
-            m_fileToMappings[filename] = extensions.ToList();
-            m_fileToName[filename] = name;
+            lock (m_fileToMappings)
+            {
+                m_fileToMappings[filename] = extensions.ToList();
+                m_fileToName[filename] = name;
+            }
             RegisterHighlighting(name, extensions, new LazyHighlightingDefinition(name, filename));
         }
 
@@ -295,8 +305,11 @@ namespace Diffinity
                     IList<string> extensions;
                     var ret = HighlightingLoader.Load(reader, ICSharpCode.AvalonEdit.Highlighting.HighlightingManager.Instance, out name, out extensions);
                     CheckForChanges(resourceName, extensions);
-                    m_fileToMappings[resourceName] = extensions.ToList();
-                    m_fileToName[resourceName] = name;
+                    lock (m_fileToMappings)
+                    {
+                        m_fileToMappings[resourceName] = extensions.ToList();
+                        m_fileToName[resourceName] = name;
+                    }
                     return ret;
                 }
             }
@@ -304,8 +317,10 @@ namespace Diffinity
 
         string m_filesBasePath;
         /// <summary>
-        /// Both dictionaries ignore case and are always written together. GetCacheValue relies on
-        /// this when it looks up m_fileToName with every key from m_fileToMappings.
+        /// Both dictionaries ignore case and are always written together under a lock on
+        /// m_fileToMappings, since the background loader writes them while the UI thread reads.
+        /// GetCacheValue relies on this when it looks up m_fileToName with every key from
+        /// m_fileToMappings.
         /// </summary>
         Dictionary<string, List<string>> m_fileToMappings = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> m_fileToName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
