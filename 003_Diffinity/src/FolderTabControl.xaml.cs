@@ -224,8 +224,10 @@ namespace Diffinity
 			PathsListView.ContextMenu = new FolderCompareItemContextMenu(this);
 			// Ticks every 0.5 s on this control's dispatcher and starts at once, before the
 			// control is loaded; RefreshTimerCallback decides whether a tick does any work.
+			// Unloading (the tab closed or hidden) stops it and Loaded starts it again.
 			m_refreshViewTimer = new DispatcherTimer(TimeSpan.FromSeconds(0.5), DispatcherPriority.Normal, RefreshTimerCallback, Dispatcher);
 			m_refreshViewTimer.Start();
+			Unloaded += (sender, e) => m_refreshViewTimer.Stop();
 
 			// Built after InitializeComponent because the text blocks exist only from then on; the
 			// order must match s_showButNames.
@@ -268,6 +270,7 @@ namespace Diffinity
 				ReloadList();
 			}
 
+			m_refreshViewTimer.Start();
 			UpdateHeaderText();
 			UpdateNextPreviousButtons();
 			app.Win.UpdateNotificationArea();
@@ -279,12 +282,14 @@ namespace Diffinity
 		/// </summary>
 		public bool OnClose()
 		{
-			// Signals the running comparison to stop; returning true lets the tab close without
-			// further checks.
+			// Signals the running comparison and content search to stop; returning true lets the
+			// tab close without further checks. A later refresh starts the search again if the
+			// tab stays open.
 			if (m_comparison != null)
 			{
 				m_comparison.CancelRequested = true;
 			}
+			StartContentFiltering(string.Empty, false);
 
 			return true;
 		}
