@@ -1,7 +1,7 @@
 /*
  * Receives AvalonEdit's per-line notifications for one side of a comparison and replays them on
  * ComparisonText once the edit finishes. During a change, inserted and removed line indexes and
- * lines whose length changed are buffered. ChangeComplete then applies inserts before removals,
+ * lines whose length changed are buffered. ChangeComplete then applies removals before inserts,
  * repaints both editors' backgrounds, the splitter and the thumbnail, and recomputes column widths
  * for changed lines. The line-count hooks always notify the owner first, and most hooks skip their
  * work while the comparison document reports an operation in progress.
@@ -119,19 +119,20 @@ namespace Diffinity
 
             if (m_linesAdded.Count > 0 || m_linesRemoved.Count > 0)
             {
-                // All inserts are applied before any removals, each list in the order the hooks
+                // All removals are applied before any inserts, as the editor reports a replace's
+                // removed lines before its inserted ones, each list in the order the hooks
                 // recorded them.
-                foreach (int added in m_linesAdded.ReadOnlySpan)
-                {
-                    m_text.LineInserted(added);
-                }
-                m_linesAdded.Clear();
-
                 foreach (int removed in m_linesRemoved.ReadOnlySpan)
                 {
                     m_text.LineRemoved(removed);
                 }
                 m_linesRemoved.Clear();
+
+                foreach (int added in m_linesAdded.ReadOnlySpan)
+                {
+                    m_text.LineInserted(added);
+                }
+                m_linesAdded.Clear();
 
                 m_owner.LeftTextEditor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
                 m_owner.RightTextEditor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
