@@ -32,8 +32,8 @@ namespace Diffinity
 		private const string s_contextMenuDirectoryRegKeyLeft = "Directory\\shell\\Diffinity - set as left";
 		private const string s_contextMenuDirectoryRegKeyRight = "Directory\\shell\\Diffinity - set as right";
 		/// <summary>
-		/// Explorer replaces %1 with the clicked path, so the command becomes the exe path followed
-		/// by the quoted item, an empty quoted argument and a side keyword.
+		/// Explorer replaces %1 with the clicked path, so the command becomes the quoted exe path
+		/// followed by the quoted item, an empty quoted argument and a side keyword.
 		/// </summary>
 		private const string s_contextMenuCommandSuffixLeft = " \"%1\" \"\" leftside";
 		private const string s_contextMenuCommandSuffixRight = " \"%1\" \"\" rightside";
@@ -276,7 +276,7 @@ namespace Diffinity
 				// set the command to execute
 				using (var subKey = key.CreateSubKey("Command"))
 				{
-					subKey.SetValue("", appPath + (left ? s_contextMenuCommandSuffixLeft : s_contextMenuCommandSuffixRight));
+					subKey.SetValue("", "\"" + appPath + "\"" + (left ? s_contextMenuCommandSuffixLeft : s_contextMenuCommandSuffixRight));
 				}
 			}
 		}
@@ -296,7 +296,7 @@ namespace Diffinity
 				{
 					string appPath = AppPathWithExe.Replace('/', '\\');
 
-					string test = appPath + (left ? s_contextMenuCommandSuffixLeft : s_contextMenuCommandSuffixRight);
+					string test = "\"" + appPath + "\"" + (left ? s_contextMenuCommandSuffixLeft : s_contextMenuCommandSuffixRight);
 					// The default value is compared ignoring case, so a path that differs only in
 					// letter case still matches.
 					string? value = key.GetValue("", "") as string;
