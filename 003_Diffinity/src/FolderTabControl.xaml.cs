@@ -602,6 +602,7 @@ namespace Diffinity
 						// within about a second.
 						RefreshDefaultView(1d);
 						// A match on the left side skips reading the right file.
+						++done;
 						continue;
 					}
 				}
@@ -627,6 +628,7 @@ namespace Diffinity
 					{
 						item.IsContentFilterMatch = true;
 						RefreshDefaultView(2d);
+						++done;
 						continue;
 					}
 				}
@@ -729,7 +731,6 @@ namespace Diffinity
 			{
 				int numRead = 0;
 				int findIndex = 0;
-				byte firstByteStart = findBytes[0];
 				byte findByte = findBytes[0];
 				while ((numRead = stream.Read(scratch, 0, scratch.Length)) > 0)
 				{
@@ -744,16 +745,15 @@ namespace Diffinity
 
 							findByte = findBytes[findIndex];
 						}
-						else if (newByte == firstByteStart)
-						{
-							// The findByte was not found but the start
-							findIndex = 1;
-							findByte = findBytes[1];
-						}
 						else
 						{
-							findByte = firstByteStart;
-							findIndex = 0;
+							// Falls back to the longest start of findBytes that ends with this
+							// byte, so "aab" is still found in "aaab".
+							int k = findIndex;
+							while (k > 0 && !(findBytes[k - 1] == newByte && findBytes.AsSpan(0, k - 1).SequenceEqual(findBytes.AsSpan(findIndex - k + 1, k - 1))))
+								--k;
+							findIndex = k;
+							findByte = findBytes[findIndex];
 						}
 					}
 				}
