@@ -322,7 +322,7 @@ namespace Diffinity
 			{
 				try
 				{
-					RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
+					using RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
 					if (rk != null)
 						return (string)rk.GetValue(key)!;
 				}
@@ -518,6 +518,8 @@ namespace Diffinity
 			// Walks up the visual tree one parent per call and stops at the first Window; the
 			// starting object itself is not tested.
 			DependencyObject parentObject = VisualTreeHelper.GetParent(child);
+			if (parentObject == null)
+				return null;
 			if (parentObject is Window w)
 				return w;
 
