@@ -373,6 +373,7 @@ namespace Diffinity
                 }
                 catch (Exception)
                 {
+                    m_isShowingExceptionDialog = false;
                 }
                 // Marking the exception handled keeps the dispatcher and the app running.
                 e.Handled = true;
