@@ -182,9 +182,9 @@ namespace Diffinity
 
         /// <summary>
         /// Opens each path with its shell-associated program. When the shell raises a
-        /// Win32Exception with this particular error code, it falls back to the Windows Open With
-        /// dialog through rundll32. Any other failure, including a failed fallback, is ignored for
-        /// that path.
+        /// Win32Exception for a missing association (ERROR_NO_ASSOCIATION, 1155), it falls back to
+        /// the Windows Open With dialog through rundll32. Any other failure, including a failed
+        /// fallback, is ignored for that path.
         /// </summary>
         protected void OpenFilesWithAssociatedApp_Click(object sender, RoutedEventArgs e)
         {
@@ -197,7 +197,7 @@ namespace Diffinity
                 }
                 catch (System.ComponentModel.Win32Exception ex)
                 {
-                    if (ex.ErrorCode == -2147467259)
+                    if (ex.NativeErrorCode == 1155)
                     {
                         try 
                         {
