@@ -31,8 +31,9 @@ internal class SlotAllocator
     public SlotAllocator(int maxSlots)
     {
         m_maxSlots = maxSlots;
-        // With maxSlots 3 the mask is 0b111, so slots 0 to 2 start free.
-        m_allFreeMask = (1UL << maxSlots) - 1UL;
+        // With maxSlots 3 the mask is 0b111, so slots 0 to 2 start free; 64 slots fill the mask,
+        // as a shift by 64 would wrap to a shift by 0.
+        m_allFreeMask = maxSlots >= 64 ? ulong.MaxValue : (1UL << maxSlots) - 1UL;
         m_free = m_allFreeMask;
     }
 

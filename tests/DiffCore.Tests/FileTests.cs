@@ -163,6 +163,16 @@ public class FileContentTests
     }
 
     [Theory]
+    [InlineData(3)]
+    [InlineData(64)]
+    public void SlotAllocatorStartsAllFree(int maxSlots)
+    {
+        var type = typeof(BinaryDetection).Assembly.GetType("DiffCore.SlotAllocator");
+        var allocator = Activator.CreateInstance(type, maxSlots);
+        Assert.True((bool)type.GetProperty("AnyFree").GetValue(allocator));
+    }
+
+    [Theory]
     [InlineData("00010203", true)]
     [InlineData("68656C6C6F0A", false)]
     [InlineData("FFFE680069000A00", false)]
