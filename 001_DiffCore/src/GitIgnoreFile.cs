@@ -4,7 +4,7 @@
  * negation and splits at the last '/'. MakeFileMatch and MakeDirMatch then reduce each part to the
  * simplest match kind that expresses it, parsing a glob only when wildcards remain. Directory
  * patterns anchored to the file's folder are prefixed with that folder's full path, which is also
- * kept in m_basePath.
+ * kept in m_basePath; a lone leading '/' anchors a name to that folder alone.
  */
 using System;
 using System.IO;
@@ -79,7 +79,8 @@ namespace DiffCore
 					else
 					{
 						filePart = line.Slice( lastSlash + 1 );
-						dirPart = line.Slice( 0, lastSlash );
+						// "/name" keeps its slash as the directory part, anchoring it to this file's folder
+						dirPart = line.Slice( 0, lastSlash == 0 ? 1 : lastSlash );
 					}
 
 					var rule = new GitRule();
@@ -224,7 +225,8 @@ namespace DiffCore
 
 				// no slash? We ignore, and build a directory to ignore always
 				// has a slash? We build a directory to ignore always
-				matchPattern = "/" + dirPart.ToString() + "/";
+				// a lone "/" becomes "//", which only this file's own folder matches
+				matchPattern = "/" + dirPart.TrimStart( '/' ).ToString() + "/";
 				matchType = GitMatchType.MatchAnywhere;
 				return;
 			}

@@ -142,10 +142,12 @@ public class FileContentTests
     [InlineData("x.cs", false)]
     [InlineData("sub/Bin/Debug/x.dll", true)]
     [InlineData("sub/obj/x.cs", true)]
+    [InlineData("top.txt", true)]
+    [InlineData("sub/top.txt", false)]
     public void E5_GitIgnoreMatching(string relativePath, bool ignored)
     {
         var dir = Directory.CreateTempSubdirectory("diffcore").FullName;
-        File.WriteAllText(Path.Combine(dir, ".gitignore"), "# comment\n*.log\n!keep.log\nbuild/\ndocs/api/\ntemp?.txt\n[Bb]in/\nobj\n");
+        File.WriteAllText(Path.Combine(dir, ".gitignore"), "# comment\n*.log\n!keep.log\nbuild/\ndocs/api/\ntemp?.txt\n[Bb]in/\nobj\n/top.txt\n");
         var ignore = GitIgnoreFile.Create(Path.Combine(dir, ".gitignore"));
         Assert.Equal(ignored, ignore.IsMatch(Path.Combine(dir, relativePath)));
         Directory.Delete(dir, true);
