@@ -344,12 +344,12 @@ namespace DiffCore
 
 		private void WaitForCompletion()
 		{
-			// Polls every millisecond until every worker has decremented m_threadsRunning, or
-			// until a cancel is seen.
+			// Polls every millisecond until every worker has decremented m_threadsRunning; a
+			// cancel is left for the workers to see, which then empty the queue and exit.
 			do
 			{
 				Thread.Sleep(1);
-			} while (Volatile.Read(ref m_threadsRunning) != 0 && CancelRequested == false);
+			} while (Volatile.Read(ref m_threadsRunning) != 0);
 			PrintDebugStatistics();
 			CancelRequested = false;
 		}
@@ -840,11 +840,20 @@ namespace DiffCore
 
 				var dirs = dinfo.EnumerateDirectories();
 				dirBuf.Clear();
-				foreach (var item in dirs)
+				try
 				{
-					// ignore (symbolic) links pointing elsewhere
-					if ((item.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint)
-						dirBuf.Add(item);
+					foreach (var item in dirs)
+					{
+						// ignore (symbolic) links pointing elsewhere
+						if ((item.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint)
+							dirBuf.Add(item);
+					}
+				}
+				catch (UnauthorizedAccessException)
+				{
+					// A folder that cannot be read is skipped with its files and subfolders, as
+					// in FolderUtils.GetFilesRecurse.
+					continue;
 				}
 
 				// Subfolders are enqueued before files are listed, so other threads can start on

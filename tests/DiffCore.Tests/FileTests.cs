@@ -102,6 +102,19 @@ public class FolderCompareTests : IDisposable
         Assert.Equal(FolderItemDifference.Excluded, items["skip.log"].Difference);
         Assert.Equal(FolderItemDifference.Excluded, items["ignored.tmp"].Difference);
     }
+
+    [Fact]
+    public void CancelStopsTheWorkers()
+    {
+        for (int i = 0; i < 100; i++) { Write("L", i + ".txt", "a\n"); Write("R", i + ".txt", "a\n"); }
+        var compare = new FolderCompare<Item>(new DiffRules(), Path.Combine(m_root, "L"), Path.Combine(m_root, "R"), new(), new(), new(), null);
+        var list = compare.MakeFlatList(true, true);
+        bool cancelled = false;
+        // The first progress report cancels while its worker is still busy.
+        compare.Run(true, (count, percentage) => { if (!cancelled) { cancelled = compare.CancelRequested = true; Thread.Sleep(50); } });
+        Thread.Sleep(200);
+        Assert.Contains(list, i => i.Difference == FolderItemDifference.Enqueued);
+    }
 }
 
 public class FileContentTests
