@@ -102,6 +102,19 @@ public class FolderCompareTests : IDisposable
         Assert.Equal(FolderItemDifference.Excluded, items["skip.log"].Difference);
         Assert.Equal(FolderItemDifference.Excluded, items["ignored.tmp"].Difference);
     }
+
+    [Fact]
+    public void CancelStopsTheWorkers()
+    {
+        for (int i = 0; i < 100; i++) { Write("L", i + ".txt", "a\n"); Write("R", i + ".txt", "a\n"); }
+        var compare = new FolderCompare<Item>(new DiffRules(), Path.Combine(m_root, "L"), Path.Combine(m_root, "R"), new(), new(), new(), null);
+        var list = compare.MakeFlatList(true, true);
+        bool cancelled = false;
+        // The first progress report cancels while its worker is still busy.
+        compare.Run(true, (count, percentage) => { if (!cancelled) { cancelled = compare.CancelRequested = true; Thread.Sleep(50); } });
+        Thread.Sleep(200);
+        Assert.Contains(list, i => i.Difference == FolderItemDifference.Enqueued);
+    }
 }
 
 public class FileContentTests
@@ -142,10 +155,12 @@ public class FileContentTests
     [InlineData("x.cs", false)]
     [InlineData("sub/Bin/Debug/x.dll", true)]
     [InlineData("sub/obj/x.cs", true)]
+    [InlineData("top.txt", true)]
+    [InlineData("sub/top.txt", false)]
     public void E5_GitIgnoreMatching(string relativePath, bool ignored)
     {
         var dir = Directory.CreateTempSubdirectory("diffcore").FullName;
-        File.WriteAllText(Path.Combine(dir, ".gitignore"), "# comment\n*.log\n!keep.log\nbuild/\ndocs/api/\ntemp?.txt\n[Bb]in/\nobj\n");
+        File.WriteAllText(Path.Combine(dir, ".gitignore"), "# comment\n*.log\n!keep.log\nbuild/\ndocs/api/\ntemp?.txt\n[Bb]in/\nobj\n/top.txt\n");
         var ignore = GitIgnoreFile.Create(Path.Combine(dir, ".gitignore"));
         Assert.Equal(ignored, ignore.IsMatch(Path.Combine(dir, relativePath)));
         Directory.Delete(dir, true);
@@ -160,6 +175,16 @@ public class FileContentTests
         for (int i = 0; i < 16; i++)
             KnownExtensions.Learn(hash, true);
         Assert.Equal(ExtensionClassification.Binary, KnownExtensions.Classify("b.E6X", out _));
+    }
+
+    [Theory]
+    [InlineData(3)]
+    [InlineData(64)]
+    public void SlotAllocatorStartsAllFree(int maxSlots)
+    {
+        var type = typeof(BinaryDetection).Assembly.GetType("DiffCore.SlotAllocator");
+        var allocator = Activator.CreateInstance(type, maxSlots);
+        Assert.True((bool)type.GetProperty("AnyFree").GetValue(allocator));
     }
 
     [Theory]
