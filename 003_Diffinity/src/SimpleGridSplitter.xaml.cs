@@ -284,8 +284,8 @@ namespace Diffinity
                 default: prevCol = column; nextCol = column + 1; break;
             }
 
-            // Nothing is resized when the pair runs past the last column.
-            if (nextCol >= grid.ColumnDefinitions.Count)
+            // Nothing is resized when the pair runs past the first or last column.
+            if (prevCol < 0 || nextCol >= grid.ColumnDefinitions.Count)
                 return;
 
             var prev = grid.ColumnDefinitions[prevCol];
@@ -420,7 +420,7 @@ namespace Diffinity
                 default:                                    prevRow = row; nextRow = row + 1; break;
             }
 
-            if (nextRow >= grid.RowDefinitions.Count)
+            if (prevRow < 0 || nextRow >= grid.RowDefinitions.Count)
                 return;
 
             var prev           = grid.RowDefinitions[prevRow];
