@@ -2,8 +2,9 @@
  * Runs a long task on a background worker and shows a modal progress dialog only if the task takes
  * longer than about a second. Run starts the worker, polls on the calling thread, and shows the
  * dialog if the work is still running. The task reports through SetProgress and is expected to
- * poll IsCancelled; RunWorkerCompleted closes the window. Progress is mirrored to the main
- * window's taskbar button and cleared when the dialog closes.
+ * poll IsCancelled; RunWorkerCompleted closes the window, and Run rethrows an error the task
+ * threw. Progress is mirrored to the main window's taskbar button and cleared when the dialog
+ * closes.
  */
 using System;
 using System.ComponentModel;
@@ -103,6 +104,7 @@ namespace Diffinity
 			var p = new DiffProgress(app.Win, text);
 
 			var bg = new BackgroundWorker();
+			Exception error = null;
 			bg.DoWork += (s, e) =>
 			{
 				action(p);
@@ -110,6 +112,7 @@ namespace Diffinity
 			};
 			bg.RunWorkerCompleted += (s, e) =>
 			{
+				error = e.Error;
 				p.IsDone = true;
 				p.Close();
 			};
@@ -131,6 +134,11 @@ namespace Diffinity
 				System.Windows.Input.Mouse.OverrideCursor = null;
 				p.ShowDialog();
 			}
+
+			// A task that threw never sets IsDone itself, so the dialog was shown and closed by
+			// RunWorkerCompleted; its error goes on to the caller as a direct call's would.
+			if (error != null)
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 
 			return !p.IsCancelled;
 		}
