@@ -74,7 +74,7 @@ namespace Diffinity
                         bitmapImage = new BitmapImage(new Uri(autoGrayScaleImg.Source.ToString()));
 
                     FormatConvertedBitmap grayBitmapSource = new FormatConvertedBitmap(bitmapImage, PixelFormats.Gray32Float, null, 0);
-                    autoGrayScaleImg.Source = grayBitmapSource;
+                    autoGrayScaleImg.SetCurrentValue(SourceProperty, grayBitmapSource);
                     // Gray32Float has no alpha channel, so the original color bitmap serves as the
                     // mask to keep transparent areas transparent.
                     autoGrayScaleImg.OpacityMask = new ImageBrush(((FormatConvertedBitmap)autoGrayScaleImg.Source).Source);
@@ -85,11 +85,12 @@ namespace Diffinity
                     //Restore old image
                     if (autoGrayScaleImg.Source is FormatConvertedBitmap) {
                         // Putting the original back triggers the Source callback again with
-                        // IsEnabled true, which finds a plain BitmapSource and returns.
-                        autoGrayScaleImg.Source = ((FormatConvertedBitmap)autoGrayScaleImg.Source).Source;
+                        // IsEnabled true, which finds a plain BitmapSource and clears the mask
+                        // and opacity as below.
+                        autoGrayScaleImg.SetCurrentValue(SourceProperty, ((FormatConvertedBitmap)autoGrayScaleImg.Source).Source);
                     }
-                    else if (autoGrayScaleImg.Source is BitmapSource) {
-                        // A plain bitmap while enabled has nothing to undo.
+                    else if (autoGrayScaleImg.Source is BitmapSource && autoGrayScaleImg.OpacityMask == null) {
+                        // A plain bitmap without a mask while enabled has nothing to undo.
                         return;
                     }
                     autoGrayScaleImg.OpacityMask = null;
