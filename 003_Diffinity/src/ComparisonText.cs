@@ -1010,7 +1010,7 @@ namespace Diffinity
 
 						if (popup.CustomResult == CustomDialogResult.Cancel)
 						{
-							return true;
+							return false;
 						}
 						else
 						if (popup.CustomResult == CustomDialogResult.OverwriteAndRemoveReadOnly)
