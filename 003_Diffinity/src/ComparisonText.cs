@@ -478,6 +478,7 @@ namespace Diffinity
 					m_fileWatcher.Changed -= FileWatcher_Changed;
 					m_fileWatcher.Renamed -= FileWatcher_Changed;
 					m_fileWatcher.Deleted -= FileWatcher_Changed;
+					m_fileWatcher.Dispose();
 					m_fileWatcher = null;
 					m_vsHackDeleteTriggeredOnFile = false;
 				}
