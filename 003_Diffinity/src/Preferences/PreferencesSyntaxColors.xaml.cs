@@ -138,6 +138,10 @@ namespace Diffinity.Preferences {
 
     private void DefaultSyntaxHighlighterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) {
       string selectedItem = this.DefaultSyntaxHighlighterComboBox.SelectedItem as string;
+      // Clearing the list on a repeated Loaded leaves no selection; the saved default is kept.
+      if (selectedItem == null) {
+        return;
+      }
       // Maps the "(None)" entry back to an empty string before it is stored.
       if (selectedItem == s_noDefaultHighlighterString) {
         selectedItem = "";
