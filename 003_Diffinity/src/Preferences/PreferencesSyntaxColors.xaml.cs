@@ -176,9 +176,15 @@ namespace Diffinity.Preferences {
 
     private void RemoveButton_Click(object sender, RoutedEventArgs e) {
       int selectedIndex = this.ExtensionDataGrid.SelectedIndex;
-      // The grid's selected index is used directly as the index into
-      // CustomSyntaxHighlightingBindings; the bounds check keeps RemoveAt from throwing when
-      // nothing is selected (-1).
+      // Blank or malformed entries make no row, so each one up to the selected row moves the
+      // index into CustomSyntaxHighlightingBindings one further; the bounds check keeps RemoveAt
+      // from throwing when nothing is selected (-1).
+      for (int i = 0; i <= selectedIndex && i < m_settings.CustomSyntaxHighlightingBindings.Count; i++) {
+        string str = m_settings.CustomSyntaxHighlightingBindings[i];
+        if (string.IsNullOrWhiteSpace(str) || str.Split('|').Length != 2) {
+          selectedIndex++;
+        }
+      }
       if (selectedIndex >= 0 && selectedIndex < m_settings.CustomSyntaxHighlightingBindings.Count) {
         m_settings.CustomSyntaxHighlightingBindings.RemoveAt(selectedIndex);
         m_settings.TriggerPropertyChangedForCustomSyntaxHighlightingBindings();
