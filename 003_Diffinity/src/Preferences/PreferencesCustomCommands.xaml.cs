@@ -4,7 +4,8 @@
  * from name, command and arguments joined by '|'. The grid shows CustomCommand objects parsed from
  * those strings into a separate collection. Every button edits the string list first, signals the
  * change on the settings object, and then rebuilds the grid collection from scratch, so the grid
- * is never edited directly. The grid's selected index doubles as the index into the string list.
+ * is never edited directly. SettingsIndexOfRow turns the grid's selected index into the index
+ * into the string list.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -99,6 +100,20 @@ namespace Diffinity.Preferences
    }
   }
 
+  /// <summary>
+  /// Strings that do not parse make no row, so each one up to the row moves its index in the
+  /// string list one further; -1 stays -1, and a row past the last one gives Count or more.
+  /// </summary>
+  private int SettingsIndexOfRow(int row)
+  {
+   for (int i = 0; i <= row && i < m_settings.CustomCommands.Count; i++)
+   {
+    if (CustomCommand.CustomCommandFromString(m_settings.CustomCommands[i]) == null)
+     row++;
+   }
+   return row;
+  }
+
   private void AddButton_Click(object sender, RoutedEventArgs e)
   {
    var dlg = new CustomCommandDialog();
@@ -117,7 +132,7 @@ namespace Diffinity.Preferences
 
   private void EditButton_Click(object sender, RoutedEventArgs e)
   {
-   var selectedIndex = CustomCommandsDataGrid.SelectedIndex;
+   var selectedIndex = SettingsIndexOfRow(CustomCommandsDataGrid.SelectedIndex);
    // -1 (no selection) or an index past the end of the string list ends the edit with no change.
    if (selectedIndex < 0 || selectedIndex >= m_settings.CustomCommands.Count)
    {
@@ -154,7 +169,7 @@ namespace Diffinity.Preferences
 
   private void RemoveButton_Click(object sender, RoutedEventArgs e)
   {
-   var selectedIndex = CustomCommandsDataGrid.SelectedIndex;
+   var selectedIndex = SettingsIndexOfRow(CustomCommandsDataGrid.SelectedIndex);
    // -1 means nothing is selected, so nothing is removed.
    if (selectedIndex >= 0 && selectedIndex < m_settings.CustomCommands.Count)
    {
@@ -169,13 +184,14 @@ namespace Diffinity.Preferences
   private void MoveUpButton_Click(object sender, RoutedEventArgs e)
   {
    var selectedIndex = CustomCommandsDataGrid.SelectedIndex;
-   // Index 0 is already at the top and cannot move up; for example, index 2 swaps with index 1.
-   if (selectedIndex > 0 && selectedIndex < m_settings.CustomCommands.Count)
+   int index = SettingsIndexOfRow(selectedIndex), otherIndex = SettingsIndexOfRow(selectedIndex - 1);
+   // Row 0 is already at the top and cannot move up; for example, row 2 swaps with row 1.
+   if (selectedIndex > 0 && index < m_settings.CustomCommands.Count)
    {
     // Swap through a temporary: with [A, B, C] and B selected at 1, the list becomes [B, A, C].
-    var currentItem = m_settings.CustomCommands[selectedIndex];
-    m_settings.CustomCommands[selectedIndex] = m_settings.CustomCommands[selectedIndex - 1];
-    m_settings.CustomCommands[selectedIndex - 1] = currentItem;
+    var currentItem = m_settings.CustomCommands[index];
+    m_settings.CustomCommands[index] = m_settings.CustomCommands[otherIndex];
+    m_settings.CustomCommands[otherIndex] = currentItem;
     // The rebuild that follows clears the grid selection, so the moved row is selected again at
     // its new index afterwards.
     m_settings.TriggerPropertyChangedForCustomCommands();
@@ -191,12 +207,13 @@ namespace Diffinity.Preferences
   private void MoveDownButton_Click(object sender, RoutedEventArgs e)
   {
    var selectedIndex = CustomCommandsDataGrid.SelectedIndex;
-   // The last entry has nothing below it; on an empty list Count - 1 is -1, so no index passes.
-   if (selectedIndex >= 0 && selectedIndex < m_settings.CustomCommands.Count - 1)
+   int index = SettingsIndexOfRow(selectedIndex), otherIndex = SettingsIndexOfRow(selectedIndex + 1);
+   // The last row has nothing below it, so the row after it maps past the end of the list.
+   if (selectedIndex >= 0 && otherIndex < m_settings.CustomCommands.Count)
    {
-    var currentItem = m_settings.CustomCommands[selectedIndex];
-    m_settings.CustomCommands[selectedIndex] = m_settings.CustomCommands[selectedIndex + 1];
-    m_settings.CustomCommands[selectedIndex + 1] = currentItem;
+    var currentItem = m_settings.CustomCommands[index];
+    m_settings.CustomCommands[index] = m_settings.CustomCommands[otherIndex];
+    m_settings.CustomCommands[otherIndex] = currentItem;
     m_settings.TriggerPropertyChangedForCustomCommands();
 
     // Update the list manually since we don't subscribe to the collection changed event
