@@ -77,8 +77,12 @@ namespace Diffinity.Preferences {
       startInfo.UseShellExecute = true;
       using (Process proc = new Process()) {
         proc.StartInfo = startInfo;
-        proc.Start();
-        proc.WaitForExit();
+        try {
+          proc.Start();
+          proc.WaitForExit();
+        }
+        // Cancelling the elevation prompt makes Start throw; nothing was changed then.
+        catch (System.ComponentModel.Win32Exception) { }
       }
 
       UpdateShellCheckboxesFromRegistry();
