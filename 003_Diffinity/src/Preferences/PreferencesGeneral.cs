@@ -51,9 +51,9 @@ namespace Diffinity.Preferences {
 
     private void SplitterTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e) {
       float number;
-      // Each typed chunk must parse as a float on its own; a value in the box is checked
-      // separately when the text changes.
-      e.Handled = !float.TryParse(e.Text, out number);
+      // Each typed chunk must parse as a float on its own or be the decimal separator; a value in
+      // the box is checked separately when the text changes.
+      e.Handled = !float.TryParse(e.Text, out number) && e.Text != System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
     }
 
     private void SplitterTextBox_TextChanged(object sender, TextChangedEventArgs e) {
