@@ -2006,13 +2006,20 @@ namespace Diffinity
                 Directory.CreateDirectory(dir);
 
             // The temporary exclusions are held aside and replaced by an empty list, so
-            // PerformSave writes none of them. They are put back after the file is closed.
+            // PerformSave writes none of them. They are put back after the file is closed, or
+            // when it cannot be opened.
             var oldExcludedPaths = m_temporaryExcludedFolderDiffPaths;
             m_temporaryExcludedFolderDiffPaths = new List<string>();// Never save this
-            using (var file = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read))
-                PerformSave(file);
-            // Restoring the original list instance keeps any references held to it valid.
-            m_temporaryExcludedFolderDiffPaths = oldExcludedPaths;
+            try
+            {
+                using (var file = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read))
+                    PerformSave(file);
+            }
+            finally
+            {
+                // Restoring the original list instance keeps any references held to it valid.
+                m_temporaryExcludedFolderDiffPaths = oldExcludedPaths;
+            }
         }
 
         /// <summary>
