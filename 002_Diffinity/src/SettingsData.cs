@@ -2234,7 +2234,8 @@ namespace Diffinity
         /// <summary>
         /// Loads one file into this instance. PerformLoad's error text is thrown away and
         /// exceptions are swallowed, so a failed read leaves the values applied before the failure,
-        /// with the initializer values for the rest.
+        /// with the initializer values for the rest. A plain IOException, such as a file another
+        /// instance holds open for writing, goes on to Load, which retries.
         /// </summary>
         private void InternalLoad(string filename)
         {
@@ -2247,7 +2248,7 @@ namespace Diffinity
                     PerformLoad(file, out string error);
                 }
             }
-            catch (Exception)
+            catch (Exception ex) when (ex.GetType() != typeof(IOException))
             {
             }
             finally
