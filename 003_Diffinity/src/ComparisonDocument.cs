@@ -1785,7 +1785,7 @@ body {
 	{
 		int leftIndex = edit.LeftIndex + (checkFirst ? 0 : (edit.LeftLength - 1)) + offset;
 		int rightIndex = edit.RightIndex + (checkFirst ? 0 : (edit.RightLength - 1)) + offset;
-		return (leftIndex < 0 || leftIndex >= l.Length || IsDelimiter(l[leftIndex], delimiters)) && (rightIndex <= 0 || rightIndex >= r.Length || IsDelimiter(r[rightIndex], delimiters));
+		return (leftIndex < 0 || leftIndex >= l.Length || IsDelimiter(l[leftIndex], delimiters)) && (rightIndex < 0 || rightIndex >= r.Length || IsDelimiter(r[rightIndex], delimiters));
 	}
 
 	/// <summary>
