@@ -433,7 +433,7 @@ namespace Diffinity
 			var rightDocLines = doc.Right.LinesCount;
 			m_rightFirstVisibleLine = rightView.ScrollOffset.Y / rightView.DefaultLineHeight;
 			m_rightFirstVisibleLine = Math.Max(0, Math.Min(rightDocLines, m_rightFirstVisibleLine));
-			m_rightLastVisibleLine = (rightView.ScrollOffset.Y + rightView.ActualHeight) / leftView.DefaultLineHeight;
+			m_rightLastVisibleLine = (rightView.ScrollOffset.Y + rightView.ActualHeight) / rightView.DefaultLineHeight;
 			m_rightLastVisibleLine = Math.Max(0, Math.Min(rightDocLines, m_rightLastVisibleLine));
 
 			// -1000 marks "not found"; the checks at the overlay step skip any side whose start
