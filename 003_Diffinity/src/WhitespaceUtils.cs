@@ -124,7 +124,8 @@ namespace Diffinity
 							if (!WhitespaceReduce.EqualsDisregardingWhitespaceLengthChanges(leftString, rightString))
 								return EditsContentResult.ChangesOrNotDiffed;
 						}
-						catch { }
+						// A pair that cannot be read is not known to differ only in whitespace.
+						catch { return EditsContentResult.ChangesOrNotDiffed; }
 					}
 				}
 			}
