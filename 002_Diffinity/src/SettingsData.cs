@@ -2006,13 +2006,20 @@ namespace Diffinity
                 Directory.CreateDirectory(dir);
 
             // The temporary exclusions are held aside and replaced by an empty list, so
-            // PerformSave writes none of them. They are put back after the file is closed.
+            // PerformSave writes none of them. They are put back after the file is closed, or
+            // when it cannot be opened.
             var oldExcludedPaths = m_temporaryExcludedFolderDiffPaths;
             m_temporaryExcludedFolderDiffPaths = new List<string>();// Never save this
-            using (var file = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read))
-                PerformSave(file);
-            // Restoring the original list instance keeps any references held to it valid.
-            m_temporaryExcludedFolderDiffPaths = oldExcludedPaths;
+            try
+            {
+                using (var file = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read))
+                    PerformSave(file);
+            }
+            finally
+            {
+                // Restoring the original list instance keeps any references held to it valid.
+                m_temporaryExcludedFolderDiffPaths = oldExcludedPaths;
+            }
         }
 
         /// <summary>
@@ -2227,7 +2234,8 @@ namespace Diffinity
         /// <summary>
         /// Loads one file into this instance. PerformLoad's error text is thrown away and
         /// exceptions are swallowed, so a failed read leaves the values applied before the failure,
-        /// with the initializer values for the rest.
+        /// with the initializer values for the rest. A plain IOException, such as a file another
+        /// instance holds open for writing, goes on to Load, which retries.
         /// </summary>
         private void InternalLoad(string filename)
         {
@@ -2240,7 +2248,7 @@ namespace Diffinity
                     PerformLoad(file, out string error);
                 }
             }
-            catch (Exception)
+            catch (Exception ex) when (ex.GetType() != typeof(IOException))
             {
             }
             finally

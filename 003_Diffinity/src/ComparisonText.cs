@@ -478,6 +478,7 @@ namespace Diffinity
 					m_fileWatcher.Changed -= FileWatcher_Changed;
 					m_fileWatcher.Renamed -= FileWatcher_Changed;
 					m_fileWatcher.Deleted -= FileWatcher_Changed;
+					m_fileWatcher.Dispose();
 					m_fileWatcher = null;
 					m_vsHackDeleteTriggeredOnFile = false;
 				}
@@ -1010,7 +1011,7 @@ namespace Diffinity
 
 						if (popup.CustomResult == CustomDialogResult.Cancel)
 						{
-							return true;
+							return false;
 						}
 						else
 						if (popup.CustomResult == CustomDialogResult.OverwriteAndRemoveReadOnly)
