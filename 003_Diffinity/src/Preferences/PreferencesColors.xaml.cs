@@ -67,9 +67,8 @@ public partial class PreferencesColors : UserControl
             if (resourceName.ToLowerInvariant().StartsWith(prefix))
             {
                 // Names are compared lowercased, so any casing of the prefix matches. The header
-                // drops the prefix length plus one more leading character, and the last four
-                // characters.
-                presets.Add(new(resourceName[(prefix.Length + 1)..^4], resourceName)); // Trim file extension and prefix
+                // drops the prefix and the last four characters.
+                presets.Add(new(resourceName[prefix.Length..^4], resourceName)); // Trim file extension and prefix
             }
         }
 
