@@ -101,7 +101,7 @@ namespace DiffCore
                 // From here on leftSpan stays without its `//` and with its whitespace reduced,
                 // also for the scoring below when this test fails.
                 leftSpan = WhitespaceReduce.Perform(leftSpan);
-                if (leftSpan == rightSpan)
+                if (leftSpan.SequenceEqual(rightSpan))
                 {
                     float res = 800.0f + leftSpan.Length; // more overkill
                     m_cache[lookupKey] = res;
@@ -114,7 +114,7 @@ namespace DiffCore
                 // Compares with the possibly reduced leftSpan from the step above, so a line that
                 // is commented on both sides only matches here if the remaining text lines up.
                 rightSpan = rightSpan.TrimStart(); // only trim the start of the string, the end already was trimmed
-                if (leftSpan == rightSpan)
+                if (leftSpan.SequenceEqual(rightSpan))
                 {
                     float res = 800.0f + leftSpan.Length; // more overkill
                     m_cache[lookupKey] = res;

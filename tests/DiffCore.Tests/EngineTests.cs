@@ -58,6 +58,17 @@ public class LineDiffTests
     }
 }
 
+public class LineSimilarityTests
+{
+    [Theory]
+    [InlineData("// int a = 1;", "int a = 1;")]
+    [InlineData("int a = 1;", "// int a = 1;")]
+    public void CommentedOutCopyScoresAsCommentMatch(string left, string right)
+    {
+        Assert.Equal(810.0f, new LineSimilarityCache().GetSimilaritySlow(left, right, 1, 2, false));
+    }
+}
+
 public class InLineDiffTests
 {
     static string Describe(FastList<StringEdit> edits, string left, string right)
