@@ -258,7 +258,7 @@ namespace DiffCore
                         result += 3.5f;
                 }
             }
-            // Adds 5 when the edits on both sides share a type and the slide amount equals the
+            // Adds 5 when the edits on both sides share a type and the slide distance equals the
             // left length of the neighbour the block moves toward.
             if (editIndex > 1 && editIndex < edits.Length - 1)
             {
@@ -266,7 +266,7 @@ namespace DiffCore
                 LineEdit prev = edits[editIndex - 1];
                 LineEdit next = edits[editIndex + 1];
                 // when sliding passes exactly on a switch
-                if (prev.DiffType == next.DiffType && ((slideAmount > 0 && slideAmount == next.LeftLength) || (slideAmount < 0 && slideAmount == prev.LeftLength)))
+                if (prev.DiffType == next.DiffType && ((slideAmount > 0 && slideAmount == next.LeftLength) || (slideAmount < 0 && slideAmount == -prev.LeftLength)))
                     result += 5.0f;
             }
             return result;

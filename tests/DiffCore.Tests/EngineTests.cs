@@ -36,6 +36,8 @@ public class LineDiffTests
     [InlineData(new[] { "a", "b", "c" }, new[] { "a", "c" }, "Match 0+1 0+1; OnlyInLeft 1+1 1+0; Match 2+1 1+1;")]
     [InlineData(new[] { "a", "c" }, new[] { "a", "b", "c" }, "Match 0+1 0+1; OnlyInRight 1+0 1+1; Match 1+1 2+1;")]
     [InlineData(new[] { "a", "int b = 1;", "c" }, new[] { "a", "int b = 2;", "c" }, "Match 0+1 0+1; Changed 1+1 1+1; Match 2+1 2+1;")]
+    // The added lines slide up over the whole one-line match above them to meet the removed lines.
+    [InlineData(new[] { "a", "a", "    }", "a", "a", "}", "    }", "" }, new[] { "a", "a", "    }", "}", "a", "}", "    }", "" }, "Match 0+3 0+3; OnlyInRight 3+0 3+1; Match 3+1 4+1; OnlyInLeft 4+1 5+0; Match 5+3 5+3;")]
     public void LineDiffResultTypes(string[] left, string[] right, string expected)
     {
         Assert.Equal(expected, Diff(left, right));
