@@ -260,7 +260,8 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 	/// <summary>
 	/// Splits each Changed edit into alternating Changed and Match pieces where paired lines are
 	/// equal, and returns how many edits were split. E.g. a three-line change where only the middle
-	/// pair is equal becomes Changed(1), Match(1), Changed(1).
+	/// pair is equal becomes Changed(1), Match(1), Changed(1). Lines past the shorter side's length
+	/// end the pieces as one OnlyInLeft or OnlyInRight.
 	/// </summary>
 	private int FindExactMatchesInChanged(FastList<LineEdit> edits)
 	{
@@ -353,6 +354,11 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 				}
 				if (matches != null)
 				{
+					if (edit.LeftLength != edit.RightLength)
+					{
+						SequenceEditType restType = edit.LeftLength > commonLength ? SequenceEditType.OnlyInLeft : SequenceEditType.OnlyInRight;
+						matches.Add(new LineEdit() { DiffType = restType, DisplayType = restType, LeftIndex = edit.LeftIndex + commonLength, LeftLength = edit.LeftLength - commonLength, RightIndex = edit.RightIndex + commonLength, RightLength = edit.RightLength - commonLength });
+					}
 					// Pieces are inserted back to front at i so they end up in order, and i then
 					// moves past them, so the pieces are not split again.
 					edits.RemoveAt(i);

@@ -7,13 +7,13 @@ namespace DiffCore.Tests;
 
 public class LineDiffTests
 {
-    // As ComparisonDocument.PerformDiff: one pending edit over both texts, the rules' features.
-    internal static string Diff(string[] left, string[] right, bool threaded = false, bool caseSensitive = true, bool ignoreWsLength = false)
+    // As ComparisonDocument.PerformDiff: one pending edit (or one of initialType) over both texts, the rules' features.
+    internal static string Diff(string[] left, string[] right, bool threaded = false, bool caseSensitive = true, bool ignoreWsLength = false, SequenceEditType initialType = SequenceEditType.Processing)
     {
         var rules = new DiffRules { Features = DifferFeatures.Default, CaseSensitive = caseSensitive, IgnoreWhitespaceLengthChanges = ignoreWsLength };
         rules.SetSpacesPerTab(4);
         var initial = new FastList<LineEdit>(16);
-        initial.Add(new LineEdit { DiffType = SequenceEditType.Processing, LeftLength = left.Length, RightLength = right.Length });
+        initial.Add(new LineEdit { DiffType = initialType, DisplayType = initialType, LeftLength = left.Length, RightLength = right.Length });
         var timing = new Timing("PerformDiff");
         var differ = new LinesDiffer(timing, rules, new LineSimilarityCache(), left, right);
         var edits = differ.Perform(timing, null, threaded ? PerformDiffFlags.UseThreading : PerformDiffFlags.None, initial);
@@ -41,6 +41,13 @@ public class LineDiffTests
     public void LineDiffResultTypes(string[] left, string[] right, string expected)
     {
         Assert.Equal(expected, Diff(left, right));
+    }
+
+    // The line past the equal pair stays in the edits, on its own side.
+    [Fact]
+    public void ChangedEditOfUnequalLengthsKeepsTheLongerSidesLines()
+    {
+        Assert.Equal("Match 0+1 0+1; OnlyInRight 1+0 1+1;", Diff(new[] { "a" }, new[] { "a", "b" }, initialType: SequenceEditType.Changed));
     }
 
     [Theory]
