@@ -383,7 +383,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 	private int FixSplitEdits(FastList<LineEdit> edits)
 	{
 		int fixedLockChange = 0;
-		for (int i = 0; i < edits.Count - 3; i++)
+		for (int i = 0; i < edits.Count - 2; i++)
 		{
 			LineEdit firstEdit = edits[i];
 			LineEdit secondEdit = edits[i + 1];
@@ -621,7 +621,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{
 			total = total + 0.1f;
 		}
-		else if (leftIndex + length >= weights.Length - 1 && rightIndex + length >= noWs.Length - 1)
+		else if (leftIndex + length >= weights.Length - 1 && rightIndex + length >= exactRight.Length - 1)
 		{
 			total = total + 0.1f;
 		}
