@@ -149,9 +149,9 @@ namespace DiffCore
                     break;
             }
             float whitespaceScore = 0.0f;
-            // Each blank line inside the block costs 0.2 (0.1 for the first); counting stops once
-            // the total reaches 1.0.
-            for (int i = 0; i < numLines - 1; ++i)
+            // Each blank line inside the block costs 0.2 (0.1 for the first and the last); counting
+            // stops once the total reaches 1.0.
+            for (int i = 0; i < numLines; ++i)
             {
                 if (string.IsNullOrWhiteSpace(lines[firstLineIndex + i]))
                 {
