@@ -47,7 +47,11 @@ namespace DiffCore
             // in either order give 3 | (5 << 32). The key must be built exactly as in
             // GetSimilaritySlow, or cached scores are never found.
             ulong lookupKey = leftHash < rightHash ? ((ulong)leftHash | ((ulong)rightHash << 32)) : ((ulong)rightHash | ((ulong)leftHash << 32));
-            return m_cache.TryGetValue(lookupKey, out similarity);
+            m_requests++;
+            if (m_cache.TryGetValue(lookupKey, out similarity))
+                return true;
+            m_misses++;
+            return false;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -278,7 +282,7 @@ namespace DiffCore
                     int nextIndex = i + 1;
                     if (nextIndex < str.Length && str[nextIndex] == '/')
                     {
-                        i += 2; // skip comment
+                        i += 1; // skip the second '/'
                         continue;
                     }
                     else
