@@ -218,7 +218,8 @@ namespace DiffCore
 					}
 					else
 					{
-						jstart = j;
+						if (best < 1)
+							jstart = j;
 						m_tmp[j] = 1;
 						best = 1;
 						continue;

@@ -56,6 +56,8 @@ public static class WhitespaceReduce
             }
         }
 
+        if (result != null && result.Length == 0)
+            Pool<StringBuilder>.Instance.Release(result);
         if (result == null || result.Length == 0)
             return str;
 
