@@ -771,7 +771,8 @@ namespace DiffCore
 
 			// Determine order for exact same (but zero length) edits at same position.
 			// Locked edits go first.
-			if (one.DiffType == SequenceEditType.Locked) return -1;
+			if (one.DiffType == SequenceEditType.Locked) return two.DiffType == SequenceEditType.Locked ? 0 : -1;
+			if (two.DiffType == SequenceEditType.Locked) return 1;
 			return 0;
 		}
 
