@@ -47,7 +47,11 @@ namespace DiffCore
             // in either order give 3 | (5 << 32). The key must be built exactly as in
             // GetSimilaritySlow, or cached scores are never found.
             ulong lookupKey = leftHash < rightHash ? ((ulong)leftHash | ((ulong)rightHash << 32)) : ((ulong)rightHash | ((ulong)leftHash << 32));
-            return m_cache.TryGetValue(lookupKey, out similarity);
+            m_requests++;
+            if (m_cache.TryGetValue(lookupKey, out similarity))
+                return true;
+            m_misses++;
+            return false;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -101,7 +105,7 @@ namespace DiffCore
                 // From here on leftSpan stays without its `//` and with its whitespace reduced,
                 // also for the scoring below when this test fails.
                 leftSpan = WhitespaceReduce.Perform(leftSpan);
-                if (leftSpan == rightSpan)
+                if (leftSpan.SequenceEqual(rightSpan))
                 {
                     float res = 800.0f + leftSpan.Length; // more overkill
                     m_cache[lookupKey] = res;
@@ -114,7 +118,7 @@ namespace DiffCore
                 // Compares with the possibly reduced leftSpan from the step above, so a line that
                 // is commented on both sides only matches here if the remaining text lines up.
                 rightSpan = rightSpan.TrimStart(); // only trim the start of the string, the end already was trimmed
-                if (leftSpan == rightSpan)
+                if (leftSpan.SequenceEqual(rightSpan))
                 {
                     float res = 800.0f + leftSpan.Length; // more overkill
                     m_cache[lookupKey] = res;
@@ -278,7 +282,7 @@ namespace DiffCore
                     int nextIndex = i + 1;
                     if (nextIndex < str.Length && str[nextIndex] == '/')
                     {
-                        i += 2; // skip comment
+                        i += 1; // skip the second '/'
                         continue;
                     }
                     else

@@ -7,13 +7,13 @@ namespace DiffCore.Tests;
 
 public class LineDiffTests
 {
-    // As ComparisonDocument.PerformDiff: one pending edit over both texts, the rules' features.
-    internal static string Diff(string[] left, string[] right, bool threaded = false, bool caseSensitive = true, bool ignoreWsLength = false)
+    // As ComparisonDocument.PerformDiff: one pending edit (or one of initialType) over both texts, the rules' features.
+    internal static string Diff(string[] left, string[] right, bool threaded = false, bool caseSensitive = true, bool ignoreWsLength = false, SequenceEditType initialType = SequenceEditType.Processing)
     {
         var rules = new DiffRules { Features = DifferFeatures.Default, CaseSensitive = caseSensitive, IgnoreWhitespaceLengthChanges = ignoreWsLength };
         rules.SetSpacesPerTab(4);
         var initial = new FastList<LineEdit>(16);
-        initial.Add(new LineEdit { DiffType = SequenceEditType.Processing, LeftLength = left.Length, RightLength = right.Length });
+        initial.Add(new LineEdit { DiffType = initialType, DisplayType = initialType, LeftLength = left.Length, RightLength = right.Length });
         var timing = new Timing("PerformDiff");
         var differ = new LinesDiffer(timing, rules, new LineSimilarityCache(), left, right);
         var edits = differ.Perform(timing, null, threaded ? PerformDiffFlags.UseThreading : PerformDiffFlags.None, initial);
@@ -36,9 +36,18 @@ public class LineDiffTests
     [InlineData(new[] { "a", "b", "c" }, new[] { "a", "c" }, "Match 0+1 0+1; OnlyInLeft 1+1 1+0; Match 2+1 1+1;")]
     [InlineData(new[] { "a", "c" }, new[] { "a", "b", "c" }, "Match 0+1 0+1; OnlyInRight 1+0 1+1; Match 1+1 2+1;")]
     [InlineData(new[] { "a", "int b = 1;", "c" }, new[] { "a", "int b = 2;", "c" }, "Match 0+1 0+1; Changed 1+1 1+1; Match 2+1 2+1;")]
+    // The added lines slide up over the whole one-line match above them to meet the removed lines.
+    [InlineData(new[] { "a", "a", "    }", "a", "a", "}", "    }", "" }, new[] { "a", "a", "    }", "}", "a", "}", "    }", "" }, "Match 0+3 0+3; OnlyInRight 3+0 3+1; Match 3+1 4+1; OnlyInLeft 4+1 5+0; Match 5+3 5+3;")]
     public void LineDiffResultTypes(string[] left, string[] right, string expected)
     {
         Assert.Equal(expected, Diff(left, right));
+    }
+
+    // The line past the equal pair stays in the edits, on its own side.
+    [Fact]
+    public void ChangedEditOfUnequalLengthsKeepsTheLongerSidesLines()
+    {
+        Assert.Equal("Match 0+1 0+1; OnlyInRight 1+0 1+1;", Diff(new[] { "a" }, new[] { "a", "b" }, initialType: SequenceEditType.Changed));
     }
 
     [Theory]
@@ -55,6 +64,17 @@ public class LineDiffTests
     public void WhitespaceLengthRule(bool ignoreWsLength, string expected)
     {
         Assert.Equal(expected, Diff(new[] { "x", "y", "int  a = 1;", "z", "w" }, new[] { "x", "y", "int a = 1;", "z", "w" }, ignoreWsLength: ignoreWsLength));
+    }
+}
+
+public class LineSimilarityTests
+{
+    [Theory]
+    [InlineData("// int a = 1;", "int a = 1;")]
+    [InlineData("int a = 1;", "// int a = 1;")]
+    public void CommentedOutCopyScoresAsCommentMatch(string left, string right)
+    {
+        Assert.Equal(810.0f, new LineSimilarityCache().GetSimilaritySlow(left, right, 1, 2, false));
     }
 }
 
