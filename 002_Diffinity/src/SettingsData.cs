@@ -2068,22 +2068,22 @@ namespace Diffinity
             // at the new first character. " #112233" loses the space, then the '#'.
             while(pos < hex.Length && Char.IsWhiteSpace(hex[pos]) || hex[pos] == '#')
                 hex = hex.Slice(1);
-            // Eight hex digits with the top bit set parse to a negative int. For "FF112233", num
+            // Eight hex digits with the top bit set parse to a negative int. For "FF112233", argb
             // >> 24 is -1, and the byte cast then gives alpha 255.
-            int num = int.Parse(hex, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture.NumberFormat);
+            int argb = int.Parse(hex, System.Globalization.NumberStyles.HexNumber, CultureInfo.InvariantCulture.NumberFormat);
             byte alpha;
             // More than six digits means an alpha byte is present. Six or fewer means fully
             // opaque.
             if(hex.Length > 6)
-                alpha = (byte)(num >> 24);
+                alpha = (byte)(argb >> 24);
             else
                 alpha = 255;
 
             // Each channel is taken by shifting its byte into the lowest position and masking off
             // everything above it.
-            byte r = (byte)((num >> 16) & 0xff);
-            byte g = (byte)((num >> 8) & 0xff);
-            byte b = (byte)((num) & 0xff);
+            byte r = (byte)((argb >> 16) & 0xff);
+            byte g = (byte)((argb >> 8) & 0xff);
+            byte b = (byte)((argb) & 0xff);
             return Color.FromArgb(alpha, r, g, b);
         }
 
