@@ -2141,7 +2141,7 @@ namespace Diffinity
             SettingsData settings;
             // Counts IOException retries, up to ten attempts 100 ms apart, so about one second of
             // waiting at most.
-            var remainingRetries = 0;
+            var retryCount = 0;
             while (true)
             {
                 try
@@ -2192,11 +2192,11 @@ namespace Diffinity
                     // The check compares exact types, so only a plain IOException is retried.
                     // Derived exceptions such as FileNotFoundException, and any other exception
                     // type, go straight to the fallback below.
-                    if(remainingRetries < 10 && ex.GetType() == typeof(IOException))
+                    if(retryCount < 10 && ex.GetType() == typeof(IOException))
                     {
                         // Sometimes another instance of this program is trying to write to these files.
                         // Retry reading for a while until we get them
-                        remainingRetries++;
+                        retryCount++;
                         Thread.Sleep(100);
                         continue;
                     }
