@@ -1032,7 +1032,7 @@ namespace Diffinity
                     int indexOfPipe = concatted.IndexOf('|');
                     if (indexOfPipe != -1)
                     {
-                        list.Add(new Tuple<string, string>(concatted.Substring(0, indexOfPipe).ToString(), concatted.Substring(indexOfPipe + 1).ToString()));
+                        list.Add(new Tuple<string, string>(concatted.Substring(0, indexOfPipe), concatted.Substring(indexOfPipe + 1)));
                     }
                 }
                 return list;
