@@ -26,7 +26,7 @@ namespace Diffinity
         /// Bytes per request slot, including a 4-byte length prefix; the slot for request n starts
         /// at n * 1024.
         /// </summary>
-        const    int                      c_requestDataLength = 1024;
+        const    int                      c_requestDataLength = DiffinityIPCData.MaxBytesPerRequest;
         /// <summary>
         /// Upper bound on queued requests; a count outside this range is treated as unreadable data
         /// and not processed.
