@@ -55,7 +55,7 @@ namespace Diffinity
             }
             else
             {
-                Owner = (MainWindow)(Application.Current as App).Win;
+                Owner = (Application.Current as App).Win;
             }
 
             DataContext = Owner;
