@@ -187,7 +187,7 @@ namespace Diffinity
                     // Requests are taken from the highest slot, so the newest is handled first.
                     // With NumRequests at 2, this reads offset 1024 and leaves 1.
                     var dataOffset = (curNumRequests - 1) * c_requestDataLength;
-                    string path;
+                    string request;
                     unsafe
                     {
                         var span = new ReadOnlySpan<byte>(ipcData.RequestData + dataOffset, c_requestDataLength);
@@ -195,13 +195,13 @@ namespace Diffinity
                         // A length larger than the slot is not a valid request. It is skipped but
                         // still removed from the count.
                         if (length > (uint)span.Length)
-                            path = null;
+                            request = null;
                         else
-                            path = Encoding.UTF8.GetString(span.Slice(0, (int)length));
+                            request = Encoding.UTF8.GetString(span.Slice(0, (int)length));
                     }
 
-                    if (path != null)
-                        HandleRequest(path);
+                    if (request != null)
+                        HandleRequest(request);
 
                     ipcData.NumRequests = curNumRequests - 1;
                     ipc.WriteAndRelease(ref ipcData);
@@ -218,12 +218,12 @@ namespace Diffinity
         /// Runs on the polling thread, so the App call goes to the UI thread through
         /// Dispatcher.Invoke, which waits for it before the next request is read.
         /// </summary>
-        private static void HandleRequest(string str)
+        private static void HandleRequest(string request)
         {
             var app = Application.Current as App;
             app.Dispatcher.Invoke
             (
-                ()=>app.SignalExternalCommandLineArgs(str.Split('|'))
+                ()=>app.SignalExternalCommandLineArgs(request.Split('|'))
             );
         }
 
