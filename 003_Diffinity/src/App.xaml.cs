@@ -255,9 +255,9 @@ namespace Diffinity
             // C:\dir\ and an empty string.
             if (commandLineArgs.Count >= 1 && commandLineArgs[0].Contains('"'))
             {
-                var temp = commandLineArgs[0].Split('"');
-                commandLineArgs[0] = temp[0];
-                commandLineArgs.Insert(1, temp[1]);
+                var parts = commandLineArgs[0].Split('"');
+                commandLineArgs[0] = parts[0];
+                commandLineArgs.Insert(1, parts[1]);
             }
 
             startupArgs.leftPath = commandLineArgs.Count >= 1 ? commandLineArgs[0] : "";
