@@ -243,7 +243,7 @@ public partial class PreferencesColors : UserControl
 
     private void ColorRectangleClicked(object sender, MouseButtonEventArgs e)
     {
-        var win = Application.Current as App;
+        var app = Application.Current as App;
 
         // Get the source color
         Rectangle rect = (Rectangle)sender;
@@ -254,13 +254,13 @@ public partial class PreferencesColors : UserControl
         SettingsData.AddRecentColor(currentColor);
 
         // Open up the color picker
-        var colorPicker = new DiffinityColorPicker(currentColor, true, win.Win, SettingsData.RecentColors);
+        var colorPicker = new DiffinityColorPicker(currentColor, true, app.Win, SettingsData.RecentColors);
         // The picker's color is bound two-way to the same settings property as the clicked swatch,
         // found from the path of the brush's Color binding, for example "BackgroundColor". Picks
         // therefore flow straight into the settings. Every clickable rectangle needs a
         // SolidColorBrush fill with a bound Color.
-        var bindingExpression = BindingOperations.GetBinding(brush, SolidColorBrush.ColorProperty);
-        var path = bindingExpression.Path.Path;
+        var binding = BindingOperations.GetBinding(brush, SolidColorBrush.ColorProperty);
+        var path = binding.Path.Path;
         colorPicker.SetBinding(DiffinityColorPicker.CurrentColorProperty, new Binding(path) { Source = m_settings, Mode = BindingMode.TwoWay });
 
         // open it relative to the preferences dialog
