@@ -49,12 +49,12 @@ public partial class CustomCommandDialog : Window
 
     private void BrowseButton_Click(object sender, RoutedEventArgs e)
     {
-        var dlg = FilePathTextBox.CreateOpenDialog(m_lastUsedPath);
+        var dlg = FilePathTextBox.CreateOpenDialog(s_lastUsedPath);
 
         bool? result = dlg.ShowDialog();
         if (result == true)
         {
-            m_lastUsedPath = dlg.FileName;
+            s_lastUsedPath = dlg.FileName;
             // The chosen file replaces the whole command text rather than going in at the caret.
             CommandTextBox.Text = dlg.FileName;
         }
@@ -216,5 +216,5 @@ public partial class CustomCommandDialog : Window
     /// Static, so every instance of the dialog starts browsing from the last file chosen in any of
     /// them; it begins at MiscUtils.AppPath.
     /// </summary>
-    static string m_lastUsedPath = MiscUtils.AppPath;
+    static string s_lastUsedPath = MiscUtils.AppPath;
 }
