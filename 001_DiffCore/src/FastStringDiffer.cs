@@ -18,7 +18,7 @@ namespace DiffCore
 		/// Scratch table for FasterFindStringLCS, reused across calls and grown to the largest
 		/// LeftLength*RightLength seen.
 		/// </summary>
-		private static int[] m_tmp;
+		private static int[] s_lcsTable;
 
 		public static FastList<StringEdit> Perform(ReadOnlySpan<char> left, ReadOnlySpan<char> right, bool ignoreCase)
 		{
@@ -180,7 +180,7 @@ namespace DiffCore
 		}
 
 		/// <summary>
-		/// Dynamic-programming longest common substring over the edit's region. m_tmp holds a
+		/// Dynamic-programming longest common substring over the edit's region. s_lcsTable holds a
 		/// LeftLength by RightLength table row by row, where each cell is the length of the common
 		/// run ending at those two positions. Only a strictly longer run replaces best, so ties
 		/// keep the earlier one; the start is end minus length plus 1, offset by the region.
@@ -194,9 +194,9 @@ namespace DiffCore
 			int lright = edit.RightLength;
 
 			int len = lleft * lright;
-			if (m_tmp == null || m_tmp.Length < len)
+			if (s_lcsTable == null || s_lcsTable.Length < len)
 			{
-				m_tmp = new int[len];
+				s_lcsTable = new int[len];
 			}
 
 			int best = 0;
@@ -213,14 +213,14 @@ namespace DiffCore
 				{
 					if (left[edit.LeftIndex] != right[edit.RightIndex + j])
 					{
-						m_tmp[j] = 0;
+						s_lcsTable[j] = 0;
 						continue;
 					}
 					else
 					{
 						if (best < 1)
 							jstart = j;
-						m_tmp[j] = 1;
+						s_lcsTable[j] = 1;
 						best = 1;
 						continue;
 					}
@@ -236,7 +236,7 @@ namespace DiffCore
 					// if in current row we don't match the first j position
 					if (left[edit.LeftIndex + i] != right[edit.RightIndex])
 					{
-						m_tmp[index] = 0;
+						s_lcsTable[index] = 0;
 						index++;
 					}
 					else
@@ -249,7 +249,7 @@ namespace DiffCore
 							si = i;
 						}
 
-						m_tmp[index] = 1;
+						s_lcsTable[index] = 1;
 						index++;
 					}
 
@@ -259,7 +259,7 @@ namespace DiffCore
 						// if we don't match at this column
 						if (left[edit.LeftIndex + i] != right[edit.RightIndex + j])
 						{
-							m_tmp[index] = 0;
+							s_lcsTable[index] = 0;
 							index++;
 							continue;
 						}
@@ -267,15 +267,15 @@ namespace DiffCore
 						{
 							// add to the net match count, if its longer than best
 							// record the left index and right index j
-							int tmpMt = m_tmp[index - secondIndex] + 1;
-							if (tmpMt > best)
+							int runLength = s_lcsTable[index - secondIndex] + 1;
+							if (runLength > best)
 							{
-								jstart = j - tmpMt + 1;
-								best = tmpMt;
-								si = i - tmpMt + 1;
+								jstart = j - runLength + 1;
+								best = runLength;
+								si = i - runLength + 1;
 							}
 
-							m_tmp[index] = tmpMt;
+							s_lcsTable[index] = runLength;
 						}
 
 						index++;

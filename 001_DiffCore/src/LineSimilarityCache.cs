@@ -260,10 +260,10 @@ namespace DiffCore
             float divider = MathUtils.Min(leftSpan.Length, rightSpan.Length);
             // Normalizes by the shorter trimmed length: matches 10 and shorter length 10 give (50
             // + 20) / 40 = 1.75; matches 0 gives 0.5.
-            float res2 = (matches * 5.0f + divider * 2.0f) / (divider * 4.0f);
+            float similarity = (matches * 5.0f + divider * 2.0f) / (divider * 4.0f);
 
-            m_cache[lookupKey] = res2;
-            return res2;
+            m_cache[lookupKey] = similarity;
+            return similarity;
         }
 
         /// <summary>

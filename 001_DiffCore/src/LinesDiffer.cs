@@ -93,23 +93,23 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		Parallel.For(0, m_noWhiteSpaceLeftHashes.Length, (i) =>
 		{
 			string str = left[i];
-			uint str2;
-			uint str3;
-			uint str4;
+			uint noWhiteSpaceHash;
+			uint lineMatchingHash;
+			uint exactHash;
 			if (!ignoreCase)
 			{
-				str2 = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			else
 			{
-				str2 = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			// Case-insensitive mode uses lowercase hashes here; IsLeftRightExactlyEqual pairs this
 			// with an ignore-case string compare.
-			str4 = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
-			m_exactLeftHashes[i] = str4;
-			m_noWhiteSpaceLeftHashes[i] = str2;
-			m_lineMatchingLeftHashes[i] = str3;
+			exactHash = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
+			m_exactLeftHashes[i] = exactHash;
+			m_noWhiteSpaceLeftHashes[i] = noWhiteSpaceHash;
+			m_lineMatchingLeftHashes[i] = lineMatchingHash;
 			m_leftWeights[i] = GetBaseWeight(str);
 		});
 
@@ -118,21 +118,21 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		Parallel.For(0, m_noWhiteSpaceRightHashes.Length, (i) =>
 		{
 			string str = right[i];
-			uint str2;
-			uint str3;
-			uint str4;
+			uint noWhiteSpaceHash;
+			uint lineMatchingHash;
+			uint exactHash;
 			if (!ignoreCase)
 			{
-				str2 = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			else
 			{
-				str2 = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
-			str4 = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
-			m_exactRightHashes[i] = str4;
-			m_noWhiteSpaceRightHashes[i] = str2;
-			m_lineMatchingRightHashes[i] = str3;
+			exactHash = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
+			m_exactRightHashes[i] = exactHash;
+			m_noWhiteSpaceRightHashes[i] = noWhiteSpaceHash;
+			m_lineMatchingRightHashes[i] = lineMatchingHash;
 		});
 		timing.Exit();
 	}
@@ -754,7 +754,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{
 			if (string.IsNullOrWhiteSpace(leftArray[0]) || string.IsNullOrWhiteSpace(rightArray[0]))
 			{
-				LineEdit readOnly = new LineEdit()
+				LineEdit changedEdit = new LineEdit()
 				{
 					DiffType = SequenceEditType.Changed,
 					LeftIndex = onlyInLeft.LeftIndex,
@@ -762,9 +762,9 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 					RightIndex = onlyInRight.RightIndex,
 					RightLength = 1,
 				};
-				FastList<LineEdit> readOnlyList = new FastList<LineEdit>(1);
-				readOnlyList.Add(ref readOnly);
-				return readOnlyList;
+				FastList<LineEdit> changedList = new FastList<LineEdit>(1);
+				changedList.Add(ref changedEdit);
+				return changedList;
 			}
 		}
 		// The timing passed in is not used; SimilarDiffer always gets DummyTiming.
@@ -784,7 +784,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{
 			// Local indices are shifted back by the block starts, and pairs that SimilarDiffer
 			// calls Match are reported as Changed.
-			LineEdit readOnly = new LineEdit()
+			LineEdit lineEdit = new LineEdit()
 			{
 				DiffType = edit.DiffType == SequenceEditType.Match ? SequenceEditType.Changed : edit.DiffType,
 				LeftIndex = edit.LeftIndex + onlyInLeft.LeftIndex,
@@ -792,7 +792,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 				RightIndex = edit.RightIndex + onlyInRight.RightIndex,
 				RightLength = edit.RightLength
 			};
-			edits.Add(ref readOnly);
+			edits.Add(ref lineEdit);
 		}
 		return edits;
 	}
@@ -888,27 +888,27 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 
 		// convert left hashes to a running total, so any matches can test if they are > ..
 		uint runningLength = 0;
-		uint[] leftLengthArray = m_lineMatchingLeftHashes;
+		uint[] lineHashes = m_lineMatchingLeftHashes;
 		// Sums wrap on uint overflow, but the difference of two sums still gives the range sum
 		// modulo 2^32.
-		uint[] leftSums = new uint[leftLengthArray.Length + 1];
-		for (int i = 0; i < leftLengthArray.Length; i++)
+		uint[] leftSums = new uint[lineHashes.Length + 1];
+		for (int i = 0; i < lineHashes.Length; i++)
 		{
 			leftSums[i] = runningLength;
-			runningLength += leftLengthArray[i];
+			runningLength += lineHashes[i];
 		}
-		leftSums[leftLengthArray.Length] = runningLength;
+		leftSums[lineHashes.Length] = runningLength;
 		m_leftSums = leftSums;
 
 		runningLength = 0;
-		leftLengthArray = m_lineMatchingRightHashes;
-		uint[] rightSums = new uint[leftLengthArray.Length + 1];
-		for (int i = 0; i < leftLengthArray.Length; i++)
+		lineHashes = m_lineMatchingRightHashes;
+		uint[] rightSums = new uint[lineHashes.Length + 1];
+		for (int i = 0; i < lineHashes.Length; i++)
 		{
 			rightSums[i] = runningLength;
-			runningLength += leftLengthArray[i];
+			runningLength += lineHashes[i];
 		}
-		rightSums[leftLengthArray.Length] = runningLength;
+		rightSums[lineHashes.Length] = runningLength;
 		m_rightSums = rightSums;
 	}
 	/// <summary>

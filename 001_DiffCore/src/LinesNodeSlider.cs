@@ -130,12 +130,12 @@ namespace DiffCore
             // tabbed scope level
             // and exit lines ending lower in tab scope level
             float startLineScore = 0.0f;
-            // The first line of the slid block is classified; tempScore receives its
+            // The first line of the slid block is classified; firstLinePenalty receives its
             // leading-whitespace weight for use further down.
             float endLineScore = 0.0f;
-            int tempScore;
+            int firstLinePenalty;
             int firstLineIndex = lineStart + slideAmount;
-            switch (ClassifyLine(lines[firstLineIndex], out tempScore))
+            switch (ClassifyLine(lines[firstLineIndex], out firstLinePenalty))
             {
                 case TagType.Start:
                     // An opening line earns 10, minus 0.05 per indentation unit, so an opener
@@ -175,10 +175,10 @@ namespace DiffCore
             if (numLines > 1 && string.IsNullOrWhiteSpace(lines[lastLineIndex]))
                 --lastLineIndex;
 
-            int penalty;
+            int lastLinePenalty;
             // Mirrors the first-line check: a closing line last earns up to 10 less indentation,
             // and an opening line last costs 10.
-            LinesNodeSlider.TagType type = ClassifyLine(lines[lastLineIndex], out penalty);
+            LinesNodeSlider.TagType type = ClassifyLine(lines[lastLineIndex], out lastLinePenalty);
             switch (type)
             {
                 case TagType.End:
@@ -192,7 +192,7 @@ namespace DiffCore
 
             // Leading whitespace of the first and last line (tab 4, space 1) costs 0.1 per unit,
             // so one tab at each edge costs 0.8.
-            result -= 0.1f * (tempScore + penalty); // penalty for indentation
+            result -= 0.1f * (firstLinePenalty + lastLinePenalty); // penalty for indentation
 
             // Small bonus when the block both starts and ends on a line beginning with `#`.
             if (lines[firstLineIndex].Length > 0 && lines[firstLineIndex][0] == '#' && lines[lastLineIndex].Length > 0 && lines[lastLineIndex][0] == '#')
@@ -203,28 +203,28 @@ namespace DiffCore
                 result += 0.05f; // tiny bonus to help it match with normal contents instead
 
             // count matching adjacent lines
-            float nodeSlidePager = 0.0f;
+            float neighbourScore = 0.0f;
             // Baseline pass: stores the neighbour counts with no slide, which all later nonzero
             // slides of this edit are measured against.
             if (slideAmount == 0)
             {
                 SumMatchingLines(leftLines, rightLines, edits, editIndex, slideAmount, out m_noSlideMatchingLines, out m_noSlideNonMatchingLines);
-                nodeSlidePager = 0.0f;
+                neighbourScore = 0.0f;
             }
             else
             {
                 SumMatchingLines(leftLines, rightLines, edits, editIndex, slideAmount, out int matching, out int nonMatching);
 
                 // change in matching lines compared to not sliding
-                int pageScrollMatching = matching - m_noSlideMatchingLines;
+                int matchingChange = matching - m_noSlideMatchingLines;
                 // change in non-matching lines compared to not sliding
-                int nonPageScrollMatching = nonMatching - m_noSlideNonMatchingLines;
+                int nonMatchingChange = nonMatching - m_noSlideNonMatchingLines;
 
                 // Net gain counts half a point per line: 3 more matching and 1 more non-matching
                 // line than the baseline give (3 - 1) × 0.5 = 1.
-                nodeSlidePager = (pageScrollMatching - nonPageScrollMatching) * 0.5f;
+                neighbourScore = (matchingChange - nonMatchingChange) * 0.5f;
 
-                result += nodeSlidePager;
+                result += neighbourScore;
             }
 
             // reward sliding next to an edit of the same type

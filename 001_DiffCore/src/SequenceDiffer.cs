@@ -202,18 +202,18 @@ namespace DiffCore
 			// Empty sides are given a position first, since the passes below test adjacency by
 			// comparing indices.
 			FixupZeroLengthIndices(edits);
-			var rules = m_rules.Features;
+			var features = m_rules.Features;
 			// Each cleanup pass is gated by a rule flag, and MergeConsecutive runs only when that
 			// pass reports at least one change.
-			if ((rules & DifferFeatures.RemoveEmptyEdits) == DifferFeatures.RemoveEmptyEdits)
+			if ((features & DifferFeatures.RemoveEmptyEdits) == DifferFeatures.RemoveEmptyEdits)
 			{
 				if (RemoveEmptyEdits(edits) > 0) MergeConsecutive(edits);
 			}
-			if ((rules & DifferFeatures.RemoveStupidBlankLines) == DifferFeatures.RemoveStupidBlankLines)
+			if ((features & DifferFeatures.RemoveStupidBlankLines) == DifferFeatures.RemoveStupidBlankLines)
 			{
 				if (RemoveStupidBlankLines(edits) > 0) MergeConsecutive(edits);
 			}
-			if ((rules & DifferFeatures.CreateChanged) == DifferFeatures.CreateChanged)
+			if ((features & DifferFeatures.CreateChanged) == DifferFeatures.CreateChanged)
 			{
 				timing.Enter("createChanged");
 				if (CreateChanged(timing, progress, edits, true) > 0) MergeConsecutive(edits);

@@ -226,7 +226,7 @@ public static class WhitespaceReduce
             if (idx2 == two.Length)
                 return idx1 == one.Length;
 
-            bool a;
+            bool oneContinues;
             do
             {
                 char l = one[idx1++];
@@ -237,13 +237,13 @@ public static class WhitespaceReduce
                 if (idx1 == one.Length || idx2 == two.Length)
                     break;
                 var isLetterOrDigit = char.IsLetterOrDigit(l);
-                var nextDiffChar = one[idx1];
-                a = nextDiffChar == l || (isLetterOrDigit && char.IsLetterOrDigit(nextDiffChar));
+                var nextCharOne = one[idx1];
+                oneContinues = nextCharOne == l || (isLetterOrDigit && char.IsLetterOrDigit(nextCharOne));
                 var nextCharTwo = two[idx2];
-                var b = nextCharTwo == l || (isLetterOrDigit && char.IsLetterOrDigit(nextCharTwo));
-                if (a != b)
+                var twoContinues = nextCharTwo == l || (isLetterOrDigit && char.IsLetterOrDigit(nextCharTwo));
+                if (oneContinues != twoContinues)
                     return false;
-            } while (a);
+            } while (oneContinues);
         }
     }
 
