@@ -332,24 +332,24 @@ namespace DiffCore
 			int leCount = 0;
 			int beCount = 0;
 			int i = 0;
-			byte b1, b2;
+			byte firstByte, secondByte;
 
 			while (i < dataLength)
 			{
 				// Check both bytes of each pair: a zero followed by \r or \n, or the reverse.
-				b1 = data[i++];
-				b2 = data[i++];
+				firstByte = data[i++];
+				secondByte = data[i++];
 
-				if (b1 == 0x00)
+				if (firstByte == 0x00)
 				{
-					if (b2 is 0x0A or 0x0D)
+					if (secondByte is 0x0A or 0x0D)
 					{
 						++beCount;
 					}
 				}
-				else if (b2 == 0x00)
+				else if (secondByte == 0x00)
 				{
-					if (b1 is 0x0A or 0x0D)
+					if (firstByte is 0x0A or 0x0D)
 					{
 						++leCount;
 					}
@@ -515,19 +515,19 @@ namespace DiffCore
 		/// <summary>
 		/// Falls back to Encoding.GetEncoding, which throws for a name it does not recognise.
 		/// </summary>
-		private static Encoding GetEncoding(string str)
+		private static Encoding GetEncoding(string name)
 		{
 			if (s_allEncodings == null) { RegisterAllEncodings(); }
 			s_encodingsDictionariesLock.EnterReadLock();
 			try
 			{
-				if (s_encodingsByName.TryGetValue(str, out var e)) { return e.GetEncoding(); }
+				if (s_encodingsByName.TryGetValue(name, out var e)) { return e.GetEncoding(); }
 			}
 			finally
 			{
 				s_encodingsDictionariesLock.ExitReadLock();
 			}
-			return Encoding.GetEncoding(str);
+			return Encoding.GetEncoding(name);
 		}
 	}
 }

@@ -799,9 +799,9 @@ namespace DiffCore
 			FastList<DirectoryInfo> dirBuf = new FastList<DirectoryInfo>(128);
 			FastList<ExtendedFileInfo> resultBuf = new FastList<ExtendedFileInfo>(512);
 
-			// Despite its name, hadWork marks that this thread is currently counted as idle in
+			// countedAsSleeping marks that this thread is currently counted as idle in
 			// m_threadsSleeping, so each thread counts itself at most once.
-			bool hadWork = false;
+			bool countedAsSleeping = false;
 			while (m_exitAllThreads == false)
 			{
 				bool dequeueWorked;
@@ -811,7 +811,7 @@ namespace DiffCore
 
 				if (dequeueWorked == false)
 				{
-					if (hadWork)
+					if (countedAsSleeping)
 					{
 						if (isMainThread != null)
 							return;
@@ -819,7 +819,7 @@ namespace DiffCore
 					}
 					else
 					{
-						hadWork = true;
+						countedAsSleeping = true;
 						Interlocked.Increment(ref m_threadsSleeping);
 						Thread.Sleep(2);
 					}
@@ -829,10 +829,10 @@ namespace DiffCore
 				{
 					// Finding work again removes this thread from the idle count before it
 					// processes the folder.
-					if (hadWork)
+					if (countedAsSleeping)
 					{
 						Interlocked.Decrement(ref m_threadsSleeping);
-						hadWork = false;
+						countedAsSleeping = false;
 					}
 				}
 
