@@ -436,9 +436,8 @@ namespace DiffCore
 						PerformProgressUpdate(progress);
 				}
 
-				var itembase = (IFolderCompareItem<TItem>)item;
-				long leftSize = itembase.LeftSize;
-				long rightSize = itembase.RightSize;
+				long leftSize = item.LeftSize;
+				long rightSize = item.RightSize;
 				var diff = FolderItemDifference.Identical;
 
 				if (m_cache != null)	// Check the cache, to see if this diff is already solved
@@ -452,7 +451,7 @@ namespace DiffCore
 					{
 						if (m_cache.TryGetValue(combiCacheHashA, out var info))
 						{
-							var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+							var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 							var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 
 							if (info.LastWritesHash == combiHashFolded)
@@ -494,7 +493,7 @@ namespace DiffCore
 						if (m_cache != null)
 						{
 							var combiCacheHashA = hashPathLeft | hashPathRight;
-							var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+							var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 							var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 							lock (m_cache)
 							{
@@ -617,7 +616,7 @@ namespace DiffCore
 				if (m_cache != null)
 				{
 					var combiCacheHashA = hashPathLeft | hashPathRight;
-					var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+					var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 					var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 					lock (m_cache)
 					{

@@ -187,7 +187,6 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 				LineEdit edit = edits[editIndex];
 				if (edit.DiffType == SequenceEditType.Match)
 				{
-					_ = edit.DiffType;
 					FastList<LineEdit>? changes = MakeChangeFromMatch(edit);
 					if (changes != null)
 					{

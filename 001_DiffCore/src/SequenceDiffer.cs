@@ -748,8 +748,7 @@ namespace DiffCore
 
 			// Tasks add results in completion order, so the output is sorted by position with
 			// CompareEdit before being returned, including after a cancel.
-			var sortingEdits = tempOutput.Span;
-			SortEdits(sortingEdits);
+			SortEdits(tempOutput.Span);
 			return tempOutput;
 		}
 
@@ -1114,7 +1113,7 @@ namespace DiffCore
 						float leftRightSimilarity = IsLeftRightSimilar(curLeftIndex, curRightIndex);
 						if (leftRightSimilarity < m_lcsEqualityThreshold) break;
 						youCanTotallyTellTheseAreTheSame++;
-						grossSimilarityHaHaHa += (float)leftRightSimilarity;
+						grossSimilarityHaHaHa += leftRightSimilarity;
 					} while (li + youCanTotallyTellTheseAreTheSame < leftLength && ri + youCanTotallyTellTheseAreTheSame < rightLength);
 
 					if (youCanTotallyTellTheseAreTheSame > 0)

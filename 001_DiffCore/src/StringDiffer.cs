@@ -138,15 +138,15 @@ public sealed class StringDiffer : SequenceDiffer<StringToken, StringEdit>
         // Tokens are paired by position, and whichever run is longer supplies the leftover tokens,
         // each as its own one-token edit. Example: 3 left tokens and 1 right token give one paired
         // edit followed by two OnlyInLeft edits.
-        var bigger = (int)Math.Max(onlyInLeft.LeftLength, onlyInRight.RightLength);
+        var bigger = Math.Max(onlyInLeft.LeftLength, onlyInRight.RightLength);
         var result = new FastList<StringEdit>(Math.Min(bigger, 16));
         for (int i = 0; i < bigger; i++)
         {
             if (i < onlyInLeft.LeftLength && i < onlyInRight.RightLength)
             {
-                var l = m_left[(int)(onlyInLeft.LeftIndex + i)];
-                var r = m_right[(int)(onlyInRight.RightIndex + i)];
-                StringEdit e = new StringEdit() {LeftIndex = (int)(onlyInLeft.LeftIndex + i), LeftLength = 1, RightIndex = (int)(onlyInRight.RightIndex + i), RightLength = 1};
+                var l = m_left[onlyInLeft.LeftIndex + i];
+                var r = m_right[onlyInRight.RightIndex + i];
+                StringEdit e = new StringEdit() {LeftIndex = onlyInLeft.LeftIndex + i, LeftLength = 1, RightIndex = onlyInRight.RightIndex + i, RightLength = 1};
 
 
                 // Different lengths cannot match. Equal lengths are compared on the raw text with
