@@ -611,7 +611,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 			total = total + weights[ind];
 			if (noWs[ind] != 0 && exactLeft[ind] == exactRight[rightIndex + ind - leftIndex])
 			{ // if exact equals, kv. weight != 1
-				total = total + 0.02f;
+				total = total + MagicNumbers.kExactMatchLCSBonus;
 			}
 		}
 		// A run that starts at both range starts gets a 0.1 bonus, and a run that reaches the tail
@@ -629,7 +629,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{ 
 			// Each penalty is capped at 0.49; e.g. relative offsets of 10 and 30 cost 20 * 0.005 =
 			// 0.1. leftMaxIndex and rightMaxIndex must be nonzero for the percentages.
-			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftRelativeIndex - rightRelativeIndex) * 0.005f));
+			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftRelativeIndex - rightRelativeIndex) * MagicNumbers.kRelativeDistancePenaltyPerLine));
 			float leftPercentIndex = ((float)leftIndex) / leftMaxIndex;
 			float rightPercentIndex = ((float)rightIndex) / rightMaxIndex;
 			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftPercentIndex - rightPercentIndex) * MagicNumbers.kMaxPercentageDistancePenalty));
@@ -1026,7 +1026,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 						lcsRightIndex = rightRelativeIndex;
 						// E.g. a score of 10.3 gives (10.2999 * 0.98039...) = 10.09, so later runs
 						// need at least 10 matching lines.
-						localMinMatchLength = MathUtils.Max((int)(((nearMatchPercent - 0.0001f) * 0.9803921580314636)), 1);
+						localMinMatchLength = MathUtils.Max((int)(((nearMatchPercent - 0.0001f) * MagicNumbers.kInvExactMatchLCSBonusPlusOne)), 1);
 					}
 				}
 			}

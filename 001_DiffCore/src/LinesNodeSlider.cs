@@ -222,7 +222,7 @@ namespace DiffCore
 
                 // Net gain counts half a point per line: 3 more matching and 1 more non-matching
                 // line than the baseline give (3 - 1) × 0.5 = 1.
-                neighbourScore = (matchingChange - nonMatchingChange) * 0.5f;
+                neighbourScore = (matchingChange - nonMatchingChange) * MagicNumbers.kNodeSlidingEqualityBonus;
 
                 result += neighbourScore;
             }
