@@ -436,9 +436,8 @@ namespace DiffCore
 						PerformProgressUpdate(progress);
 				}
 
-				var itembase = (IFolderCompareItem<TItem>)item;
-				long leftSize = itembase.LeftSize;
-				long rightSize = itembase.RightSize;
+				long leftSize = item.LeftSize;
+				long rightSize = item.RightSize;
 				var diff = FolderItemDifference.Identical;
 
 				if (m_cache != null)	// Check the cache, to see if this diff is already solved
@@ -452,7 +451,7 @@ namespace DiffCore
 					{
 						if (m_cache.TryGetValue(combiCacheHashA, out var info))
 						{
-							var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+							var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 							var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 
 							if (info.LastWritesHash == combiHashFolded)
@@ -494,7 +493,7 @@ namespace DiffCore
 						if (m_cache != null)
 						{
 							var combiCacheHashA = hashPathLeft | hashPathRight;
-							var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+							var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 							var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 							lock (m_cache)
 							{
@@ -617,7 +616,7 @@ namespace DiffCore
 				if (m_cache != null)
 				{
 					var combiCacheHashA = hashPathLeft | hashPathRight;
-					var combiHash64 = itembase.LeftModificationDate.ToBinary() ^ itembase.RightModificationDate.ToBinary();
+					var combiHash64 = item.LeftModificationDate.ToBinary() ^ item.RightModificationDate.ToBinary();
 					var combiHashFolded = HashUtil.XorFold64To32((ulong)combiHash64);
 					lock (m_cache)
 					{
@@ -799,9 +798,9 @@ namespace DiffCore
 			FastList<DirectoryInfo> dirBuf = new FastList<DirectoryInfo>(128);
 			FastList<ExtendedFileInfo> resultBuf = new FastList<ExtendedFileInfo>(512);
 
-			// Despite its name, hadWork marks that this thread is currently counted as idle in
+			// countedAsSleeping marks that this thread is currently counted as idle in
 			// m_threadsSleeping, so each thread counts itself at most once.
-			bool hadWork = false;
+			bool countedAsSleeping = false;
 			while (m_exitAllThreads == false)
 			{
 				bool dequeueWorked;
@@ -811,7 +810,7 @@ namespace DiffCore
 
 				if (dequeueWorked == false)
 				{
-					if (hadWork)
+					if (countedAsSleeping)
 					{
 						if (isMainThread != null)
 							return;
@@ -819,7 +818,7 @@ namespace DiffCore
 					}
 					else
 					{
-						hadWork = true;
+						countedAsSleeping = true;
 						Interlocked.Increment(ref m_threadsSleeping);
 						Thread.Sleep(2);
 					}
@@ -829,10 +828,10 @@ namespace DiffCore
 				{
 					// Finding work again removes this thread from the idle count before it
 					// processes the folder.
-					if (hadWork)
+					if (countedAsSleeping)
 					{
 						Interlocked.Decrement(ref m_threadsSleeping);
-						hadWork = false;
+						countedAsSleeping = false;
 					}
 				}
 

@@ -93,23 +93,23 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		Parallel.For(0, m_noWhiteSpaceLeftHashes.Length, (i) =>
 		{
 			string str = left[i];
-			uint str2;
-			uint str3;
-			uint str4;
+			uint noWhiteSpaceHash;
+			uint lineMatchingHash;
+			uint exactHash;
 			if (!ignoreCase)
 			{
-				str2 = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			else
 			{
-				str2 = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			// Case-insensitive mode uses lowercase hashes here; IsLeftRightExactlyEqual pairs this
 			// with an ignore-case string compare.
-			str4 = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
-			m_exactLeftHashes[i] = str4;
-			m_noWhiteSpaceLeftHashes[i] = str2;
-			m_lineMatchingLeftHashes[i] = str3;
+			exactHash = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
+			m_exactLeftHashes[i] = exactHash;
+			m_noWhiteSpaceLeftHashes[i] = noWhiteSpaceHash;
+			m_lineMatchingLeftHashes[i] = lineMatchingHash;
 			m_leftWeights[i] = GetBaseWeight(str);
 		});
 
@@ -118,21 +118,21 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		Parallel.For(0, m_noWhiteSpaceRightHashes.Length, (i) =>
 		{
 			string str = right[i];
-			uint str2;
-			uint str3;
-			uint str4;
+			uint noWhiteSpaceHash;
+			uint lineMatchingHash;
+			uint exactHash;
 			if (!ignoreCase)
 			{
-				str2 = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
 			else
 			{
-				str2 = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out str3);
+				noWhiteSpaceHash = HashHelper.HashLowerIgnoreWhitespace(str.AsSpan(), true, delims, true, out lineMatchingHash);
 			}
-			str4 = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
-			m_exactRightHashes[i] = str4;
-			m_noWhiteSpaceRightHashes[i] = str2;
-			m_lineMatchingRightHashes[i] = str3;
+			exactHash = (ignoreCase ? HashHelper.HashLowercase(str) : HashHelper.HashExact(str));
+			m_exactRightHashes[i] = exactHash;
+			m_noWhiteSpaceRightHashes[i] = noWhiteSpaceHash;
+			m_lineMatchingRightHashes[i] = lineMatchingHash;
 		});
 		timing.Exit();
 	}
@@ -187,7 +187,6 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 				LineEdit edit = edits[editIndex];
 				if (edit.DiffType == SequenceEditType.Match)
 				{
-					_ = edit.DiffType;
 					FastList<LineEdit>? changes = MakeChangeFromMatch(edit);
 					if (changes != null)
 					{
@@ -612,7 +611,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 			total = total + weights[ind];
 			if (noWs[ind] != 0 && exactLeft[ind] == exactRight[rightIndex + ind - leftIndex])
 			{ // if exact equals, kv. weight != 1
-				total = total + 0.02f;
+				total = total + MagicNumbers.kExactMatchLCSBonus;
 			}
 		}
 		// A run that starts at both range starts gets a 0.1 bonus, and a run that reaches the tail
@@ -630,7 +629,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{ 
 			// Each penalty is capped at 0.49; e.g. relative offsets of 10 and 30 cost 20 * 0.005 =
 			// 0.1. leftMaxIndex and rightMaxIndex must be nonzero for the percentages.
-			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftRelativeIndex - rightRelativeIndex) * 0.005f));
+			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftRelativeIndex - rightRelativeIndex) * MagicNumbers.kRelativeDistancePenaltyPerLine));
 			float leftPercentIndex = ((float)leftIndex) / leftMaxIndex;
 			float rightPercentIndex = ((float)rightIndex) / rightMaxIndex;
 			total = total - MathUtils.Min(0.49f, (MathF.Abs(leftPercentIndex - rightPercentIndex) * MagicNumbers.kMaxPercentageDistancePenalty));
@@ -754,7 +753,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{
 			if (string.IsNullOrWhiteSpace(leftArray[0]) || string.IsNullOrWhiteSpace(rightArray[0]))
 			{
-				LineEdit readOnly = new LineEdit()
+				LineEdit changedEdit = new LineEdit()
 				{
 					DiffType = SequenceEditType.Changed,
 					LeftIndex = onlyInLeft.LeftIndex,
@@ -762,9 +761,9 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 					RightIndex = onlyInRight.RightIndex,
 					RightLength = 1,
 				};
-				FastList<LineEdit> readOnlyList = new FastList<LineEdit>(1);
-				readOnlyList.Add(ref readOnly);
-				return readOnlyList;
+				FastList<LineEdit> changedList = new FastList<LineEdit>(1);
+				changedList.Add(ref changedEdit);
+				return changedList;
 			}
 		}
 		// The timing passed in is not used; SimilarDiffer always gets DummyTiming.
@@ -784,7 +783,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 		{
 			// Local indices are shifted back by the block starts, and pairs that SimilarDiffer
 			// calls Match are reported as Changed.
-			LineEdit readOnly = new LineEdit()
+			LineEdit lineEdit = new LineEdit()
 			{
 				DiffType = edit.DiffType == SequenceEditType.Match ? SequenceEditType.Changed : edit.DiffType,
 				LeftIndex = edit.LeftIndex + onlyInLeft.LeftIndex,
@@ -792,7 +791,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 				RightIndex = edit.RightIndex + onlyInRight.RightIndex,
 				RightLength = edit.RightLength
 			};
-			edits.Add(ref readOnly);
+			edits.Add(ref lineEdit);
 		}
 		return edits;
 	}
@@ -888,27 +887,27 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 
 		// convert left hashes to a running total, so any matches can test if they are > ..
 		uint runningLength = 0;
-		uint[] leftLengthArray = m_lineMatchingLeftHashes;
+		uint[] lineHashes = m_lineMatchingLeftHashes;
 		// Sums wrap on uint overflow, but the difference of two sums still gives the range sum
 		// modulo 2^32.
-		uint[] leftSums = new uint[leftLengthArray.Length + 1];
-		for (int i = 0; i < leftLengthArray.Length; i++)
+		uint[] leftSums = new uint[lineHashes.Length + 1];
+		for (int i = 0; i < lineHashes.Length; i++)
 		{
 			leftSums[i] = runningLength;
-			runningLength += leftLengthArray[i];
+			runningLength += lineHashes[i];
 		}
-		leftSums[leftLengthArray.Length] = runningLength;
+		leftSums[lineHashes.Length] = runningLength;
 		m_leftSums = leftSums;
 
 		runningLength = 0;
-		leftLengthArray = m_lineMatchingRightHashes;
-		uint[] rightSums = new uint[leftLengthArray.Length + 1];
-		for (int i = 0; i < leftLengthArray.Length; i++)
+		lineHashes = m_lineMatchingRightHashes;
+		uint[] rightSums = new uint[lineHashes.Length + 1];
+		for (int i = 0; i < lineHashes.Length; i++)
 		{
 			rightSums[i] = runningLength;
-			runningLength += leftLengthArray[i];
+			runningLength += lineHashes[i];
 		}
-		rightSums[leftLengthArray.Length] = runningLength;
+		rightSums[lineHashes.Length] = runningLength;
 		m_rightSums = rightSums;
 	}
 	/// <summary>
@@ -1027,7 +1026,7 @@ public sealed class LinesDiffer : SequenceDiffer<string, LineEdit>
 						lcsRightIndex = rightRelativeIndex;
 						// E.g. a score of 10.3 gives (10.2999 * 0.98039...) = 10.09, so later runs
 						// need at least 10 matching lines.
-						localMinMatchLength = MathUtils.Max((int)(((nearMatchPercent - 0.0001f) * 0.9803921580314636)), 1);
+						localMinMatchLength = MathUtils.Max((int)(((nearMatchPercent - 0.0001f) * MagicNumbers.kInvExactMatchLCSBonusPlusOne)), 1);
 					}
 				}
 			}
