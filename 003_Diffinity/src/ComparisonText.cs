@@ -720,9 +720,9 @@ namespace Diffinity
 		/// </summary>
 		public bool UpdateFromFile(bool forceSkipLoad = false)
 		{
-			App appLizard = (Application.Current as App);
-			SettingsData settings = appLizard.Settings;
-			MainWindow win = appLizard.Win;
+			App app = (Application.Current as App);
+			SettingsData settings = app.Settings;
+			MainWindow win = app.Win;
 
 			// Update text path textbox to be in sync with the actual file path setting.
 			UpdateFilePathTextbox();
@@ -861,7 +861,7 @@ namespace Diffinity
 
 			// True for an encoding that can carry a BOM but whose preamble is empty; the label
 			// then says it writes none and notes if the file has one anyway.
-			bool alwaysHasBom = EncodingsUtils.EncodingSupportsBom(m_currentEncoding) &&
+			bool writesNoBom = EncodingsUtils.EncodingSupportsBom(m_currentEncoding) &&
 				m_currentEncoding.GetPreamble().Length == 0;
 
 			EncodingsUtils.HasBom encodingHasBom = EncodingsUtils.CheckBom(m_filePath, m_currentEncoding);
@@ -871,7 +871,7 @@ namespace Diffinity
 				m_owner.RightStatusPart3;
 
 			encodingLabel.Text = m_currentEncoding.EncodingName;
-			if (alwaysHasBom)
+			if (writesNoBom)
 			{
 				encodingLabel.Text += " without BOM";
 				if (encodingHasBom == EncodingsUtils.HasBom.BomPresent)
@@ -898,7 +898,7 @@ namespace Diffinity
 		/// </summary>
 		public bool Save(bool forceSaveAs = false, bool rediff = true)
 		{
-			App appLizard = (Application.Current as App);
+			App app = (Application.Current as App);
 
 			string newFilePath = m_filePath;
 
@@ -970,7 +970,7 @@ namespace Diffinity
 					if (!m_failedToLoadFromFile)
 					{
 						// Update history
-						SettingsData settings = appLizard.Settings;
+						SettingsData settings = app.Settings;
 						MiscUtils.RecentInclude(
 							m_isLeft ? settings.RecentLeftPaths : settings.RecentRightPaths,
 							this.m_filePath,
@@ -985,7 +985,7 @@ namespace Diffinity
 				UpdateEncodingForCurrentFile();
 
 				// Since the texts are now in sync with files, remove the "dirty" visual on both panes.
-				appLizard.Win.UpdateDirtyVisuals();
+				app.Win.UpdateDirtyVisuals();
 			}
 			catch (Exception ex)
 			{
