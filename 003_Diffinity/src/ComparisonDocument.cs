@@ -272,9 +272,9 @@ body {
 			// The wait cursor and the CopyEdits bit are both undone in the finally block below.
 			System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 			InProgress |= OperationInProgress.CopyEdits;
-			// textDoc1 is the source document and textDoc2 the target, chosen by direction.
-			ICSharpCode.AvalonEdit.Document.TextDocument textDoc1 = leftToRight ? m_owner.LeftTextEditor.Document : m_owner.RightTextEditor.Document;
-			ICSharpCode.AvalonEdit.Document.TextDocument textDoc2 = leftToRight ? m_owner.RightTextEditor.Document : m_owner.LeftTextEditor.Document;
+			// The source and target documents are chosen by direction.
+			ICSharpCode.AvalonEdit.Document.TextDocument sourceDoc = leftToRight ? m_owner.LeftTextEditor.Document : m_owner.RightTextEditor.Document;
+			ICSharpCode.AvalonEdit.Document.TextDocument targetDoc = leftToRight ? m_owner.RightTextEditor.Document : m_owner.LeftTextEditor.Document;
 			// Passing leftToRight as the side flag reads the source side's range: the left one
 			// when copying to the right.
 			GetSelectedLinesRange(leftToRight, out int thisLinesStart, out int thisLinesCount);
@@ -283,8 +283,8 @@ body {
 			// side, leaves thisLines empty so the target lines are just deleted.
 			if (thisLinesCount > 0)
 			{
-				GetOffsetFromLines(textDoc1, thisLinesStart, thisLinesCount, out int thisSegOff, out int thisSegLen);
-				thisLines = textDoc1.GetText(thisSegOff, thisSegLen);
+				GetOffsetFromLines(sourceDoc, thisLinesStart, thisLinesCount, out int thisSegOff, out int thisSegLen);
+				thisLines = sourceDoc.GetText(thisSegOff, thisSegLen);
 			}
 
 			// The target range uses the other side's extent of the same selected edits.
@@ -292,54 +292,54 @@ body {
 			// Replace in place unless the target range is empty and sits at LineCount, past the
 			// last line; there is no line start there to replace at, so the else branch appends
 			// instead.
-			if (otherLinesCount > 0 || otherLinesStart + otherLinesCount < textDoc2.LineCount)
+			if (otherLinesCount > 0 || otherLinesStart + otherLinesCount < targetDoc.LineCount)
 			{
-				GetOffsetFromLines(textDoc2, otherLinesStart, otherLinesCount, out int otherSegOff, out int otherSegLen);
-				if (otherLinesStart + otherLinesCount >= textDoc2.LineCount && thisLinesCount == 0)
+				GetOffsetFromLines(targetDoc, otherLinesStart, otherLinesCount, out int otherSegOff, out int otherSegLen);
+				if (otherLinesStart + otherLinesCount >= targetDoc.LineCount && thisLinesCount == 0)
 				{
-					int delLen = GetLineDelimiterForLine(textDoc2, otherLinesStart - 1).Length;
+					int delLen = GetLineDelimiterForLine(targetDoc, otherLinesStart - 1).Length;
 					otherSegOff -= delLen;
 					otherSegLen += delLen;
 				}
-				textDoc2.Replace(otherSegOff, otherSegLen, thisLines);
+				targetDoc.Replace(otherSegOff, otherSegLen, thisLines);
 			}
 			else // Target line number == doc.LineCount
 			{
 				// Appending after the last line: the delimiter is taken from the line just before
 				// the target position and placed in front of the copied text, because the current
 				// last line ends without one.
-				string lineDelim = GetLineDelimiterForLine(textDoc2, otherLinesStart - 1);
+				string lineDelim = GetLineDelimiterForLine(targetDoc, otherLinesStart - 1);
 				// A one-line range over the final line makes appendOffStart + appendOffLen the end
 				// of the document.
-				GetOffsetFromLines(textDoc2, textDoc2.LineCount - 1, 1, out int appendOffStart, out int appendOffLen);
-				textDoc2.Insert(appendOffStart + appendOffLen, lineDelim + thisLines);
+				GetOffsetFromLines(targetDoc, targetDoc.LineCount - 1, 1, out int appendOffStart, out int appendOffLen);
+				targetDoc.Insert(appendOffStart + appendOffLen, lineDelim + thisLines);
 			}
 
-			// thisChange is always the left side's line-count delta and otherChange the right
-			// side's; only the target changes, by source lines minus target lines. Copying 3 left
-			// lines over 1 right line gives thisChange 0 and otherChange 2.
-			int thisChange = leftToRight ? 0 : thisLinesCount - otherLinesCount;
-			int otherChange = !leftToRight ? 0 : thisLinesCount - otherLinesCount;
-			if (thisChange != 0 || otherChange != 0)
+			// The line-count delta of each side; only the target changes, by source lines minus
+			// target lines. Copying 3 left lines over 1 right line gives leftChange 0 and
+			// rightChange 2.
+			int leftChange = leftToRight ? 0 : thisLinesCount - otherLinesCount;
+			int rightChange = !leftToRight ? 0 : thisLinesCount - otherLinesCount;
+			if (leftChange != 0 || rightChange != 0)
 			{
 				// The delta is spread over the selected edits in order: each takes as much as it
 				// can without going below zero and passes the rest on. A delta of -3 over lengths
 				// 1 and 2 makes both 0; a delta of +2 makes the first edit's length 1 become 3 and
 				// leaves the rest unchanged.
 				int afterLastIx = m_selectedEditsIndex + m_selectedEditsCount;
-				int thisAdjust = thisChange;
-				int otherAdjust = otherChange;
+				int leftAdjust = leftChange;
+				int rightAdjust = rightChange;
 				for (int i = m_selectedEditsIndex; i < afterLastIx; i++)
 				{
 					int oldLeftLength = Edits[i].LeftLength;
 					int oldRightLength = Edits[i].RightLength;
-					int newLeftLength = Math.Max(0, thisAdjust + Edits[i].LeftLength);
-					int newRightLength = Math.Max(0, otherAdjust + Edits[i].RightLength);
+					int newLeftLength = Math.Max(0, leftAdjust + Edits[i].LeftLength);
+					int newRightLength = Math.Max(0, rightAdjust + Edits[i].RightLength);
 
 					Edits[i].LeftLength = newLeftLength;
 					Edits[i].RightLength = newRightLength;
-					thisAdjust += oldLeftLength - newLeftLength;
-					otherAdjust += oldRightLength - newRightLength;
+					leftAdjust += oldLeftLength - newLeftLength;
+					rightAdjust += oldRightLength - newRightLength;
 				}
 
 				// Each selected edit is restarted at the end of the one before it so the run stays
@@ -354,16 +354,16 @@ body {
 				}
 				for (int i = m_selectedEditsIndex + m_selectedEditsCount; i < Edits.Count; i++)
 				{
-					Edits[i].LeftIndex = Math.Max(0, Edits[i].LeftIndex + thisChange);
-					Edits[i].RightIndex = Math.Max(0, Edits[i].RightIndex + otherChange);
+					Edits[i].LeftIndex = Math.Max(0, Edits[i].LeftIndex + leftChange);
+					Edits[i].RightIndex = Math.Max(0, Edits[i].RightIndex + rightChange);
 				}
 			}
 
 			// Update line info
-			UpdateLinesInfoSize(Left, leftToRight ? thisLinesStart : otherLinesStart, thisChange);
+			UpdateLinesInfoSize(Left, leftToRight ? thisLinesStart : otherLinesStart, leftChange);
 			// The per-line info of each side grows or shrinks at the start of its range by that
 			// side's delta; the source side's delta is 0, so it is left unchanged.
-			UpdateLinesInfoSize(Right, leftToRight ? otherLinesStart : thisLinesStart, otherChange);
+			UpdateLinesInfoSize(Right, leftToRight ? otherLinesStart : thisLinesStart, rightChange);
 			// Rediffs from the edit before the selection through the edit after it, so the copied
 			// lines can merge with their neighbours; Rediff clamps both indices to the list
 			// bounds.
@@ -596,7 +596,7 @@ body {
 		// load, returns false. The binary and identical-file checks come before the Reloading flag
 		// and the wait cursor are set.
 		App application = Application.Current as App;
-		SettingsData overrideSettings = application.Settings;
+		SettingsData settings = application.Settings;
 		MainWindow win = application.Win;
 		bool suppressLoadingCheck = false;
 		bool filesAreBinaryIdentical = false;
@@ -651,7 +651,7 @@ body {
 				// Set before the dialog and kept when the user agrees or the dialog is turned off,
 				// so the diff later uses a single Match edit instead of running the differ.
 				filesAreBinaryIdentical = true;
-				if (overrideSettings.ShowFilesIdenticalDialog)
+				if (settings.ShowFilesIdenticalDialog)
 				{
 					CustomizablePopupDialog customPopup = new("Files are identical, load them anyway?", CustomDialogIcon.Information, false, CustomPopupDialogStacking.BottomRight);
 					customPopup.AddOption("_Yes", CustomDialogResult.Yes, true);
@@ -662,8 +662,8 @@ body {
 					// turning the dialog off.
 					if (customPopup.DialogCheckbox.IsChecked.HasValue && customPopup.DialogCheckbox.IsChecked.Value)
 					{
-						overrideSettings.ShowFilesIdenticalDialog = false;
-						overrideSettings.Save();
+						settings.ShowFilesIdenticalDialog = false;
+						settings.Save();
 					}
 					// Any result other than Yes, including closing the dialog, counts as
 					// declining.
@@ -728,8 +728,8 @@ body {
 			InProgress |= OperationInProgress.Reloading;
 			// True whenever anything was requested, whatever the outcome; it clears the selection
 			// now and reselects from the caret position at the end.
-			bool performedLoadSuccess = performDiff | reloadLeftFile | reloadRightFile;
-			if (performedLoadSuccess)
+			bool loadRequested = performDiff | reloadLeftFile | reloadRightFile;
+			if (loadRequested)
 			{
 				SetSelectedEdits(0, 0);
 			}
@@ -750,7 +750,7 @@ body {
 			}
 			// Rules are refreshed from the settings, and the tab width comes from the left
 			// editor's indentation size, before any diff runs.
-			overrideSettings.UpdateDiffRules(CurrentDiffRules);
+			settings.UpdateDiffRules(CurrentDiffRules);
 			CurrentDiffRules.SetSpacesPerTab(m_owner.LeftTextEditor.Options.IndentationSize);
 			bool reloadSuccessful = true;
 			if (performDiff)
@@ -832,7 +832,7 @@ body {
 			m_owner.Thumbnail.Update(false);
 			m_owner.UpdateStatusBarEncodingHighlight();
 			m_owner.UpdateCaretInfo();
-			if (performedLoadSuccess)
+			if (loadRequested)
 			{
 				m_owner.UpdateEditSelectionFromCaretPosition(showIndicator: true);
 			}
@@ -1372,19 +1372,19 @@ body {
 
 	internal void Rediff(int fromEditIndex, int toEditIndex)
 	{
-		ICSharpCode.AvalonEdit.Document.TextDocument leftCD = m_owner.LeftTextEditor.Document;
-		ICSharpCode.AvalonEdit.Document.TextDocument rightCD = m_owner.RightTextEditor.Document;
+		ICSharpCode.AvalonEdit.Document.TextDocument leftDoc = m_owner.LeftTextEditor.Document;
+		ICSharpCode.AvalonEdit.Document.TextDocument rightDoc = m_owner.RightTextEditor.Document;
 		fromEditIndex = MathUtils.Max(0, fromEditIndex);
 		LineEdit startEdit = Edits[fromEditIndex];
 		toEditIndex = MathUtils.Min(Edits.Count - 1, toEditIndex);
 		LineEdit endEdit = Edits[toEditIndex];
 		// Inclusive ranges taken from the first edit's start to the last edit's end on each side.
-		string[] linesLeft = ExtractLines(leftCD, startEdit.LeftIndex, endEdit.LeftIndex + endEdit.LeftLength - 1);
-		string[] linesRight = ExtractLines(rightCD, startEdit.RightIndex, endEdit.RightIndex + endEdit.RightLength - 1);
+		string[] linesLeft = ExtractLines(leftDoc, startEdit.LeftIndex, endEdit.LeftIndex + endEdit.LeftLength - 1);
+		string[] linesRight = ExtractLines(rightDoc, startEdit.RightIndex, endEdit.RightIndex + endEdit.RightLength - 1);
 		LinesDiffer differ = new(DummyTiming.Instance, CurrentDiffRules, m_similarityCache, linesLeft, linesRight);
 		PerformDiffFlags flags = PerformDiffFlags.None;
 		Lidgren.Core.FastList<LineEdit> newEdits = differ.Perform(DummyTiming.Instance, null, flags);
-		int indexOffset = Edits[fromEditIndex].LeftIndex;
+		int leftOffset = Edits[fromEditIndex].LeftIndex;
 		int rightOffset = Edits[fromEditIndex].RightIndex;
 		// LineEdit is a reference type, so shifting through the loop variable changes the entries
 		// in newEdits; for a range starting at left 40 and right 42, every new edit moves by +40
@@ -1392,7 +1392,7 @@ body {
 		foreach (SequenceEdit modifyMe in newEdits)
 		{
 			SequenceEdit edit = modifyMe;
-			edit.LeftIndex += indexOffset;
+			edit.LeftIndex += leftOffset;
 			edit.RightIndex += rightOffset;
 		}
 		int editCount = newEdits.Count;
@@ -1408,12 +1408,12 @@ body {
 
 	public ulong UpdateMatchStringEditsForEdit(SequenceEdit edit, DiffRules rules, bool hashOnly = false)
 	{
-		ICSharpCode.AvalonEdit.Document.TextDocument leftCD = m_owner.LeftTextEditor.Document;
-		ICSharpCode.AvalonEdit.Document.TextDocument rightCD = m_owner.RightTextEditor.Document;
-		if (leftCD.LineCount > edit.LeftIndex + edit.LeftLength - 1 && rightCD.LineCount > edit.RightIndex + edit.RightLength - 1)
+		ICSharpCode.AvalonEdit.Document.TextDocument leftDoc = m_owner.LeftTextEditor.Document;
+		ICSharpCode.AvalonEdit.Document.TextDocument rightDoc = m_owner.RightTextEditor.Document;
+		if (leftDoc.LineCount > edit.LeftIndex + edit.LeftLength - 1 && rightDoc.LineCount > edit.RightIndex + edit.RightLength - 1)
 		{
-			string[] linesLeft = ExtractLines(leftCD, edit.LeftIndex, edit.LeftIndex + edit.LeftLength - 1);
-			string[] linesRight = ExtractLines(rightCD, edit.RightIndex, edit.RightIndex + edit.RightLength - 1);
+			string[] linesLeft = ExtractLines(leftDoc, edit.LeftIndex, edit.LeftIndex + edit.LeftLength - 1);
+			string[] linesRight = ExtractLines(rightDoc, edit.RightIndex, edit.RightIndex + edit.RightLength - 1);
 			return UpdateMatchStringEdits(edit, linesLeft, linesRight, rules, hashOnly, -edit.LeftIndex, -edit.RightIndex);
 		}
 		return 0;
@@ -1499,22 +1499,22 @@ body {
 		{
 			return false;
 		}
-		int index2 = left ? sdiffs[index].LeftIndex : sdiffs[index].RightIndex;
-		if (index2 == 0)
+		int charIndex = left ? sdiffs[index].LeftIndex : sdiffs[index].RightIndex;
+		if (charIndex == 0)
 		{
 			return false;
 		}
-		string c = left ? l : r;
-		if (index2 < c.Length)
+		string text = left ? l : r;
+		if (charIndex < text.Length)
 		{
-			char c2 = c[index2];
-			if (char.IsWhiteSpace(c2) || delimiters.IndexOf(c2) != -1)
+			char first = text[charIndex];
+			if (char.IsWhiteSpace(first) || delimiters.IndexOf(first) != -1)
 			{
 				return false;
 			}
 		}
-		char c3 = c[index2 - 1];
-		return !char.IsWhiteSpace(c3) && delimiters.IndexOf(c3) == -1;
+		char before = text[charIndex - 1];
+		return !char.IsWhiteSpace(before) && delimiters.IndexOf(before) == -1;
 	}
 
 	/// <summary>
@@ -1534,20 +1534,20 @@ body {
 		}
 		StringEdit sdiff = sdiffs[index];
 		int length = left ? sdiff.LeftLength : sdiff.RightLength;
-		string str2 = left ? l : r;
+		string text = left ? l : r;
 		int stringIndex = (left ? sdiff.LeftIndex : sdiff.RightIndex) + length - 1;
 		if (length > 0)
 		{
-			char c = str2[stringIndex];
-			if (char.IsWhiteSpace(c) || delimiters.IndexOf(c) == -1)
+			char last = text[stringIndex];
+			if (char.IsWhiteSpace(last) || delimiters.IndexOf(last) == -1)
 			{
 				return false;
 			}
 		}
-		if (stringIndex < str2.Length - 1)
+		if (stringIndex < text.Length - 1)
 		{
-			char c2 = str2[stringIndex + 1];
-			if (char.IsWhiteSpace(c2) || delimiters.IndexOf(c2) == -1)
+			char after = text[stringIndex + 1];
+			if (char.IsWhiteSpace(after) || delimiters.IndexOf(after) == -1)
 			{
 				return false;
 			}
@@ -1702,21 +1702,21 @@ body {
 				{
 					continue;
 				}
-				// Only runs of at most five left characters qualify; wordSeparator stays true only
+				// Only runs of at most five left characters qualify; insideWord stays true only
 				// when none of them is whitespace or a delimiter.
 				if (sdiff.LeftLength <= 5)
 				{
-					bool wordSeparator = true;
+					bool insideWord = true;
 					for (int j = 0; j < sdiff.LeftLength; j++)
 					{
 						char lr = l[sdiff.LeftIndex + j];
 						if (char.IsWhiteSpace(lr) || delimiters.IndexOf(lr) != -1)
 						{
-							wordSeparator = false;
+							insideWord = false;
 							break;
 						}
 					}
-					if (!wordSeparator)
+					if (!insideWord)
 					{
 						continue;
 					}
