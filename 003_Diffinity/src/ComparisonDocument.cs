@@ -1363,7 +1363,7 @@ body {
 			recentDiffPaths.Insert(0, newTuple);
 			while (recentDiffPaths.Count > app.Settings.RecentFilesCount)
 			{
-				recentDiffPaths.RemoveAt(((App)Application.Current).Settings.RecentFilesCount);
+				recentDiffPaths.RemoveAt(app.Settings.RecentFilesCount);
 			}
 			// The changed list is assigned back to the settings property.
 			app.Settings.RecentDiffPaths = recentDiffPaths;
@@ -1389,13 +1389,11 @@ body {
 		// LineEdit is a reference type, so shifting through the loop variable changes the entries
 		// in newEdits; for a range starting at left 40 and right 42, every new edit moves by +40
 		// and +42.
-		foreach (SequenceEdit modifyMe in newEdits)
+		foreach (SequenceEdit edit in newEdits)
 		{
-			SequenceEdit edit = modifyMe;
 			edit.LeftIndex += leftOffset;
 			edit.RightIndex += rightOffset;
 		}
-		int editCount = newEdits.Count;
 		Edits.RemoveRange(fromEditIndex, toEditIndex - fromEditIndex + 1);
 		Edits.InsertRange(fromEditIndex, newEdits);
 		// Both sides are set up again from the full documents, with the fourth argument,

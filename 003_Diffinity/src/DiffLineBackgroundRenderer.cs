@@ -88,21 +88,21 @@ namespace Diffinity
                     // shown the same way on the left.
                     if (myType == SequenceEditType.OnlyInLeft && !m_isLeft)
                     {
-                        double pos = ((SequenceEdit)edit).RightIndex * fullLineHeight - topY;
+                        double pos = edit.RightIndex * fullLineHeight - topY;
                         m_bordersToDraw.Add(new Tuple<double, Pen>(pos, ColorManager.OnlyInLeftPen));
                         lastBottomPos = pos;
                         continue;
                     }
                     else if (myType == SequenceEditType.OnlyInRight && m_isLeft)
                     {
-                        double pos = ((SequenceEdit)edit).LeftIndex * fullLineHeight - topY;
+                        double pos = edit.LeftIndex * fullLineHeight - topY;
                         m_bordersToDraw.Add(new Tuple<double, Pen>(pos, ColorManager.OnlyInRightPen));
                         lastBottomPos = pos;
                         continue;
                     }
 
-                    myIndex = m_isLeft ? ((SequenceEdit)edit).LeftIndex : ((SequenceEdit)edit).RightIndex;
-					myCount = m_isLeft ? ((SequenceEdit)edit).LeftLength : ((SequenceEdit)edit).RightLength;
+                    myIndex = m_isLeft ? edit.LeftIndex : edit.RightIndex;
+					myCount = m_isLeft ? edit.LeftLength : edit.RightLength;
 					// An edit with no lines on this side, or one that starts below the viewport,
 					// ends the scan.
 					if (myCount == 0 || myIndex > lastLine)
@@ -211,10 +211,10 @@ namespace Diffinity
                 var firstEdit = doc.Edits[doc.SelectedEditsIndex];
                 var lastEdit = doc.Edits[(doc.SelectedEditsIndex + doc.SelectedEditsCount) - 1];
                 {
-                    int lnum = m_isLeft ? ((SequenceEdit)firstEdit).LeftIndex : ((SequenceEdit)firstEdit).RightIndex;
+                    int lnum = m_isLeft ? firstEdit.LeftIndex : firstEdit.RightIndex;
                     if (lnum >= firstLine && lnum <= lastLine)
                     {
-                        double start = ((double)lnum * fullLineHeight) - topY;
+                        double start = (lnum * fullLineHeight) - topY;
                         drawingContext.DrawLine(selectedPen, new Point(-10, start), new Point(20000, start));
                     }
                 }
@@ -222,20 +222,20 @@ namespace Diffinity
                     int lnum;
                     if (m_isLeft)
                     {
-                        lnum = ((SequenceEdit)lastEdit).LeftIndex;
-                        lnum += ((SequenceEdit)lastEdit).LeftLength - 1;
+                        lnum = lastEdit.LeftIndex;
+                        lnum += lastEdit.LeftLength - 1;
                     }
                     else
                     {
-                        lnum = ((SequenceEdit)lastEdit).RightIndex;
-                        lnum += ((SequenceEdit)lastEdit).RightLength - 1;
+                        lnum = lastEdit.RightIndex;
+                        lnum += lastEdit.RightLength - 1;
                     }
                     // For RightIndex 5 and RightLength 3, lnum is 7 and the line is drawn at 8
                     // line heights, the bottom of that line. A length of 0 puts it at the top of
                     // RightIndex, which is the gap.
                     if (lnum >= firstLine && lnum <= lastLine)
                     {
-                        double start = ((double)(lnum + 1) * fullLineHeight) - topY;
+                        double start = ((lnum + 1) * fullLineHeight) - topY;
                         drawingContext.DrawLine(selectedPen, new Point(-10, start), new Point(20000, start));
                     }
                 }
@@ -266,7 +266,7 @@ namespace Diffinity
 				int line = m_isLeft ? lb.LeftLineNumber : lb.RightLineNumber;
 				if (line >= begin && line <= end)
 				{
-					double posl = ((double)line * fullLineHeight) - topY;
+					double posl = (line * fullLineHeight) - topY;
 					drawingContext.DrawLine(p, new Point(-10, posl), new Point(20000, posl));
 				}
 			}
@@ -292,7 +292,7 @@ namespace Diffinity
 		public static void UpdateWhitespaceCharacterStrings(FontFamily fontFamily, double fontSize)
 		{
 			var t = new Typeface(fontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-			var d = VisualTreeHelper.GetDpi(((System.Windows.Application.Current as App).Win as System.Windows.Media.Visual)).PixelsPerDip;
+			var d = VisualTreeHelper.GetDpi((System.Windows.Application.Current as App).Win).PixelsPerDip;
 			s_tabFormattedText = new FormattedText("»", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
 			s_eolWinFormattedText = new FormattedText("¶", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
 			s_eolUnixFormattedText = new FormattedText("\\n", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);

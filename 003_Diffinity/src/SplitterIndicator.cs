@@ -50,7 +50,7 @@ namespace Diffinity
 
 		public void OnSizeChanged()
 		{
-			m_newHeight = (int)((FrameworkElement)m_owner.TheGridSplitter).ActualHeight;
+			m_newHeight = (int)m_owner.TheGridSplitter.ActualHeight;
 			Update();
 		}
 
@@ -86,7 +86,7 @@ namespace Diffinity
 				return;
 
 			if (m_height != m_newHeight || m_width != SplitterWidth)
-				CreateBitmap((int)m_newHeight, (int)SplitterWidth);
+				CreateBitmap(m_newHeight, (int)SplitterWidth);
 
 			if (m_bitmap == null)
 				return;
