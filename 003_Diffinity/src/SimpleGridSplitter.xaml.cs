@@ -209,9 +209,8 @@ namespace Diffinity
             }
             else
             {
-                // In row mode the vertical change is passed on, still in a variable named deltaX.
-                double deltaX = point.Y - m_lastPosition.Y;
-                ResizeRows(grid, deltaX);
+                double deltaY = point.Y - m_lastPosition.Y;
+                ResizeRows(grid, deltaY);
             }
 
             // Storing the position after each resize makes the next delta incremental. Without
@@ -407,7 +406,7 @@ namespace Diffinity
         /// Works like ResizeColumns on RowDefinitions and heights. It is called from the mouse and
         /// keyboard handlers in row mode.
         /// </summary>
-        private void ResizeRows(Grid grid, double deltaX)
+        private void ResizeRows(Grid grid, double deltaY)
         {
             var behavior = DetermineEffectiveResizeBehavior();
             var row      = Grid.GetRow(this);
@@ -438,17 +437,17 @@ namespace Diffinity
             // row is 200 with MinHeight 190. A delta of +50 is first cut to 20. That would leave
             // the later row at 180, so it is cut again to -Math.Min(0, 190-200) = 10, giving rows
             // of 110 and 190.
-            if (prevPixelHeight + deltaX > prevMaxSize)
-                deltaX = Math.Max(0, prev.MaxHeight - prevPixelHeight);
-            if (prevPixelHeight + deltaX < prevMinSize)
-                deltaX = Math.Min(0, prev.MinHeight - prevPixelHeight);
-            if (nextPixelHeight - deltaX > nextMaxSize)
-                deltaX = -Math.Max(0, next.MaxHeight - nextPixelHeight);
-            if (nextPixelHeight - deltaX < nextMinSize)
-                deltaX = -Math.Min(0, next.MinHeight - nextPixelHeight);
+            if (prevPixelHeight + deltaY > prevMaxSize)
+                deltaY = Math.Max(0, prev.MaxHeight - prevPixelHeight);
+            if (prevPixelHeight + deltaY < prevMinSize)
+                deltaY = Math.Min(0, prev.MinHeight - prevPixelHeight);
+            if (nextPixelHeight - deltaY > nextMaxSize)
+                deltaY = -Math.Max(0, next.MaxHeight - nextPixelHeight);
+            if (nextPixelHeight - deltaY < nextMinSize)
+                deltaY = -Math.Min(0, next.MinHeight - nextPixelHeight);
 
-            var prevNewHeight = prevPixelHeight + deltaX;
-            var nextNewHeight = nextPixelHeight - deltaX;
+            var prevNewHeight = prevPixelHeight + deltaY;
+            var nextNewHeight = nextPixelHeight - deltaY;
 
             try
             {
@@ -458,12 +457,12 @@ namespace Diffinity
                 double prevRemainingHeight = grid.ActualHeight;
                 if (prevEffectiveResize == GridUnitType.Star || nextEffectiveResize == GridUnitType.Star)
                 {
-                    foreach (var row2 in grid.RowDefinitions)
+                    foreach (var rowDefinition in grid.RowDefinitions)
                     {
-                        if (row2.Height.GridUnitType == GridUnitType.Star)
-                            sumOfStarRows += row2.Height.Value;
+                        if (rowDefinition.Height.GridUnitType == GridUnitType.Star)
+                            sumOfStarRows += rowDefinition.Height.Value;
                         else
-                            prevRemainingHeight -= row2.ActualHeight;
+                            prevRemainingHeight -= rowDefinition.ActualHeight;
                     }
                 }
 
@@ -500,10 +499,10 @@ namespace Diffinity
                     if (prevEffectiveResize != GridUnitType.Star)
                     {
                         var prevFixedHeight    = prevPixelHeight - prevNewHeight;
-                        var nextRemainingWidth = prevRemainingHeight + prevFixedHeight - nextNewHeight;
-                        if (nextRemainingWidth >= 1.0)
+                        var nextRemainingHeight = prevRemainingHeight + prevFixedHeight - nextNewHeight;
+                        if (nextRemainingHeight >= 1.0)
                         {
-                            var newNextStar = Math.Max(0, (sumOfStarRows - next.Height.Value) * nextNewHeight / nextRemainingWidth);
+                            var newNextStar = Math.Max(0, (sumOfStarRows - next.Height.Value) * nextNewHeight / nextRemainingHeight);
                             next.Height     = new GridLength(newNextStar, GridUnitType.Star);
                         }
                     }
