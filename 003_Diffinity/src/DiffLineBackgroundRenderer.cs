@@ -155,7 +155,7 @@ namespace Diffinity
 				// Starts one below the first visible zero-based line because it is incremented at
 				// the top of each pass; each visual line is taken as the next document line.
 				int startLineNum = (textView.VisualLines.Count > 0 ? (textView.VisualLines[0].FirstDocumentLine.LineNumber - 2) : -1);
-				var dtb = ColorManager.ChangeCharacterBrush;
+				var changeBrush = ColorManager.ChangeCharacterBrush;
 				bool isLeft = m_isLeft;
                 foreach (var visLine in textView.VisualLines)
 				{
@@ -175,19 +175,19 @@ namespace Diffinity
                             if (sub.DisplayType == SequenceEditType.Match)
                                 continue;
 
-                            var index3 = isLeft ? sub.LeftIndex : sub.RightIndex;
-                            var myCount3 = isLeft ? sub.LeftLength : sub.RightLength;
+                            var subIndex = isLeft ? sub.LeftIndex : sub.RightIndex;
+                            var subLength = isLeft ? sub.LeftLength : sub.RightLength;
 
                             // Sub-edit offsets are used as visual columns within this line, and
                             // the segment may yield more than one rect.
-                            foreach (Rect r in BackgroundGeometryBuilder.GetRectsFromVisualSegment(textView, visLine, index3, index3 + myCount3))
+                            foreach (Rect r in BackgroundGeometryBuilder.GetRectsFromVisualSegment(textView, visLine, subIndex, subIndex + subLength))
                             {
                                 // Snapped to whole pixels, and any rect narrower than 2 after
                                 // flooring is widened to 2; for example, width 0.6 floors to 0 and
                                 // becomes 2.
                                 Rect g = new Rect(Math.Floor(r.X), Math.Round(r.Y), Math.Floor(r.Width), Math.Floor(r.Height));
                                 g.Width = Math.Max(2, g.Width);
-                                drawingContext.DrawRectangle(dtb, null, g);
+                                drawingContext.DrawRectangle(changeBrush, null, g);
                             }
                         }
                     }
@@ -291,15 +291,15 @@ namespace Diffinity
 		/// </summary>
 		public static void UpdateWhitespaceCharacterStrings(FontFamily fontFamily, double fontSize)
 		{
-			var t = new Typeface(fontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-			var d = VisualTreeHelper.GetDpi((System.Windows.Application.Current as App).Win).PixelsPerDip;
-			s_tabFormattedText = new FormattedText("»", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolWinFormattedText = new FormattedText("¶", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolUnixFormattedText = new FormattedText("\\n", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolMacFormattedText = new FormattedText("\\r", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolUnknownFormattedText = new FormattedText("?", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolUnicodeSeperatorFormattedText = new FormattedText("␤", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
-			s_eolUnicodeParagraphFormattedText = new FormattedText("⏎", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, t, fontSize, ColorManager.NonPrintableCharacterBrush, d);
+			var typeface = new Typeface(fontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+			var pixelsPerDip = VisualTreeHelper.GetDpi((System.Windows.Application.Current as App).Win).PixelsPerDip;
+			s_tabFormattedText = new FormattedText("»", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolWinFormattedText = new FormattedText("¶", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolUnixFormattedText = new FormattedText("\\n", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolMacFormattedText = new FormattedText("\\r", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolUnknownFormattedText = new FormattedText("?", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolUnicodeSeperatorFormattedText = new FormattedText("␤", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
+			s_eolUnicodeParagraphFormattedText = new FormattedText("⏎", CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, ColorManager.NonPrintableCharacterBrush, pixelsPerDip);
 		}
 
 		public static FormattedText GetLineDelimiter(DocumentLine line, TextDocument document)

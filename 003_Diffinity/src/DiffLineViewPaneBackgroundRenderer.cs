@@ -47,7 +47,7 @@ namespace Diffinity
 			{
 				if (Edits != null && Edits.Count > 0)
 				{
-					var dtb = ColorManager.ChangeCharacterBrush;
+					var changeBrush = ColorManager.ChangeCharacterBrush;
 					foreach (StringEdit sub in Edits)
 					{
 						if (sub.DisplayType == SequenceEditType.Match)
@@ -63,7 +63,7 @@ namespace Diffinity
 							// 2.
 							Rect g = new Rect(Math.Floor(r.X), Math.Ceiling(r.Y), Math.Floor(r.Width), Math.Floor(r.Height));
 							g.Width = MathUtils.Max(2, g.Width);
-							drawingContext.DrawRectangle(dtb, null, g);
+							drawingContext.DrawRectangle(changeBrush, null, g);
 						}
 					}
 				}

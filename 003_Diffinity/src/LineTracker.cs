@@ -144,12 +144,12 @@ namespace Diffinity
 
             if (m_modifiedLines.Count > 0)
             {
-                var avaDoc = m_isLeft ? m_owner.LeftTextEditor : m_owner.RightTextEditor;
+                var editor = m_isLeft ? m_owner.LeftTextEditor : m_owner.RightTextEditor;
                 foreach (int index in m_modifiedLines)
                 {
                     // Each modified line is re-read from the editor after the change, so its final
                     // text sets the maximum columns.
-                    string[] lines = ComparisonDocument.ExtractLines(avaDoc.Document, index, index);
+                    string[] lines = ComparisonDocument.ExtractLines(editor.Document, index, index);
                     m_text.UpdateMaxColumns(lines, true);
                 }
                 m_modifiedLines.Clear();

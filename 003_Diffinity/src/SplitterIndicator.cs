@@ -180,21 +180,21 @@ namespace Diffinity
 					{
 						for (; y <= yValue + offset && y < m_height; y++)
 						{
-							int index2 = x + (y * m_width);
+							int index = x + (y * m_width);
 							if (y >= ve.LastPixel)
 							{
 								// A selected edit that is empty on one side has a block height of
 								// zero there, so the single border pixel at that side's y is drawn
 								// in the selection colour.
 								if ((yValue == (int)ve.LeftStart) && (ve.LeftStart > ve.RightStart) && isSelectedEdit && ve.Edit.LeftLength == 0)
-									m_buffer[index2] = ColorManager.SelectedEditBorderColor;
+									m_buffer[index] = ColorManager.SelectedEditBorderColor;
 								else if ((yValue == (int)ve.RightStart) && !(ve.LeftStart == ve.RightStart) && isSelectedEdit && ve.Edit.RightLength == 0)
-									m_buffer[index2] = ColorManager.SelectedEditBorderColor;
+									m_buffer[index] = ColorManager.SelectedEditBorderColor;
 								else
-									m_buffer[index2] = colorBorder;
+									m_buffer[index] = colorBorder;
 							}
 							else
-								m_buffer[index2] = colorBase;
+								m_buffer[index] = colorBase;
 						}
 					}
 					else if (yValue < ve.LastPixel)

@@ -176,9 +176,9 @@ namespace Diffinity
 			// the middle, the row width matches GetTotalImageWidth.
 			int leftWidth = m_editMarkerWidth - 2;
 
-			int lightColor = colors[(int)left];
+			int leftColor = colors[(int)left];
 			for (int i = 0; i < leftWidth; i++)
-				m_bakedThumbnail[ptr++] = lightColor;
+				m_bakedThumbnail[ptr++] = leftColor;
 
 			if (leftHighlights != null)
 			{
@@ -393,16 +393,16 @@ namespace Diffinity
 							lastWritePos = clampLine;
 
 							// Efficient swap of static size lists instead of creating new ones
-							var swap = highlightsForLineL;
-							var swap1 = highlightsForLineR;
+							var swapL = highlightsForLineL;
+							var swapR = highlightsForLineR;
 
 							highlightsForLineL = highlightsForLineAccumulationL;
 							highlightsForLineR = highlightsForLineAccumulationR;
 
-							highlightsForLineAccumulationL = swap;
+							highlightsForLineAccumulationL = swapL;
 							highlightsForLineAccumulationL.Clear();
 
-							highlightsForLineAccumulationR = swap1;
+							highlightsForLineAccumulationR = swapR;
 							highlightsForLineAccumulationR.Clear();
 						}
 
