@@ -983,7 +983,7 @@ body {
 		// applies to every differ in the process.
 		if ((CurrentDiffRules.Features & DifferFeatures.UsePercentageDistancePenalty) == DifferFeatures.UsePercentageDistancePenalty)
 		{
-			MagicNumbers.kMaxPercentageDistancePenalty = 0.06f;
+			MagicNumbers.kMaxPercentageDistancePenalty = MagicNumbers.kDefaultMaxPercentageDistancePenalty;
 		}
 		else
 		{
