@@ -105,8 +105,8 @@ namespace Diffinity
                                 // The eagerly parsed definition is registered under the file's own
                                 // name and extensions. That replaces any lazy entry registered
                                 // from the cache for the same name.
-                                IHighlightingDefinition val = HighlightingLoader.Load(reader, ICSharpCode.AvalonEdit.Highlighting.HighlightingManager.Instance, out name, out extensions);
-                                RegisterHighlighting(name, extensions.ToArray(), val);
+                                IHighlightingDefinition definition = HighlightingLoader.Load(reader, ICSharpCode.AvalonEdit.Highlighting.HighlightingManager.Instance, out name, out extensions);
+                                RegisterHighlighting(name, extensions.ToArray(), definition);
                                 // CheckForChanges must run before the dictionaries are updated.
                                 // Otherwise it would compare the new list with itself and never
                                 // report a change.
@@ -202,7 +202,6 @@ namespace Diffinity
             {
                 var filename = kvp.Key;
                 var name = m_fileToName[kvp.Key];
-                var extensions = kvp.Value;
                 sb.Clear();
                 sb.Append($"HighlightingCache: {name} {filename} ");
                 foreach (var extension in kvp.Value)
