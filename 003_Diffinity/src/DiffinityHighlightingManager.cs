@@ -252,9 +252,9 @@ namespace Diffinity
                         extensions.Add(last);
                         break;
                     }
-                    string str = tryVal.Substring(start, next-start);
-                    if (!string.IsNullOrWhiteSpace(str))
-                        extensions.Add(str);
+                    string extension = tryVal.Substring(start, next-start);
+                    if (!string.IsNullOrWhiteSpace(extension))
+                        extensions.Add(extension);
                     start = next+1;
                 }
                 // An entry is skipped if its name or file is blank, it has no extensions, or its
