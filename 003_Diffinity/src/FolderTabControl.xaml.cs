@@ -32,13 +32,8 @@ namespace Diffinity
 	using System.IO;
 	using System.Linq;
 	using System.Reflection;
-	using System.Windows;
-	using System.Windows.Controls;
 	using System.Windows.Controls.Primitives;
 	using System.Windows.Data;
-	using System.Windows.Documents;
-	using System.Windows.Input;
-	using System.Windows.Media;
 	using System.Windows.Media.Animation;
 	using System.Collections.Generic;
 	using System.Runtime.CompilerServices;
