@@ -221,8 +221,9 @@ namespace Diffinity
       public static SolidColorBrush ExcludedBrush = Brushes.Gray;
  
       /// <summary>
-      /// Left-only, right-only, differing and pending rows use DiffTypeBrushes entries 2, 3, 5 and
-      /// 0. Any other state, such as those shown as Identical or Exception, returns null.
+      /// Left-only, right-only, differing and pending rows use the DiffTypeBrushes entries of
+      /// OnlyInLeft, OnlyInRight, Edited and Processing. Any other state, such as those shown as
+      /// Identical or Exception, returns null.
       /// </summary>
       public Brush RowColor
       {
@@ -230,15 +231,15 @@ namespace Diffinity
             switch(m_difference)
             {
                case FolderItemDifference.OnlyInLeft:
-                  return ColorManager.DiffTypeBrushes[2];
+                  return ColorManager.DiffTypeBrushes[(int)SequenceEditType.OnlyInLeft];
                case FolderItemDifference.OnlyInRight:
-                  return ColorManager.DiffTypeBrushes[3];
+                  return ColorManager.DiffTypeBrushes[(int)SequenceEditType.OnlyInRight];
                case FolderItemDifference.Different:
                case FolderItemDifference.BinaryDifferent:
-                  return ColorManager.DiffTypeBrushes[5];
+                  return ColorManager.DiffTypeBrushes[(int)SequenceEditType.Edited];
                case FolderItemDifference.Enqueued:
                case FolderItemDifference.Processing:
-                  return ColorManager.DiffTypeBrushes[0];
+                  return ColorManager.DiffTypeBrushes[(int)SequenceEditType.Processing];
                case FolderItemDifference.WhitespaceDifferent:
                   return WhitespaceDifferentBrush;
                case FolderItemDifference.Mixed:
@@ -289,7 +290,7 @@ namespace Diffinity
       /// </summary>
       public static readonly DependencyProperty IconProperty = DependencyProperty.Register("Icon", typeof (ImageSource), typeof (FolderCompareItem), new FrameworkPropertyMetadata((ImageSource)null));
       public static readonly DependencyProperty DifferencePrettyProperty = DependencyProperty.Register("DifferencePretty", typeof (string), typeof (FolderCompareItem), new FrameworkPropertyMetadata("Enqueued"));
-      public static readonly DependencyProperty RowColorProperty = DependencyProperty.Register("RowColor", typeof (Brush), typeof (FolderCompareItem), new FrameworkPropertyMetadata(ColorManager.DiffTypeBrushes[0]));
+      public static readonly DependencyProperty RowColorProperty = DependencyProperty.Register("RowColor", typeof (Brush), typeof (FolderCompareItem), new FrameworkPropertyMetadata(ColorManager.DiffTypeBrushes[(int)SequenceEditType.Processing]));
       public static readonly DependencyProperty RowDecorationProperty = DependencyProperty.Register("RowDecoration", typeof (TextDecorationCollection), typeof (FolderCompareItem), new FrameworkPropertyMetadata((TextDecorationCollection)null));
 
       /// <summary>

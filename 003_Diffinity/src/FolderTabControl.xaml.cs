@@ -373,7 +373,7 @@ namespace Diffinity
 			UpdateButton(3, m_shownPerDiffType[(int)FolderItemDifference.OnlyInLeft], m_totalPerDiffType[(int)FolderItemDifference.OnlyInLeft]);
 			UpdateButton(4, m_shownPerDiffType[(int)FolderItemDifference.OnlyInRight], m_totalPerDiffType[(int)FolderItemDifference.OnlyInRight]);
 			// Slot 10 is FolderItemDifference.Excluded, the excluded counts.
-			UpdateButton(5, m_shownPerDiffType[10], m_totalPerDiffType[10]);
+			UpdateButton(5, m_shownPerDiffType[(int)FolderItemDifference.Excluded], m_totalPerDiffType[(int)FolderItemDifference.Excluded]);
 
 			// Redo the coloring for some items that display UI differently if everything else is invisible
 			foreach (var item in m_flatList)
