@@ -345,10 +345,10 @@ namespace Diffinity
          try
          {
             initialPath = System.IO.Path.GetFullPath(initialPath);
-            String dir = System.IO.Path.GetFileName(initialPath);
-            if(initialPath.Length<260 && dir.Length<255)
+            String fileName = System.IO.Path.GetFileName(initialPath);
+            if(initialPath.Length<260 && fileName.Length<255)
             {
-               dlg.FileName = dir;
+               dlg.FileName = fileName;
                dlg.InitialDirectory = System.IO.Path.GetDirectoryName(initialPath);
             }
          }
