@@ -949,10 +949,10 @@ namespace Diffinity
 			string rightPath = FolderRightTextBox.Path;
 			// An empty path box is not marked as an error; only non-empty text that is not an
 			// existing folder is.
-			bool updateEmptyAsError = string.IsNullOrEmpty(leftPath) || PathIsValid(leftPath);
-			bool updateEmptyAsError2 = string.IsNullOrEmpty(rightPath) || PathIsValid(rightPath);
-			FolderLeftTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError);
-			FolderRightTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError2);
+			bool leftPathOk = string.IsNullOrEmpty(leftPath) || PathIsValid(leftPath);
+			bool rightPathOk = string.IsNullOrEmpty(rightPath) || PathIsValid(rightPath);
+			FolderLeftTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !leftPathOk);
+			FolderRightTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !rightPathOk);
 		}
 
 		/// <summary>
@@ -1169,17 +1169,17 @@ namespace Diffinity
 		/// </summary>
 		private void AddIgnoreFiles(string folder, List<GitIgnoreFile> ignores)
 		{
-			var nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.ignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			var ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.ignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
-			nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.p4ignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.p4ignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
-			nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.gitignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.gitignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
 			string parent = Path.GetDirectoryName(folder);
 			if (string.IsNullOrWhiteSpace(parent))
@@ -1893,9 +1893,9 @@ namespace Diffinity
 				{ }
 
 				// Possibly create directories
-				string rightFolder = Path.GetDirectoryName(target);
-				if (!Directory.Exists(rightFolder))
-					Directory.CreateDirectory(rightFolder);
+				string targetFolder = Path.GetDirectoryName(target);
+				if (!Directory.Exists(targetFolder))
+					Directory.CreateDirectory(targetFolder);
 
 				File.Copy(source, target, overwrite: true);
 				ChangeItemDifferenceType(fci, FolderItemDifference.Identical);
