@@ -33,8 +33,8 @@ namespace Diffinity
 		{
 			Items.Clear();
 
-			bool hasWritableFilePaths = false;
-			bool hasReadableFilePaths = false;
+			bool hasLeftPaths = false;
+			bool hasRightPaths = false;
 			bool anyFile = false;
 			// The cast assumes every selected entry is a FolderCompareItem, as the loop below also
 			// does.
@@ -42,8 +42,8 @@ namespace Diffinity
 			bool canRescan = !string.IsNullOrWhiteSpace(m_owner.FolderLeftTextBox.Path) && !string.IsNullOrWhiteSpace(m_owner.FolderRightTextBox.Path);
 
 			// One pass over the selection sets each flag if any entry qualifies. For example, one
-			// entry that is OnlyInLeft leaves hasReadableFilePaths false and sets
-			// hasWritableFilePaths, so Diff files and Copy right to left stay disabled while Copy
+			// entry that is OnlyInLeft leaves hasRightPaths false and sets
+			// hasLeftPaths, so Diff files and Copy right to left stay disabled while Copy
 			// left to right is enabled.
 			foreach (FolderCompareItem item in m_owner.PathsListView.SelectedItems)
 			{
@@ -55,13 +55,13 @@ namespace Diffinity
 				//Unchanged/New in Right
 				if (item.Difference != DiffCore.FolderItemDifference.OnlyInLeft)
 				{
-					hasReadableFilePaths = true;
+					hasRightPaths = true;
 				}
 
 				//Unchanged/New in Left
 				if (item.Difference != DiffCore.FolderItemDifference.OnlyInRight)
 				{
-					hasWritableFilePaths = true;
+					hasLeftPaths = true;
 				}
 			}
 
@@ -70,7 +70,7 @@ namespace Diffinity
 			MenuItem diffFilesMenuItem = new MenuItem
 			{
 				Header = "_Diff files",
-				IsEnabled = hasWritableFilePaths && hasReadableFilePaths && anyFile,
+				IsEnabled = hasLeftPaths && hasRightPaths && anyFile,
 				InputGestureText = "Enter, Ctrl + D"
 			};
 			diffFilesMenuItem.Click += DiffItemClicked;
@@ -101,14 +101,14 @@ namespace Diffinity
 			MenuItem copyItem = new MenuItem
 			{
 				Header = "_Copy",
-				IsEnabled = hasWritableFilePaths || hasReadableFilePaths
+				IsEnabled = hasLeftPaths || hasRightPaths
 			};
 			Items.Add(copyItem);
 
 			MenuItem copyLeftToRightItem = new MenuItem
 			{
 				Header = "Copy _left to right",
-				IsEnabled = hasWritableFilePaths,
+				IsEnabled = hasLeftPaths,
 				InputGestureText = "Alt+Right",
 				Icon = new AutoGrayImage { Source = IconManager.CopyLeftToRight, Margin = IconMargins }
 			};
@@ -118,7 +118,7 @@ namespace Diffinity
 			MenuItem copyRightToLeftItem = new MenuItem
 			{
 				Header = "Copy _right to left",
-				IsEnabled = hasReadableFilePaths,
+				IsEnabled = hasRightPaths,
 				InputGestureText = "Alt+Left",
 				Icon = new AutoGrayImage { Source = IconManager.CopyRightToLeft, Margin = IconMargins }
 			};
@@ -129,8 +129,8 @@ namespace Diffinity
 			// Both in that order.
 			MenuItem deleteFileItem = CreateItemWithLeftRightBoth(
 				"Dele_te", Delete_Click,
-				hasWritableFilePaths,
-				hasReadableFilePaths,
+				hasLeftPaths,
+				hasRightPaths,
 				anyFile,
 				addIcons: true);
 			deleteFileItem.Icon = new AutoGrayImage { Source = IconManager.DeleteIcon, Margin = IconMargins };
@@ -153,8 +153,8 @@ namespace Diffinity
 
 			Items.Add(CreateItemWithLeftRightBoth(
 				"Show in _Explorer", ShowInExplorer_Click,
-				hasWritableFilePaths,
-				hasReadableFilePaths,
+				hasLeftPaths,
+				hasRightPaths,
 				anyFile,
 				addIcons: true));
 
@@ -162,8 +162,8 @@ namespace Diffinity
 			// also works for folders.
 			Items.Add(CreateItemWithLeftRightBoth(
 				"_Open with associated application", OpenFilesWithAssociatedApp_Click,
-				hasWritableFilePaths && anyFile,
-				hasReadableFilePaths && anyFile,
+				hasLeftPaths && anyFile,
+				hasRightPaths && anyFile,
 				anyFile,
 				addIcons: true));
 
@@ -171,8 +171,8 @@ namespace Diffinity
 			// copying paths.
 			MenuItem copyPathsItem = CreateItemWithLeftRightBoth(
 				"Copy _paths", CopyPathsToClipboard_Click,
-				hasWritableFilePaths || hasReadableFilePaths,
-				hasWritableFilePaths || hasReadableFilePaths,
+				hasLeftPaths || hasRightPaths,
+				hasLeftPaths || hasRightPaths,
 				anyFile,
 				addIcons: true);
 			copyPathsItem.InputGestureText = "Ctrl + C";
@@ -335,7 +335,7 @@ namespace Diffinity
 		/// </summary>
 		private static MenuItem CreateItemWithLeftRightBoth(string name, RoutedEventHandler func, bool leftAvailable, bool rightAvailable, bool fileSelected, bool addIcons)
 		{
-			MenuItem item = new MenuItem
+			MenuItem itemLeft = new MenuItem
 			{
 				Header = "_Left",
 				Tag = FolderTabControl.FileSelection.Left,
@@ -358,7 +358,7 @@ namespace Diffinity
 
 			if (addIcons)
 			{
-				item.Icon = new AutoGrayImage { Source = fileSelected ? IconManager.DocumentOnlyInLeft16x16Icon : IconManager.FolderOnlyInLeft16x16Icon };
+				itemLeft.Icon = new AutoGrayImage { Source = fileSelected ? IconManager.DocumentOnlyInLeft16x16Icon : IconManager.FolderOnlyInLeft16x16Icon };
 				itemRight.Icon = new AutoGrayImage { Source = fileSelected ? IconManager.DocumentOnlyInRight16x16Icon : IconManager.FolderOnlyInRight16x16Icon };
 				itemBoth.Icon = new AutoGrayImage { Source = fileSelected ? IconManager.Document16x16Icon : IconManager.Folder16x16Icon };
 			}
@@ -366,14 +366,14 @@ namespace Diffinity
 			MenuItem returnItem = new MenuItem
 			{
 				Header = name,
-				IsEnabled = item.IsEnabled || itemRight.IsEnabled || itemBoth.IsEnabled
+				IsEnabled = itemLeft.IsEnabled || itemRight.IsEnabled || itemBoth.IsEnabled
 			};
 
-			item.Click += func;
+			itemLeft.Click += func;
 			itemRight.Click += func;
 			itemBoth.Click += func;
 
-			returnItem.Items.Add(item);
+			returnItem.Items.Add(itemLeft);
 			returnItem.Items.Add(itemRight);
 			returnItem.Items.Add(itemBoth);
 
