@@ -471,8 +471,8 @@ namespace Diffinity
 			}
 			// The 4-byte value at 0x3c is an offset into the file, and the seconds count is read 8
 			// bytes past that offset, both inside the first 2048 bytes.
-			int i = BitConverter.ToInt32(b, 0x3c);
-			int secondsSince1970 = BitConverter.ToInt32(b, i + 8);
+			int peHeaderOffset = BitConverter.ToInt32(b, 0x3c);
+			int secondsSince1970 = BitConverter.ToInt32(b, peHeaderOffset + 8);
 			DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			dt = dt.AddSeconds(secondsSince1970);
 			dt = dt.ToLocalTime();
