@@ -1211,7 +1211,7 @@ namespace Diffinity
 		private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			// enable to select a non-controlregion of a listview item and double-click to launch diffview
-			if ((sender as ListViewItem) is ListViewItem listViewItem)
+			if (sender is ListViewItem listViewItem)
 			{
 				if (listViewItem.DataContext is FolderCompareItem item)
 				{
@@ -1394,8 +1394,7 @@ namespace Diffinity
 			var item = (sender as FrameworkElement).DataContext as FolderCompareItem;
 			if (item != null)
 			{
-				bool old = item.IsExpanded;
-				item.IsExpanded = !old;
+				item.IsExpanded = !item.IsExpanded;
 				RefreshDefaultView(0);
 			}
 		}
