@@ -311,8 +311,7 @@ namespace Diffinity
                 string[] splitUp = concatenatedCommand.Split('|');
                 if (splitUp.Length == 3)
                 {
-                    CustomCommand customCommand = new CustomCommand() { Name = splitUp[0], Command = splitUp[1], Arguments = splitUp[2] };
-                    return customCommand;
+                    return new CustomCommand() { Name = splitUp[0], Command = splitUp[1], Arguments = splitUp[2] };
                 }
             }
 
