@@ -32,13 +32,8 @@ namespace Diffinity
 	using System.IO;
 	using System.Linq;
 	using System.Reflection;
-	using System.Windows;
-	using System.Windows.Controls;
 	using System.Windows.Controls.Primitives;
 	using System.Windows.Data;
-	using System.Windows.Documents;
-	using System.Windows.Input;
-	using System.Windows.Media;
 	using System.Windows.Media.Animation;
 	using System.Collections.Generic;
 	using System.Runtime.CompilerServices;
@@ -378,7 +373,7 @@ namespace Diffinity
 			UpdateButton(3, m_shownPerDiffType[(int)FolderItemDifference.OnlyInLeft], m_totalPerDiffType[(int)FolderItemDifference.OnlyInLeft]);
 			UpdateButton(4, m_shownPerDiffType[(int)FolderItemDifference.OnlyInRight], m_totalPerDiffType[(int)FolderItemDifference.OnlyInRight]);
 			// Slot 10 is FolderItemDifference.Excluded, the excluded counts.
-			UpdateButton(5, m_shownPerDiffType[10], m_totalPerDiffType[10]);
+			UpdateButton(5, m_shownPerDiffType[(int)FolderItemDifference.Excluded], m_totalPerDiffType[(int)FolderItemDifference.Excluded]);
 
 			// Redo the coloring for some items that display UI differently if everything else is invisible
 			foreach (var item in m_flatList)
@@ -954,10 +949,10 @@ namespace Diffinity
 			string rightPath = FolderRightTextBox.Path;
 			// An empty path box is not marked as an error; only non-empty text that is not an
 			// existing folder is.
-			bool updateEmptyAsError = string.IsNullOrEmpty(leftPath) || PathIsValid(leftPath);
-			bool updateEmptyAsError2 = string.IsNullOrEmpty(rightPath) || PathIsValid(rightPath);
-			FolderLeftTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError);
-			FolderRightTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !updateEmptyAsError2);
+			bool leftPathOk = string.IsNullOrEmpty(leftPath) || PathIsValid(leftPath);
+			bool rightPathOk = string.IsNullOrEmpty(rightPath) || PathIsValid(rightPath);
+			FolderLeftTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !leftPathOk);
+			FolderRightTextBox.UpdateColorsAndBorders(highlight: false, markAsInvalid: !rightPathOk);
 		}
 
 		/// <summary>
@@ -1174,17 +1169,17 @@ namespace Diffinity
 		/// </summary>
 		private void AddIgnoreFiles(string folder, List<GitIgnoreFile> ignores)
 		{
-			var nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.ignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			var ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.ignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
-			nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.p4ignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.p4ignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
-			nfx = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.gitignore"));
-			if (nfx != null)
-				ignores.Add(nfx);
+			ignoreFile = TryLoadIgnoreFile(Path.GetFullPath(folder + "\\.gitignore"));
+			if (ignoreFile != null)
+				ignores.Add(ignoreFile);
 
 			string parent = Path.GetDirectoryName(folder);
 			if (string.IsNullOrWhiteSpace(parent))
@@ -1216,7 +1211,7 @@ namespace Diffinity
 		private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
 			// enable to select a non-controlregion of a listview item and double-click to launch diffview
-			if ((sender as ListViewItem) is ListViewItem listViewItem)
+			if (sender is ListViewItem listViewItem)
 			{
 				if (listViewItem.DataContext is FolderCompareItem item)
 				{
@@ -1399,8 +1394,7 @@ namespace Diffinity
 			var item = (sender as FrameworkElement).DataContext as FolderCompareItem;
 			if (item != null)
 			{
-				bool old = item.IsExpanded;
-				item.IsExpanded = !old;
+				item.IsExpanded = !item.IsExpanded;
 				RefreshDefaultView(0);
 			}
 		}
@@ -1898,9 +1892,9 @@ namespace Diffinity
 				{ }
 
 				// Possibly create directories
-				string rightFolder = Path.GetDirectoryName(target);
-				if (!Directory.Exists(rightFolder))
-					Directory.CreateDirectory(rightFolder);
+				string targetFolder = Path.GetDirectoryName(target);
+				if (!Directory.Exists(targetFolder))
+					Directory.CreateDirectory(targetFolder);
 
 				File.Copy(source, target, overwrite: true);
 				ChangeItemDifferenceType(fci, FolderItemDifference.Identical);
